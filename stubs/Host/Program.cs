@@ -1,0 +1,1 @@
+namespace ideal { static class Program { static void Main() { } } }

@@ -1,0 +1,67 @@
+using System.Collections.Generic;
+using System.IO;
+using ideal.Domain;
+using Xunit;
+
+namespace ideal.Tests
+{
+    public class DemoLisansTests
+    {
+        [Fact]
+        public void BosKullaniciAdiReddedilir()
+        {
+            var r = DemoLisans.CheckCachedAsync("  ", true).GetAwaiter().GetResult();
+            Assert.False(r.allowed);
+            Assert.Equal("username empty", r.error);
+        }
+
+        [Fact]
+        public void BaglantiYokVeGraceYoksaReddedilir()
+        {
+            DemoLisans.ClearCache();
+            var r = DemoLisans.CheckCachedAsync("demo", false).GetAwaiter().GetResult();
+            Assert.False(r.allowed);
+            Assert.Null(r.expires);
+            Assert.Equal("no connection", r.error);
+        }
+    }
+
+    [Collection("WELROVIO klasoru")]
+    public class FiltreManagerTests
+    {
+        [Fact]
+        public void FiltrelerKaydedilipOkunur()
+        {
+            var filtre = new Filtre { Ad = "Trend", Kosul = "TrendYon > 0", SembollerJson = "[\"IMKBH'EREGL\"]", PeriyotlarJson = "[\"G\"]" };
+            FiltreManager.Kaydet(new List<Filtre> { filtre });
+
+            var okunan = FiltreManager.Yukle();
+
+            Assert.Single(okunan);
+            Assert.Equal("TrendYon > 0", okunan[0].Kosul);
+            Assert.Equal("[\"G\"]", okunan[0].PeriyotlarJson);
+        }
+
+        [Fact]
+        public void HazirFiltreGuncelleAdaGoreYerindeDegistirir()
+        {
+            HazirFiltreManager.Kaydet(new List<Filtre> { new Filtre { Ad = "Boga", Kosul = "eski" }, new Filtre { Ad = "Ayi", Kosul = "x" } });
+
+            HazirFiltreManager.Guncelle(new Filtre { Ad = "BOGA", Kosul = "yeni" });
+            HazirFiltreManager.Guncelle(new Filtre { Ad = "Yatay", Kosul = "z" });
+
+            var liste = HazirFiltreManager.GetHazirFiltreler();
+            Assert.Equal(new[] { "BOGA", "Ayi", "Yatay" }, liste.ConvertAll(f => f.Ad).ToArray());
+            Assert.Equal("yeni", liste[0].Kosul);
+        }
+
+        [Fact]
+        public void BozukDosyaBosListeVerir()
+        {
+            var yol = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "WELROVIO", "hazir_filtreler.json");
+            HazirFiltreManager.Kaydet(new List<Filtre>());
+            File.WriteAllText(yol, "{bozuk");
+            Assert.Empty(HazirFiltreManager.GetHazirFiltreler());
+        }
+    }
+}
