@@ -8,18 +8,18 @@ namespace ideal.Tests
     public class DemoLisansTests
     {
         [Fact]
-        public void BosKullaniciAdiReddedilir()
+        public async System.Threading.Tasks.Task BosKullaniciAdiReddedilir()
         {
-            var r = DemoLisans.CheckCachedAsync("  ", true).GetAwaiter().GetResult();
+            var r = await DemoLisans.CheckCachedAsync("  ", true);
             Assert.False(r.allowed);
             Assert.Equal("username empty", r.error);
         }
 
         [Fact]
-        public void BaglantiYokVeGraceYoksaReddedilir()
+        public async System.Threading.Tasks.Task BaglantiYokVeGraceYoksaReddedilir()
         {
             DemoLisans.ClearCache();
-            var r = DemoLisans.CheckCachedAsync("demo", false).GetAwaiter().GetResult();
+            var r = await DemoLisans.CheckCachedAsync("demo", false);
             Assert.False(r.allowed);
             Assert.Null(r.expires);
             Assert.Equal("no connection", r.error);
