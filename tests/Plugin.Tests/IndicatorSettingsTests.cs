@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Linq;
+using System.Windows.Forms;
+using ideal.indikatorParametre;
+using ideal.Properties;
+using Xunit;
+
+namespace ideal.Tests
+{
+    [Collection("Ayarlar")]
+    public class IndicatorSettingsTests : IDisposable
+    {
+        private readonly Dictionary<string, object> _onceki = new Dictionary<string, object>();
+
+        public IndicatorSettingsTests()
+        {
+            // Mono's settings provider writes every user-scoped value on Save, and a value not set
+            // in this run goes out blank (a string then reads back ""). Each value is set to itself
+            // first so Save writes what it is; the indicator keys are put back afterwards.
+            var s = Settings.Default;
+            foreach (SettingsProperty p in s.Properties)
+            {
+                object deger = s[p.Name];
+                if (p.Name.StartsWith("TrendYon_") || p.Name.StartsWith("Ftrend_") || p.Name.StartsWith("Formasyon_") || p.Name.StartsWith("Pivot1453_"))
+                    _onceki[p.Name] = deger;
+                s[p.Name] = deger;
+            }
+        }
+
+        public void Dispose()
+        {
+            foreach (var kv in _onceki)
+                Settings.Default[kv.Key] = kv.Value;
+            Settings.Default.Save();
+        }
+
+        private static IEnumerable<Control> Tum(Control kok)
+        {
+            foreach (Control c in kok.Controls)
+            {
+                yield return c;
+                foreach (Control alt in Tum(c))
+                    yield return alt;
+            }
+        }
+
+        private static CheckBox Kutu(Form frm, string yazi)
+        {
+            return Tum(frm).OfType<CheckBox>().Single(c => c.Text == yazi);
+        }
+
+        [Fact]
+        public void TrendYonIsaretKutusuKaydedilir()
+        {
+            Settings.Default.TrendYon_isaretAcKapa = true;
+            Settings.Default.Save();
+
+            using (var frm = new TrendYonParametreForm())
+                Kutu(frm, "Yön işaretlerini Göster").Checked = false;
+            Settings.Default.Reload();
+
+            Assert.False(Settings.Default.TrendYon_isaretAcKapa);
+        }
+
+        [Fact]
+        public void FtrendAyariAcikGrafiktekiIndikatoruYenidenEkler()
+        {
+            Settings.Default.Ftrend_TurkuazCizgiGoster = true;
+            Settings.Default.Ftrend_OverlayAcKapa = false;
+            Settings.Default.Save();
+
+            var ftrend = new cxIndicator { LongName = "Welrovio_Ftrend" };
+            var adx = new cxIndicator { LongName = "ADX" };
+            var grafik1 = new formChart("IMKBH'EREGL", "G");
+            var grafik2 = new formChart("IMKBH'THYAO", "60");
+            grafik1.ChartControl.InsertIndicators(new List<cxIndicator> { adx, ftrend });
+            grafik2.ChartControl.InsertIndicators(new List<cxIndicator> { new cxIndicator { LongName = "ADX" } });
+            var eklenen1 = new List<cxIndicator>();
+            var eklenen2 = new List<cxIndicator>();
+            grafik1.ChartControl.IndicatorInserted += (c, i) => eklenen1.Add(i);
+            grafik2.ChartControl.IndicatorInserted += (c, i) => eklenen2.Add(i);
+            try
+            {
+                grafik1.Show();
+                grafik2.Show();
+                using (var frm = new FtrendParametreForm())
+                    Kutu(frm, "Turkuaz Çizgi Göster").Checked = false;
+                Settings.Default.Reload();
+
+                Assert.False(Settings.Default.Ftrend_TurkuazCizgiGoster);
+                var yeni = Assert.Single(eklenen1);
+                Assert.Equal("Welrovio_Ftrend", yeni.LongName);
+                Assert.NotSame(ftrend, yeni);
+                Assert.Equal(new[] { "ADX", "Welrovio_Ftrend" }, grafik1.ChartControl.Frames.SelectMany(f => f.Indicators).Select(i => i.LongName).ToArray());
+                Assert.Empty(eklenen2);
+            }
+            finally
+            {
+                grafik1.Close();
+                grafik2.Close();
+            }
+        }
+
+        [Fact]
+        public void MultiPeriyotKompozitUyumunuKapatir()
+        {
+            Settings.Default.TrendYon_OverlayAcKapa = false;
+            Settings.Default.TrendYon_OranliGosterAcKapa = true;
+            Settings.Default.Save();
+
+            using (var frm = new TrendYonParametreForm())
+            {
+                Kutu(frm, "Multi Periyot").Checked = true;
+                Assert.False(Kutu(frm, "Kompozit Uyumu Aç").Enabled);
+            }
+            Settings.Default.Reload();
+
+            Assert.True(Settings.Default.TrendYon_OverlayAcKapa);
+            Assert.False(Settings.Default.TrendYon_OranliGosterAcKapa);
+        }
+
+        [Fact]
+        public void FiboBilgiKapaninOranKutulariDaKapanir()
+        {
+            Settings.Default.Formasyon_HarmonicFibosuAcKapa = true;
+            Settings.Default.Formasyon_HarmonicFiboAAcKapa = true;
+            Settings.Default.Formasyon_HarmonicFiboXDAcKapa = true;
+            Settings.Default.Save();
+
+            using (var frm = new FormasyonVeTrendParametreForm())
+                Kutu(frm, "Fibo Bilgi").Checked = false;
+            Settings.Default.Reload();
+
+            Assert.False(Settings.Default.Formasyon_HarmonicFibosuAcKapa);
+            Assert.False(Settings.Default.Formasyon_HarmonicFiboAAcKapa);
+            Assert.False(Settings.Default.Formasyon_HarmonicFiboXDAcKapa);
+        }
+    }
+}
