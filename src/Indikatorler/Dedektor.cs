@@ -4,7 +4,7 @@ using ideal.Models;
 
 namespace ideal.Indikatorler
 {
-    public static class Dedektor
+    public static partial class Dedektor
     {
         public static DedektorVerileri Hesapla(dynamic Sistem, GrafikVerileri gv, int atrPeriyot = 115, int qmaPeriyot = 8, int atrmaPeriyot = 55)
         {

@@ -1,4 +1,3 @@
-using ideal.Indikatorler.ExtensionClasses;
 using ideal.Models;
 using ideal.Properties;
 using System;

@@ -1,4 +1,3 @@
-using ideal.LightJson;
 using ideal.Services;
 using System;
 using System.Collections.Generic;

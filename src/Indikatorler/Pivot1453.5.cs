@@ -1,8 +1,4 @@
-using ideal.Custom;
-using ideal.CustomForm;
-using ideal.OzelPanellerimiz;
 using ideal.Properties;
-using ideal.RoundedControl;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

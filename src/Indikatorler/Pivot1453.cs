@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 namespace ideal.Indikatorler
 {
-    public static class Pivot1453
+    public static partial class Pivot1453
     {
         /// <summary>
         /// Sets entries from 0 up to startIndexInclusive-1 to NaN, clamped to the list length. A

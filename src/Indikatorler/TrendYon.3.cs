@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 using ideal.Models;
-using ideal.Alarmlar;
 using System.Data;
 using Newtonsoft.Json.Linq;
 using System.Web;
@@ -26,23 +25,8 @@ namespace ideal.Indikatorler
 		public static void Ciz(dynamic Sistem, GrafikVerileri veri, bool multi = true)
 		{
 			dynamic sonuc = TrendYon.HesaplaDetay(Sistem, veri);
-			// Frame index for the labels and markers. It stays 2 unless more than one frame holds
-			// indicators, then it becomes the position after the last such frame.
-			int num = 2;
-			ideal.formChart formChart = Enumerable.OfType<ideal.formChart>(Application.OpenForms).LastOrDefault<ideal.formChart>();
-			if (formChart != null)
-			{
-				ChartControl chartControl = Enumerable.OfType<ChartControl>(formChart.Controls).FirstOrDefault<ChartControl>();
-				if (chartControl != null)
-				{
-					List<cxFrame> list = Enumerable.ToList<cxFrame>(Enumerable.Where<cxFrame>(chartControl.Frames, (cxFrame f) => f.Indicators != null && f.Indicators.Count > 0));
-					if (list.Count > 1)
-					{
-						// Example: frames with indicators at indices 1 and 3 give num = 4.
-						num = chartControl.Frames.IndexOf(Enumerable.Last<cxFrame>(list)) + 1;
-					}
-				}
-			}
+			// Frame index for the labels and markers (see GostergePaneli).
+			int num = GostergePaneli();
 			// Nothing is drawn when the histogram series is null or empty.
 			if (sonuc.hh != null && sonuc.hh.Count != 0)
 			{

@@ -2,7 +2,6 @@ using ideal.Helpers;
 using ideal.Models;
 using ideal.Properties;
 using ideal.Services;
-using ideal.Tanimlamalar;
 using System;
 using System.Linq;
 using System.Net.Http;

@@ -1,5 +1,4 @@
 using ideal.Domain;
-using ideal.Formasyon;
 using ideal.Indikatorler;
 using System;
 using System.Windows.Forms;

@@ -1,4 +1,3 @@
-using ideal.Formasyon;
 using ideal.Indikatorler;
 using System;
 using System.Collections.Generic;

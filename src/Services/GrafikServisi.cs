@@ -200,6 +200,15 @@ namespace ideal.Services
             return string.Empty;
         }
 
+        /// <summary>
+        /// The form the chart entries of User3 call: the plug-in's own Sistem stands in for the
+        /// one they do not pass.
+        /// </summary>
+        public GrafikVerileri GrafikVerileriniAl(string sembol, string periyot, int okunacakBarSayisi, bool kompozit = false)
+        {
+            return GrafikVerileriniAl(SistemCache.GetOrCreate(), sembol, periyot, okunacakBarSayisi, kompozit);
+        }
+
         public GrafikVerileri GrafikVerileriniAl(
     object Sistem,
     string sembol,
@@ -268,6 +277,15 @@ namespace ideal.Services
             if (!IsAllowed(Sistem as cxSistem, okunacakBarSayisi, out var dummy))
                 return dummy;
 
+            return OranVerileriniOku(sembol1, sembol2, periyot, okunacakBarSayisi, tarama);
+        }
+
+        /// <summary>
+        /// Reads both symbols and divides the first by the second on the dates they share; called
+        /// once the licence check has let the request through.
+        /// </summary>
+        internal GrafikVerileri OranVerileriniOku(string sembol1, string sembol2, string periyot, int okunacakBarSayisi, bool tarama)
+        {
             try
             {
                 var _1 = GetMarketFromSymbol(sembol1);
