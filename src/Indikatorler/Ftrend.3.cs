@@ -32,9 +32,9 @@ namespace ideal.Indikatorler
 
             for (int k = 0; k < renkler.Length && k < Sistem.Cizgiler.Count; k++)
             {
-                Sistem.Cizgiler[k].Deger = renkler[k].Cizgi;
-                Sistem.Cizgiler[k].Renk = renkler[k].Renk;
                 Sistem.Cizgiler[k].Aciklama = renkler[k].Ad + ":";
+                Sistem.Cizgiler[k].Renk = renkler[k].Renk;
+                Sistem.Cizgiler[k].Deger = renkler[k].Cizgi;
                 Sistem.Cizgiler[k].ActiveBool = renkler[k].CizgiAcik;
             }
 
