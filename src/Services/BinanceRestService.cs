@@ -22,6 +22,10 @@ public class BinanceRestService
   public const string MarketModeFutures = "Future";
   public const string MarketModeAll = "Spot + Future";
 
+  // The base addresses come from the settings, so a run or a test can point them at another server.
+  private static string SpotBaseUrl => (Properties.Settings.Default.BinanceSpotBaseUrl ?? string.Empty).TrimEnd('/');
+  private static string FuturesBaseUrl => (Properties.Settings.Default.BinanceFuturesBaseUrl ?? string.Empty).TrimEnd('/');
+
   public async Task<List<BinanceCandle>> GetCandlesAsync(string symbol, string interval, int limit = 500)
   {
     string url = string.Format(CultureInfo.InvariantCulture, "{0}?symbol={1}&interval={2}&limit={3}", GetKlineEndpoint(symbol), NormalizeSymbol(symbol).ToUpperInvariant(), interval, limit);
@@ -61,7 +65,7 @@ public class BinanceRestService
       // A copy is returned so callers cannot change the cached list.
       return new List<string>(cached);
     }
-    List<string> values = ParseUsdtSymbols(await Http.GetStringAsync(futuresMode ? "https://fapi.binance.com/fapi/v1/exchangeInfo" : "https://api.binance.com/api/v3/exchangeInfo").ConfigureAwait(continueOnCapturedContext: false)).Distinct(StringComparer.OrdinalIgnoreCase)
+    List<string> values = ParseUsdtSymbols(await Http.GetStringAsync(futuresMode ? FuturesBaseUrl + "/fapi/v1/exchangeInfo" : SpotBaseUrl + "/api/v3/exchangeInfo").ConfigureAwait(continueOnCapturedContext: false)).Distinct(StringComparer.OrdinalIgnoreCase)
                             .OrderBy(x => x, StringComparer.OrdinalIgnoreCase)
                             .ToList();
     if (futuresMode)
@@ -95,14 +99,14 @@ public class BinanceRestService
 
     if (mode == "Spot + Future" || mode == "Spot")
     {
-      string spotJson = await Http.GetStringAsync("https://api.binance.com/api/v3/ticker/24hr").ConfigureAwait(continueOnCapturedContext: false);
+      string spotJson = await Http.GetStringAsync(SpotBaseUrl + "/api/v3/ticker/24hr").ConfigureAwait(continueOnCapturedContext: false);
       // At least 100 symbols are cached, so a later call with a larger limit inside the window
       // gets no more than that. For example, limit 10 stores 100 and limit 250 stores 250.
       _cachedSpotTopQuoteVolumeSymbols = ParseTopQuoteVolumeSymbols(spotJson).Take(Math.Max(limit, 100)).ToList();
     }
     if (mode == "Spot + Future" || mode == "Future")
     {
-      string futJson = await Http.GetStringAsync("https://fapi.binance.com/fapi/v1/ticker/24hr").ConfigureAwait(continueOnCapturedContext: false);
+      string futJson = await Http.GetStringAsync(FuturesBaseUrl + "/fapi/v1/ticker/24hr").ConfigureAwait(continueOnCapturedContext: false);
       _cachedFuturesTopQuoteVolumeSymbols = ParseTopQuoteVolumeSymbols(futJson).Take(Math.Max(limit, 100)).ToList();
     }
 
@@ -168,7 +172,7 @@ public class BinanceRestService
     string symbol = NormalizeSymbol(sembol);
     // The market is chosen from the raw input, because NormalizeSymbol has already removed the
     // suffix that decides it.
-    string url = string.Format(CultureInfo.InvariantCulture, "{0}?symbol={1}", IsFuturesSymbol(sembol) ? "https://fapi.binance.com/fapi/v1/ticker/price" : "https://api.binance.com/api/v3/ticker/price", symbol);
+    string url = string.Format(CultureInfo.InvariantCulture, "{0}?symbol={1}", IsFuturesSymbol(sembol) ? FuturesBaseUrl + "/fapi/v1/ticker/price" : SpotBaseUrl + "/api/v3/ticker/price", symbol);
     Match match = Regex.Match(await Http.GetStringAsync(url).ConfigureAwait(continueOnCapturedContext: false), "\"price\"\\s*:\\s*\"([^\"]+)\"", RegexOptions.CultureInvariant);
     // An answer without a quoted price gives 0 rather than throwing, so callers cannot tell it
     // apart from a real zero.
@@ -182,7 +186,7 @@ public class BinanceRestService
   public async Task<float> GetYuzdeGunAsync(string sembol)
   {
     string symbol = NormalizeSymbol(sembol);
-    string url = string.Format(CultureInfo.InvariantCulture, "{0}?symbol={1}", IsFuturesSymbol(sembol) ? "https://fapi.binance.com/fapi/v1/ticker/24hr" : "https://api.binance.com/api/v3/ticker/24hr", symbol);
+    string url = string.Format(CultureInfo.InvariantCulture, "{0}?symbol={1}", IsFuturesSymbol(sembol) ? FuturesBaseUrl + "/fapi/v1/ticker/24hr" : SpotBaseUrl + "/api/v3/ticker/24hr", symbol);
     Match match = Regex.Match(await Http.GetStringAsync(url).ConfigureAwait(continueOnCapturedContext: false), "\"priceChangePercent\"\\s*:\\s*\"([^\"]+)\"", RegexOptions.CultureInvariant);
     if (!match.Success || match.Groups.Count < 2)
     {
@@ -227,9 +231,9 @@ public class BinanceRestService
   {
     if (!IsFuturesSymbol(sembol))
     {
-      return "https://api.binance.com/api/v3/klines";
+      return SpotBaseUrl + "/api/v3/klines";
     }
-    return "https://fapi.binance.com/fapi/v1/klines";
+    return FuturesBaseUrl + "/fapi/v1/klines";
   }
 
   public static string MapPeriyotToBinanceInterval(string periyot)

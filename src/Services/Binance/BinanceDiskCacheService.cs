@@ -364,7 +364,7 @@ namespace ideal.Services.Binance
         /// example "btcusdt" becomes "BTCUSDT_BNC". Characters that are illegal in file names,
         /// apostrophes and slashes become '_'.
         /// </summary>
-        private static string NormalizeDiskSymbol(string value)
+        internal static string NormalizeDiskSymbol(string value)
         {
             var text = NormalizeStoredSymbol(value);
 
