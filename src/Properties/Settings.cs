@@ -555,7 +555,7 @@ namespace ideal.Properties
             set { this["detayformkoyuzemin"] = value; }
         }
 
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("https://api.binance.com")]
         public string BinanceSpotBaseUrl
         {
@@ -563,7 +563,7 @@ namespace ideal.Properties
             set { this["BinanceSpotBaseUrl"] = value; }
         }
 
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("https://fapi.binance.com")]
         public string BinanceFuturesBaseUrl
         {
@@ -571,7 +571,7 @@ namespace ideal.Properties
             set { this["BinanceFuturesBaseUrl"] = value; }
         }
 
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("https://portal.example")]
         public string PortalBaseUrl
         {
