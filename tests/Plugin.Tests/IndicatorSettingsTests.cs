@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
 using System.Windows.Forms;
+using ideal.GrafikAyarlar;
+using ideal.Indikatorler;
 using ideal.indikatorParametre;
+using ideal.Models;
 using ideal.Properties;
 using Xunit;
 
@@ -22,6 +25,8 @@ namespace ideal.Tests
             var s = Settings.Default;
             foreach (SettingsProperty p in s.Properties)
             {
+                if (!(p.Attributes[typeof(UserScopedSettingAttribute)] is UserScopedSettingAttribute))
+                    continue;
                 object deger = s[p.Name];
                 if (p.Name.StartsWith("TrendYon_") || p.Name.StartsWith("Ftrend_") || p.Name.StartsWith("Formasyon_") || p.Name.StartsWith("Pivot1453_"))
                     _onceki[p.Name] = deger;
@@ -51,23 +56,43 @@ namespace ideal.Tests
             return Tum(frm).OfType<CheckBox>().Single(c => c.Text == yazi);
         }
 
-        [Fact]
-        public void TrendYonIsaretKutusuKaydedilir()
+        private static GrafikVerileri YukselenBarlar(int adet)
         {
-            Settings.Default.TrendYon_isaretAcKapa = true;
+            var gv = new GrafikVerileri();
+            for (int i = 0; i < adet; i++)
+            {
+                gv.O.Add(10f + i);
+                gv.H.Add(10.5f + i);
+                gv.L.Add(9.5f + i);
+                gv.C.Add(10f + i);
+                gv.V.Add(1000);
+            }
+            gv.BarSayisi = adet;
+            return gv;
+        }
+
+        [Fact]
+        public void TrendYonIsaretKutusuKaydedilirVeIndikatorOkur()
+        {
+            Settings.Default.TrendYon_isaretAcKapa = false;
             Settings.Default.Save();
 
             using (var frm = new TrendYonParametreForm())
-                Kutu(frm, "Yön işaretlerini Göster").Checked = false;
+                Kutu(frm, "Yön işaretlerini Göster").Checked = true;
             Settings.Default.Reload();
+            Assert.True(Settings.Default.TrendYon_isaretAcKapa);
 
-            Assert.False(Settings.Default.TrendYon_isaretAcKapa);
+            // Rising bars stand in BOĞA for 8 bars on bar 8; the signs write that on the bar.
+            var sistem = new cxSistem("TEST'TREND", "G");
+            TrendYon.Ciz(sistem, YukselenBarlar(15), false);
+            Assert.Contains(sistem.Cizimler, c => c.Contains("YaziEkle") && c.Contains(" bar=8 ") && c.Contains("yazi=\"BOĞA (8)\""));
         }
 
         [Fact]
         public void FtrendAyariAcikGrafiktekiIndikatoruYenidenEkler()
         {
             Settings.Default.Ftrend_TurkuazCizgiGoster = true;
+            Settings.Default.Ftrend_GriCizgiGoster = true;
             Settings.Default.Ftrend_OverlayAcKapa = false;
             Settings.Default.Save();
 
@@ -90,6 +115,11 @@ namespace ideal.Tests
                 Settings.Default.Reload();
 
                 Assert.False(Settings.Default.Ftrend_TurkuazCizgiGoster);
+                var sistem = new cxSistem("TEST'TREND", "G");
+                Ftrend.Ciz(sistem, YukselenBarlar(40));
+                Assert.True(sistem.Cizgiler[0].ActiveBool);
+                Assert.Equal("Turkuaz:", sistem.Cizgiler[2].Aciklama);
+                Assert.False(sistem.Cizgiler[2].ActiveBool);
                 var yeni = Assert.Single(eklenen1);
                 Assert.Equal("Welrovio_Ftrend", yeni.LongName);
                 Assert.NotSame(ftrend, yeni);
@@ -136,6 +166,24 @@ namespace ideal.Tests
             Assert.False(Settings.Default.Formasyon_HarmonicFibosuAcKapa);
             Assert.False(Settings.Default.Formasyon_HarmonicFiboAAcKapa);
             Assert.False(Settings.Default.Formasyon_HarmonicFiboXDAcKapa);
+        }
+
+        [Fact]
+        public void Pivot1453OrtalamaKutusuKaydedilirVeIndikatorOkur()
+        {
+            Settings.Default.Pivot1453_EmaAcKapa = false;
+            Settings.Default.Save();
+
+            using (var frm = new Pivot1453ParametreForm())
+                Kutu(frm, "Ortalama Çizgilerini Göster").Checked = true;
+            Settings.Default.Reload();
+            Assert.True(Settings.Default.Pivot1453_EmaAcKapa);
+
+            var gv = YukselenBarlar(400);
+            var sistem = new cxSistem("TEST'PIVOT", "G");
+            Pivot1453.Ciz(sistem, gv);
+            Assert.True(sistem.Cizgiler[2].ActiveBool);
+            Assert.Equal(Pivot1453.Hesapla(gv).Mov360, sistem.Cizgiler[2].Deger);
         }
     }
 }
