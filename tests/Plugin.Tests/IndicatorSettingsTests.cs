@@ -41,6 +41,14 @@ namespace ideal.Tests
             Settings.Default.Save();
         }
 
+        // What Save wrote, read from the settings file by a new instance as the next start reads
+        // it. (Settings.Default.Reload() would read the same, but it also drops the addresses that
+        // other tests set in memory: they are application-scoped and never saved.)
+        private static Settings Kayitli()
+        {
+            return new Settings();
+        }
+
         private static IEnumerable<Control> Tum(Control kok)
         {
             foreach (Control c in kok.Controls)
@@ -79,8 +87,8 @@ namespace ideal.Tests
 
             using (var frm = new TrendYonParametreForm())
                 Kutu(frm, "Yön işaretlerini Göster").Checked = true;
-            Settings.Default.Reload();
-            Assert.True(Settings.Default.TrendYon_isaretAcKapa);
+            var kayitli = Kayitli();
+            Assert.True(kayitli.TrendYon_isaretAcKapa);
 
             // Rising bars stand in BOĞA for 8 bars on bar 8; the signs write that on the bar.
             var sistem = new cxSistem("TEST'TREND", "G");
@@ -112,9 +120,9 @@ namespace ideal.Tests
                 grafik2.Show();
                 using (var frm = new FtrendParametreForm())
                     Kutu(frm, "Turkuaz Çizgi Göster").Checked = false;
-                Settings.Default.Reload();
+                var kayitli = Kayitli();
 
-                Assert.False(Settings.Default.Ftrend_TurkuazCizgiGoster);
+                Assert.False(kayitli.Ftrend_TurkuazCizgiGoster);
                 var sistem = new cxSistem("TEST'TREND", "G");
                 Ftrend.Ciz(sistem, YukselenBarlar(40));
                 Assert.True(sistem.Cizgiler[0].ActiveBool);
@@ -145,10 +153,10 @@ namespace ideal.Tests
                 Kutu(frm, "Multi Periyot").Checked = true;
                 Assert.False(Kutu(frm, "Kompozit Uyumu Aç").Enabled);
             }
-            Settings.Default.Reload();
+            var kayitli = Kayitli();
 
-            Assert.True(Settings.Default.TrendYon_OverlayAcKapa);
-            Assert.False(Settings.Default.TrendYon_OranliGosterAcKapa);
+            Assert.True(kayitli.TrendYon_OverlayAcKapa);
+            Assert.False(kayitli.TrendYon_OranliGosterAcKapa);
         }
 
         [Fact]
@@ -161,11 +169,11 @@ namespace ideal.Tests
 
             using (var frm = new FormasyonVeTrendParametreForm())
                 Kutu(frm, "Fibo Bilgi").Checked = false;
-            Settings.Default.Reload();
+            var kayitli = Kayitli();
 
-            Assert.False(Settings.Default.Formasyon_HarmonicFibosuAcKapa);
-            Assert.False(Settings.Default.Formasyon_HarmonicFiboAAcKapa);
-            Assert.False(Settings.Default.Formasyon_HarmonicFiboXDAcKapa);
+            Assert.False(kayitli.Formasyon_HarmonicFibosuAcKapa);
+            Assert.False(kayitli.Formasyon_HarmonicFiboAAcKapa);
+            Assert.False(kayitli.Formasyon_HarmonicFiboXDAcKapa);
         }
 
         [Fact]
@@ -176,8 +184,8 @@ namespace ideal.Tests
 
             using (var frm = new Pivot1453ParametreForm())
                 Kutu(frm, "Ortalama Çizgilerini Göster").Checked = true;
-            Settings.Default.Reload();
-            Assert.True(Settings.Default.Pivot1453_EmaAcKapa);
+            var kayitli = Kayitli();
+            Assert.True(kayitli.Pivot1453_EmaAcKapa);
 
             var gv = YukselenBarlar(400);
             var sistem = new cxSistem("TEST'PIVOT", "G");
