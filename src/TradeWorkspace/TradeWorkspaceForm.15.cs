@@ -6,9 +6,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Windows.Forms;
 using ideal;
-using ideal.Framework.Providers.LightCharts.Enum;
-using ideal.Indicators;
-using ideal.Model;
 using Newtonsoft.Json;
 
 namespace ideal.TradeWorkspace

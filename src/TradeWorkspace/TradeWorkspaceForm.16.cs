@@ -7,7 +7,6 @@ using System.Net.Http;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using ideal.GrafikAyarlar;
-using ideal.Taraid;
 
 namespace ideal.TradeWorkspace
 {

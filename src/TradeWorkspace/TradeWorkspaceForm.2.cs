@@ -12,14 +12,6 @@ namespace ideal.TradeWorkspace
     public sealed partial class TradeWorkspaceForm : Form
     {
         readonly GrafikServisi _grafikServisi = new GrafikServisi();
-        /// <summary>
-        /// Criterion keys match regardless of case.
-        /// </summary>
-        private readonly Dictionary<string, CheckBox> _mode3FormasyonCriterionCheckBoxes = new Dictionary<string, CheckBox>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, CheckBox> _mode3FormasyonTrendCriterionCheckBoxes = new Dictionary<string, CheckBox>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, CheckBox> _mode3FormasyonFiboCriterionCheckBoxes = new Dictionary<string, CheckBox>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, CheckBox> _mode3FtrendCriterionCheckBoxes = new Dictionary<string, CheckBox>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, CheckBox> _mode3PivotCriterionCheckBoxes = new Dictionary<string, CheckBox>(StringComparer.OrdinalIgnoreCase);
         private int _savedWorkspaceSplitMainPanel2Distance = -1, _symbolPanelMode = 1, _savedSymbolPanelSplitterDistance = -1, _savedSymbolPanelPanel2MinSize = -1;
         /// <summary>
         /// The ledger starts flat with a 100000 balance. A commission rate of 0.0004 is 0.04%,

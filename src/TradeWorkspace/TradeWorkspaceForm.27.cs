@@ -9,8 +9,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Windows.Forms;
 using ideal.Indikatorler;
-using ideal.KurumKuyu;
-using ideal.Takip;
 using Newtonsoft.Json;
 
 namespace ideal.TradeWorkspace

@@ -1,4 +1,3 @@
-using ideal.Core;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -13,13 +12,6 @@ namespace ideal.TradeWorkspace
 {
     public sealed partial class TradeWorkspaceForm : Form
     {
-        private CheckBox _mode3TrendYonYonuCheckBox;
-        private CheckBox _mode3TrendYonSayacCheckBox;
-        private CheckBox _mode3TrendYonCizgiCheckBox;
-        private CheckBox _mode3TrendYonHistogramCheckBox;
-        private CheckBox _mode3TrendYonModelCheckBox;
-        private NumericUpDown _mode3ValueToleranceUpDown;
-        private NumericUpDown _mode3DistanceToleranceUpDown;
         /// <summary>
         /// Sections are added in a fixed order (header, indicator values, pattern, trend, pivot),
         /// and each optional section is preceded by one blank line.

@@ -1,5 +1,3 @@
-using ideal.HscrollTest;
-using ideal.Http;
 using ideal.Models;
 using ideal.Properties;
 using ideal.Services;

@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Windows.Forms;
-using ideal.Base;
 using ideal.Services;
 
 namespace ideal.TradeWorkspace

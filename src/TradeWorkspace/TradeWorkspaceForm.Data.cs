@@ -1,9 +1,7 @@
 using System;
 using System.Windows.Forms;
 using ideal;
-using ideal.Structs;
 using ideal.Services;
-using ideal.TradeWorkspace.UI;
 
 namespace ideal.TradeWorkspace
 {

@@ -56,17 +56,6 @@ namespace ideal.TradeWorkspace
         private TableLayoutPanel _depthPanelRoot;
         private FlowLayoutPanel _depthPanelModeBar;
         private Panel _depthContentHost;
-        private Panel _mode3SimilarityHost;
-        private DataGridView _mode3SimilarityResultsGrid;
-        private CheckBox _mode3TrendYonYonuCheckBox;
-        private CheckBox _mode3TrendYonSayacCheckBox;
-        private CheckBox _mode3TrendYonCizgiCheckBox;
-        private CheckBox _mode3TrendYonHistogramCheckBox;
-        private CheckBox _mode3TrendYonModelCheckBox;
-        private NumericUpDown _mode3ValueToleranceUpDown;
-        private NumericUpDown _mode3DistanceToleranceUpDown;
-        private CheckBox[] _mode3MarketCheckBoxes;
-        private CheckBox[] _mode3PeriodCheckBoxes;
         private Label _mode3MarketDropdownButton;
         private Panel _mode3MarketDropdownPanel;
         private FlowLayoutPanel _mode3MarketDropdownList;
@@ -75,17 +64,10 @@ namespace ideal.TradeWorkspace
         private FlowLayoutPanel _mode3PeriodDropdownList;
         private Mode3MultiSelectDropdownDismissFilter _mode3MarketDropdownDismissFilter;
         private Mode3MultiSelectDropdownDismissFilter _mode3PeriodDropdownDismissFilter;
-        private Button _mode3CriteriaPopupButton;
-        private Panel _mode3CriteriaPopupPanel;
-        private Button _mode3CriteriaPopupCloseButton;
         private Mode3MultiSelectDropdownDismissFilter _mode3CriteriaPopupDismissFilter;
         private bool _mode3CriteriaPopupDragging;
         private Point _mode3CriteriaPopupDragOffset;
-        private RadioButton _mode3ScanModeAndRadioButton;
-        private RadioButton _mode3ScanModeOrRadioButton;
-        private Button _mode3SimilarityButton;
         private Label _mode3SimilarityFullscreenButton;
-        private Label _mode3SimilarityStatusLabel;
         /// <summary>
         /// A CancellationTokenSource cannot be reset once cancelled, so each run needs a fresh
         /// instance. It is IDisposable, so dispose a replaced one.
@@ -184,7 +166,6 @@ namespace ideal.TradeWorkspace
         /// Same wrap-around rule as the other version counters.
         /// </summary>
         private int _mode2PerformanceRefreshVersion;
-        private const int Mode2PerformanceVisibleRowCount = 10;
         private string _symbolPanelCommentaryPerformanceLedgerRequestedSignature;
         private string _symbolPanelCommentaryPerformanceContextSignature;
         private int? _symbolPanelAnalysisLastHoverIndex;
