@@ -614,7 +614,7 @@ namespace ideal.TradeWorkspace
 
         private void ClearMode2PerformanceGrid()
         {
-            ResetMode2PerformanceLedger(updateUi: true);
+            ResetMode2PerformanceLedger(true);
         }
 
         private void UpdateMode2PerformanceStatus(string text)
@@ -841,7 +841,7 @@ namespace ideal.TradeWorkspace
             {
                 // No chart/data context -> nothing to calculate.
                 CancelMode2PerformanceRefresh();
-                ResetMode2PerformanceLedger(updateUi: true);
+                ResetMode2PerformanceLedger(true);
                 UpdateMode2PerformanceStatus("Durum: Hesap için Hesapla");
                 return;
             }
@@ -857,7 +857,7 @@ namespace ideal.TradeWorkspace
             // Context changed: rebuild ledger from scratch.
             CancelMode2PerformanceRefresh();
             // Do not auto-start calculation on context changes; wait for explicit Hesapla click.
-            ResetMode2PerformanceLedger(updateUi: true);
+            ResetMode2PerformanceLedger(true);
             UpdateMode2PerformanceStatus("Durum: Hesap için Hesapla");
         }
 

@@ -295,8 +295,8 @@ namespace ideal.TradeWorkspace
             // Only the primary host shows the currency selector. The other panes follow it through
             // HandleChartParaBirimiChanged.
             _chartHost.ShowParaBirimiCombo = true;
-            // triggerEvent is false so that building the pane does not raise a currency change.
-            _chartHost.SetSelectedParaBirimi(_chartParaBirimi, triggerEvent: false);
+            // raiseChanged is false so that building the pane does not raise a currency change.
+            _chartHost.SetSelectedParaBirimi(_chartParaBirimi, raiseChanged: false);
             _chartHost.ReplayCutoffChanged += HandleReplayCutoffChanged;
             // Only the primary host reports hover changes. Hovering a secondary pane does not
             // update the side panels.
@@ -335,7 +335,7 @@ namespace ideal.TradeWorkspace
                     return;
                 }
 
-                RequestChartRefresh(triggerEvent: true);
+                RequestChartRefresh(true);
             };
 
             // The object initializer assigns properties in the listed order. Maximum must be
@@ -363,7 +363,7 @@ namespace ideal.TradeWorkspace
                     return;
                 }
 
-                RequestChartRefresh(triggerEvent: true);
+                RequestChartRefresh(true);
             };
 
             FlowLayoutPanel header = new FlowLayoutPanel
@@ -399,7 +399,7 @@ namespace ideal.TradeWorkspace
             pane.Host.ApplyTheme(_theme);
             pane.Host.LowerPanelHeight = 88;
             pane.Host.ShowParaBirimiCombo = false;
-            pane.Host.SetSelectedParaBirimi(_chartParaBirimi, triggerEvent: false);
+            pane.Host.SetSelectedParaBirimi(_chartParaBirimi, raiseChanged: false);
             pane.Host.ReplayCutoffChanged += HandleReplayCutoffChanged;
 
             TableLayoutPanel root = new TableLayoutPanel
@@ -444,15 +444,15 @@ namespace ideal.TradeWorkspace
             {
                 foreach (ChartPaneItem pane in _chartPanes)
                 {
-                    // triggerEvent is false so that updating the other hosts cannot re-enter this
+                    // raiseChanged is false so that updating the other hosts cannot re-enter this
                     // handler.
-                    pane?.Host?.SetSelectedParaBirimi(_chartParaBirimi, triggerEvent: false);
+                    pane?.Host?.SetSelectedParaBirimi(_chartParaBirimi, raiseChanged: false);
                 }
             }
-            RefreshWorkspace(fetchFromServer: false, resetRange: false);
+            RefreshWorkspace(true, false);
             if (_depthPanelMode == 1 && !_depthPanelCollapsed && !_indicatorInfoAutoRefreshPaused)
             {
-                UpdateDepthIndicatorInfoAsync(onlyIfIndicatorsVisible: false);
+                UpdateDepthIndicatorInfoAsync(false);
             }
         }
 
@@ -488,7 +488,7 @@ namespace ideal.TradeWorkspace
             }
 
             _indicatorInfoLastHoverIndex = currentHover;
-            UpdateDepthIndicatorInfoAsync(onlyIfIndicatorsVisible: false);
+            UpdateDepthIndicatorInfoAsync(false);
             if (_symbolPanelMode == 2 && !_symbolPanelCollapsed) UpdateSymbolPanelCommentary();
             else if (_symbolPanelMode == 3 && !_symbolPanelCollapsed) UpdateSymbolPanelAnalysis();
         }

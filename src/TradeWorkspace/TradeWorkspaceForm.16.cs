@@ -27,8 +27,7 @@ namespace ideal.TradeWorkspace
                 TextAlign = ContentAlignment.MiddleCenter,
                 BorderStyle = BorderStyle.FixedSingle,
                 Cursor = Cursors.Hand,
-                AutoSize = false,
-                Text = "⛶"
+                AutoSize = false
             };
         }
 
@@ -120,7 +119,7 @@ namespace ideal.TradeWorkspace
                     // one bad period never stops the rest.
                     try
                     {
-                        _sistem.GrafikVerisiIndir(symbol, periodText);
+                        ((cxSistem)_sistem).GrafikVerisiIndir(symbol, periodText);
                         ok++;
                     }
                     catch

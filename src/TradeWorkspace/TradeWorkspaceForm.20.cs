@@ -572,7 +572,7 @@ namespace ideal.TradeWorkspace
 
             // The market is switched without persisting it and without its own refresh. The single
             // refresh comes from RequestChartRefresh at the end.
-            SetActiveMarket(row.Market, persist: false, performRefresh: false);
+            SetActiveMarket(row.Market, false, false);
             _txtSymbol.Text = row.FullSymbol;
             _chartHost.SetCurrentSymbol(row.FullSymbol);
             _symbolGrid.ClearSelection();
@@ -656,7 +656,7 @@ namespace ideal.TradeWorkspace
 
         private void RefreshWorkspace()
         {
-            RefreshWorkspace(forceAll: false, refreshChart: true);
+            RefreshWorkspace(false, true);
         }
     }
 }

@@ -51,8 +51,7 @@ namespace ideal.TradeWorkspace
                 Int32 requestedFutureCount = paneResetViewport
                     ? GetRequestedFutureBarCount(_preferredFutureBars)
                     : GetRequestedFutureBarCount(20);
-                pane.LastSnapshot = TradeWorkspaceChartHost.LoadSnapshot(
-                    pane.Host,
+                pane.LastSnapshot = pane.Host.LoadSnapshot(
                     _sistem,
                     _grafikServisi,
                     symbol,

@@ -827,6 +827,20 @@ namespace ideal.TradeWorkspace
                     color.G + (int)((255 - color.G) * amount),
                     color.B + (int)((255 - color.B) * amount));
             }
+
+            /// <summary>
+            /// Moves each channel toward 0 by the given fraction, clamped to 0–1, and keeps alpha
+            /// unchanged. For example, R=100 with 0.24 gives 100 - (int)(100 × 0.24) = 76.
+            /// </summary>
+            private static Color BlendWithBlack(Color color, float amount)
+            {
+                amount = Math.Max(0f, Math.Min(1f, amount));
+                return Color.FromArgb(
+                    color.A,
+                    color.R - (int)(color.R * amount),
+                    color.G - (int)(color.G * amount),
+                    color.B - (int)(color.B * amount));
+            }
         }
     }
 }

@@ -787,6 +787,7 @@ namespace ideal.TradeWorkspace
             _mode3CriteriaPopupPanel.Visible = true;
             _mode3CriteriaPopupPanel.BringToFront();
             PositionMode3CriteriaPopupCenter(_mode3CriteriaPopupPanel);
+            InstallMode3SelectionDropdownDismissFilter(_mode3CriteriaPopupPanel, _mode3CriteriaPopupButton);
             RefreshMode3CriteriaPopupState();
         }
     }

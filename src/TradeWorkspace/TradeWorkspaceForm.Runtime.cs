@@ -679,7 +679,7 @@ namespace ideal.TradeWorkspace
                         _refreshTimer.Start();
                     }
                     _replayTimer.Stop();
-                    RefreshVisiblePanels(forceRefresh: false, swallowExceptions: true);
+                    RefreshVisiblePanels(false, true);
                 }
                 finally
                 {
@@ -845,14 +845,14 @@ namespace ideal.TradeWorkspace
                 SetReplaySelectionState(false, cutoffIndex);
                 if (_chartPlaybackMode == ChartPlaybackMode.Replay)
                 {
-                    RefreshVisiblePanels(forceRefresh: false, swallowExceptions: true);
+                    RefreshVisiblePanels(false, true);
                 }
 
                 if (_depthPanelMode == 1 && !_depthPanelCollapsed && !_indicatorInfoAutoRefreshPaused)
                 {
                     // Depth indicator info is refreshed in the background, only when depth mode 1
                     // is shown and auto-refresh is not paused. The task is not awaited.
-                    _ = UpdateDepthIndicatorInfoAsync(refreshData: true);
+                    UpdateDepthIndicatorInfoAsync(true);
                 }
             }
             finally

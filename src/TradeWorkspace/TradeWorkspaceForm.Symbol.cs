@@ -45,9 +45,9 @@ public sealed partial class TradeWorkspaceForm : Form
     WorkspaceIndicatorLayer.TrendYon|WorkspaceIndicatorLayer.Ftrend;
    // Request at least curIdx+1 bars so the selected index exists in the preview. For example,
    // curIdx 520 with reqBar 500 requests 521.
-   var analysisPrev=BuildSnapshotPreview(_chartHost,_sistem,_grafikServisi,
+   var analysisPrev=_chartHost.BuildSnapshotPreview(_sistem,_grafikServisi,
     sym,per,_chartParaBirimi,analysisLayers,
-    Math.Max(reqBar,curIdx+1),curIdx);
+    Math.Max(reqBar,curIdx+1),curIdx,null);
    if(analysisPrev==null||analysisPrev.Grafik==null)
     return;
    int analysisCnt=Math.Max(0,analysisPrev.Grafik.BarSayisi-1);
