@@ -8,7 +8,7 @@ namespace ideal.TradeWorkspace
 {
     public sealed partial class TradeWorkspaceForm : Form
     {
-        private bool TryScoreMode3TrendYonWithTolerance(
+        internal bool TryScoreMode3TrendYonWithTolerance(
             Mode3TrendYonSample target,
             Mode3TrendYonSample candidate,
             bool useCizgi,

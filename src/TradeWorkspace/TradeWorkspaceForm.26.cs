@@ -767,7 +767,7 @@ namespace ideal.TradeWorkspace
             public bool SpacedBefore { get; set; }
         }
 
-        private sealed class Mode2PerformanceRow
+        internal sealed class Mode2PerformanceRow
         {
             public int BarNo { get; set; }
             public string Islem { get; set; }

@@ -130,7 +130,7 @@ namespace ideal.TradeWorkspace
         /// Scan sample for one symbol. Most text fields have a nullable numeric twin ending in
         /// Value.
         /// </summary>
-        private sealed class Mode3TrendYonSample
+        internal sealed class Mode3TrendYonSample
         {
             public string Cizgi { get; set; }
             public double? CizgiValue { get; set; }
@@ -150,7 +150,7 @@ namespace ideal.TradeWorkspace
             public TradeWorkspaceSnapshot Snapshot { get; set; }
         }
 
-        private sealed class Mode3Pivot1453Sample
+        internal sealed class Mode3Pivot1453Sample
         {
             public string Durum { get; set; }
             public int? KacBarOldu { get; set; }
@@ -175,7 +175,7 @@ namespace ideal.TradeWorkspace
             public double? PivotPrimValue { get; set; }
         }
 
-        private sealed class Mode3FormasyonSample
+        internal sealed class Mode3FormasyonSample
         {
             public int Index { get; set; }
             public string FormasyonTrendi { get; set; }
@@ -205,7 +205,7 @@ namespace ideal.TradeWorkspace
             public FibonacciBilgi Fibonacci { get; set; }
         }
 
-        private sealed class Mode3TrendBlockSample
+        internal sealed class Mode3TrendBlockSample
         {
             public string Kod { get; set; }
             public string Egim { get; set; }
@@ -216,7 +216,7 @@ namespace ideal.TradeWorkspace
             public double? UzaklikValue { get; set; }
         }
 
-        private sealed class Mode3FtrendSeriesSample
+        internal sealed class Mode3FtrendSeriesSample
         {
             public string Deger { get; set; }
             public double? DegerValue { get; set; }

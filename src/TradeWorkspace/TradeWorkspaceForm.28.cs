@@ -32,7 +32,7 @@ namespace ideal.TradeWorkspace
             BrowserOnly = 2
         }
 
-        private enum Mode2PerformanceTradeModel
+        internal enum Mode2PerformanceTradeModel
         {
             LongShortFlat = 0,
             LongFlat = 1,

@@ -15,7 +15,7 @@ namespace ideal.TradeWorkspace
         /// and case-sensitive, so any other value changes nothing. A repeated signal in the
         /// direction already held is ignored rather than reopening the position.
         /// </summary>
-        private void ApplyMode2PerformanceSignal(
+        internal void ApplyMode2PerformanceSignal(
             List<Mode2PerformanceRow> rows,
             ref decimal balance,
             ref string position,
