@@ -695,6 +695,12 @@ namespace ideal.TradeWorkspace
             {
                 UpdateDepthIndicatorInfoAsync(false);
             }
+            else if (_depthPanelMode == 3 && !_depthPanelCollapsed && _lastSnapshot != null)
+            {
+                // The order book is otherwise filled only by the next refresh, which never comes
+                // while live data is off.
+                UpdateDepthPanel(_txtSymbol.Text.Trim(), _lastSnapshot.Grafik);
+            }
 
             SaveWorkspaceUiState();
         }

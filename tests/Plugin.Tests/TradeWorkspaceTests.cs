@@ -81,17 +81,26 @@ namespace ideal.Tests
         {
             using (var form = YeniForm())
             {
-                // The criterion is ticked as the user ticks it, in the criteria popup.
-                Bul<CheckBox>(form, "Ftrend_GriNokta_DeğereUzaklık%").Checked = true;
-                var hedef = Ornek(50, "BOGA", 2.5);
+                // The criterion is ticked as the user ticks it, in the criteria popup; ticks are
+                // saved with the workspace, so it is cleared again at the end.
+                var kriter = Bul<CheckBox>(form, "Ftrend_GriNokta_DeğereUzaklık%");
+                kriter.Checked = true;
+                try
+                {
+                    var hedef = Ornek(50, "BOGA", 2.5);
 
-                // The distance is already a percentage: tolerance 0.3 accepts 2.2 to 2.8.
-                Assert.True(form.TryScoreMode3TrendYonWithTolerance(hedef, Ornek(50, "BOGA", 2.75), false, false, false, false, false, 0m, 0.3m, true, out int secilen, out int skor, out string detay));
-                Assert.Equal(1, secilen);
-                Assert.Contains("Ftrend_GriNokta_DegereUzaklik", detay);
-                Assert.False(form.TryScoreMode3TrendYonWithTolerance(hedef, Ornek(50, "BOGA", 2.85), false, false, false, false, false, 0m, 0.3m, true, out _, out _, out _));
-                // A candidate without Ftrend data does not match a ticked Ftrend criterion.
-                Assert.False(form.TryScoreMode3TrendYonWithTolerance(hedef, new TradeWorkspaceForm.Mode3TrendYonSample(), false, false, false, false, false, 0m, 0.3m, false, out _, out _, out _));
+                    // The distance is already a percentage: tolerance 0.3 accepts 2.2 to 2.8.
+                    Assert.True(form.TryScoreMode3TrendYonWithTolerance(hedef, Ornek(50, "BOGA", 2.75), false, false, false, false, false, 0m, 0.3m, true, out int secilen, out int skor, out string detay));
+                    Assert.Equal(1, secilen);
+                    Assert.Contains("Ftrend_GriNokta_DegereUzaklik", detay);
+                    Assert.False(form.TryScoreMode3TrendYonWithTolerance(hedef, Ornek(50, "BOGA", 2.85), false, false, false, false, false, 0m, 0.3m, true, out _, out _, out _));
+                    // A candidate without Ftrend data does not match a ticked Ftrend criterion.
+                    Assert.False(form.TryScoreMode3TrendYonWithTolerance(hedef, new TradeWorkspaceForm.Mode3TrendYonSample(), false, false, false, false, false, 0m, 0.3m, false, out _, out _, out _));
+                }
+                finally
+                {
+                    kriter.Checked = false;
+                }
             }
         }
 
@@ -174,10 +183,16 @@ namespace ideal.Tests
 
             using (var form = YeniForm())
             {
-                Assert.True(Bul<CheckBox>(form, "TrendYön_Yönü").Checked);
-                Assert.True(Bul<RadioButton>(form, "VEYA").Checked);
-                Bul<RadioButton>(form, "VE").Checked = true;
-                Bul<CheckBox>(form, "TrendYön_Yönü").Checked = false;
+                try
+                {
+                    Assert.True(Bul<CheckBox>(form, "TrendYön_Yönü").Checked);
+                    Assert.True(Bul<RadioButton>(form, "VEYA").Checked);
+                }
+                finally
+                {
+                    Bul<RadioButton>(form, "VE").Checked = true;
+                    Bul<CheckBox>(form, "TrendYön_Yönü").Checked = false;
+                }
             }
         }
     }
