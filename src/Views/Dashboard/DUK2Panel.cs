@@ -251,15 +251,15 @@ namespace ideal.Views.Dashboard
                                  sembol,
                                  periyot,
                                  _grafikServisi,
-                                 barSayisi: 0,
-                                 useCache: false,
-                                 oranSembol: "FX'USDTRY",
-                                 showHighLowChannel: true,
-                                 showHighLowChannel2: false,
-                                 showHighLowChannel3: true,
-                                 showHighLowChannel4: false,
-                                 showIkiliDipTepe: false,
-                                 degerlerisetle: false);
+                                 barOffset: 0,
+                                 oranlitara: false,
+                                 oransembol: "FX'USDTRY",
+                                 boolfiyat: true,
+                                 booltrendyon: false,
+                                 boolformasyon: true,
+                                 boolftrend: false,
+                                 boolpivot1453: false,
+                                 boolbasic: false);
                         }
 
                         if (sonDegerlerListesi == null || sonDegerlerListesi.Count == 0)
