@@ -1,0 +1,196 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using ideal.CoachMark;
+using ideal.Models;
+using ideal.Services;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace ideal.Tests
+{
+    [Collection("WELROVIO klasoru")]
+    public class TakipServisiTests
+    {
+        private static string Dosya(string ad) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WELROVIO", ad);
+
+        [Fact]
+        public void EkleKaydederKaldirKapatirVeOlayVerir()
+        {
+            int olay = 0;
+            Action say = () => olay++;
+            TakipServisi.TakipListesiDegisti += say;
+            try
+            {
+                var kayit = new TakipKaydi { Sembol = "IMKBH'TAKIPTEST", Periyot = "G", Yonu = "SHORT", SonFiyat = 10m, Zaman = DateTime.Now };
+                TakipServisi.Ekle(kayit);
+
+                Assert.Contains(kayit, TakipServisi.TakipEdilenler);
+                var dosyada = JsonConvert.DeserializeObject<List<TakipKaydi>>(File.ReadAllText(Dosya("takip_edilenler.json")));
+                Assert.Contains(dosyada, x => x.Sembol == "IMKBH'TAKIPTEST" && x.Yonu == "SHORT");
+
+                // Kaydın para birimi yok: "Orjinal" sayılır.
+                TakipServisi.Kaldir("IMKBH'TAKIPTEST", "G", "Orjinal");
+
+                Assert.DoesNotContain(TakipServisi.TakipEdilenler, x => x.Sembol == "IMKBH'TAKIPTEST");
+                Assert.Equal(2, olay);
+                dosyada = JsonConvert.DeserializeObject<List<TakipKaydi>>(File.ReadAllText(Dosya("takip_edilenler.json")));
+                Assert.DoesNotContain(dosyada, x => x.Sembol == "IMKBH'TAKIPTEST");
+
+                var log = JsonConvert.DeserializeObject<List<TakipIslemLog>>(File.ReadAllText(Dosya("takip_log.json")))
+                    .Where(x => x.Kayit?.Sembol == "IMKBH'TAKIPTEST").ToList();
+                Assert.Equal(new[] { "EKLENDI", "KAPATILDI" }, log.Select(x => x.IslemTipi).ToArray());
+                var kapanis = log[1];
+                Assert.NotNull(kapanis.CikisZamani);
+                Assert.NotNull(kapanis.CikisFiyat);
+                // SHORT: fiyat düştükçe kâr.
+                Assert.Equal(-(kapanis.CikisFiyat.Value - 10m) / 10m * 100m, kapanis.KarZararYuzde);
+            }
+            finally
+            {
+                TakipServisi.TakipListesiDegisti -= say;
+            }
+        }
+
+        [Fact]
+        public void KaldirBaskaParaBirimindekiKaydaDokunmaz()
+        {
+            TakipServisi.Ekle(new TakipKaydi { Sembol = "IMKBH'PARATEST", Periyot = "60", ParaBirimi = "USD", Yonu = "LONG", Zaman = DateTime.Now });
+
+            TakipServisi.Kaldir("IMKBH'PARATEST", "60", "Orjinal");
+            Assert.Contains(TakipServisi.TakipEdilenler, x => x.Sembol == "IMKBH'PARATEST");
+
+            TakipServisi.Kaldir("IMKBH'PARATEST", "60", "USD");
+            Assert.DoesNotContain(TakipServisi.TakipEdilenler, x => x.Sembol == "IMKBH'PARATEST");
+        }
+    }
+
+    [Collection("WELROVIO klasoru")]
+    public class SembolFavoriServisiTests
+    {
+        [Fact]
+        public void ToggleEklerCikarirKaydederVeOlayVerir()
+        {
+            int olay = 0;
+            Action say = () => olay++;
+            SembolFavoriServisi.FavoriListesiDegisti += say;
+            try
+            {
+                SembolFavoriServisi.Toggle("IMKBH'FAVTEST");
+                Assert.True(SembolFavoriServisi.Contains("imkbh'favtest"));
+                string dosya = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WELROVIO", "sembol_favoriler.json");
+                Assert.Contains("IMKBH'FAVTEST", JsonConvert.DeserializeObject<List<string>>(File.ReadAllText(dosya)));
+
+                // Farklı harf büyüklüğüyle ikinci Toggle aynı favoriyi kaldırır.
+                SembolFavoriServisi.Toggle("imkbh'favtest");
+                Assert.False(SembolFavoriServisi.Contains("IMKBH'FAVTEST"));
+                Assert.DoesNotContain(SembolFavoriServisi.Favoriler, x => x.Equals("IMKBH'FAVTEST", StringComparison.OrdinalIgnoreCase));
+                Assert.Equal(2, olay);
+            }
+            finally
+            {
+                SembolFavoriServisi.FavoriListesiDegisti -= say;
+            }
+        }
+    }
+
+    public class FiltreEvaluatorTests
+    {
+        private static List<SistemSonDeger> Degerler(params (string sistem, string ad, object deger)[] d) =>
+            d.Select(x => new SistemSonDeger { SistemAdi = x.sistem, DegerAdi = x.ad, Deger = x.deger }).ToList();
+
+        private static Dictionary<string, (string degerAlt, string degerUst)> Kosul(params (string anahtar, string alt, string ust)[] k) =>
+            k.ToDictionary(x => x.anahtar, x => (x.alt, x.ust));
+
+        [Fact]
+        public void BosFiltreHerSembolugecirir()
+        {
+            var d = Degerler(("fiyat", "Kapanis", 5f));
+            Assert.True(FiltreEvaluator.UyarMiHazir(null, d));
+            Assert.True(FiltreEvaluator.UyarMiHazir(Kosul(), d));
+        }
+
+        [Fact]
+        public void SayisalAralikSinirlarDahil()
+        {
+            var d = Degerler(("fiyat", "Kapanis", 5f));
+            Assert.True(FiltreEvaluator.UyarMiHazir(Kosul(("fiyat_Kapanis", "5", "10")), d));
+            Assert.True(FiltreEvaluator.UyarMiHazir(Kosul(("fiyat_Kapanis", "", "5")), d));
+            Assert.False(FiltreEvaluator.UyarMiHazir(Kosul(("fiyat_Kapanis", "6", "")), d));
+            Assert.False(FiltreEvaluator.UyarMiHazir(Kosul(("fiyat_Kapanis", "1", "4")), d));
+        }
+
+        [Fact]
+        public void DegerYoksaVeMetinSecenekEslesmezseGecmez()
+        {
+            var d = Degerler(("trendyon", "TrendYonNedir", "AYI KARARSIZ"));
+            Assert.False(FiltreEvaluator.UyarMiHazir(Kosul(("pivot1453_Yön", "BOĞA", "")), d));
+            Assert.True(FiltreEvaluator.UyarMiHazir(Kosul(("trendyon_TrendYonNedir", "BOGA, ayi kararsiz", "")), d));
+            Assert.False(FiltreEvaluator.UyarMiHazir(Kosul(("trendyon_TrendYonNedir", "AYI", "")), d));
+        }
+
+        [Fact]
+        public void Zigzag5NoHemIcerirHemEsitOlmali()
+        {
+            var d = Degerler(("formasyon", "Zigzag5No", "1212112"));
+            Assert.True(FiltreEvaluator.UyarMiHazir(Kosul(("formasyon_Zigzag5No", "2222222, 1212112", "")), d));
+            // "121" değerin içinde geçer ama değere eşit değildir.
+            Assert.False(FiltreEvaluator.UyarMiHazir(Kosul(("formasyon_Zigzag5No", "121", "")), d));
+        }
+
+        [Fact]
+        public void SistemGetirAraligiVeBozukFiltre()
+        {
+            var d = Degerler(("SISTEMGETIR", "ABC_C1", 12.5m));
+            string json = "[{\"Sistem\":\"ABC\",\"CizgiNo\":1,\"Min\":\"10\",\"Max\":\"13\"}]";
+            Assert.True(FiltreEvaluator.UyarMiHazir(Kosul(("basic_SistemGetir", json, "")), d));
+            Assert.False(FiltreEvaluator.UyarMiHazir(Kosul(("basic_SistemGetir", json.Replace("\"13\"", "\"12\""), "")), d));
+            // Olmayan çizgi ve bozuk JSON geçmez.
+            Assert.False(FiltreEvaluator.UyarMiHazir(Kosul(("basic_SistemGetir", json.Replace("\"CizgiNo\":1", "\"CizgiNo\":2"), "")), d));
+            Assert.False(FiltreEvaluator.UyarMiHazir(Kosul(("basic_SistemGetir", "[{bozuk", "")), d));
+        }
+    }
+
+    public class CoachTourTests
+    {
+        [Fact]
+        public void TurAdimlariGezerVeBitinceKalkar()
+        {
+            using (var form = new Form { Width = 600, Height = 400 })
+            {
+                var b1 = new Button { Text = "bir", Location = new System.Drawing.Point(20, 20) };
+                var b2 = new Button { Text = "iki", Location = new System.Drawing.Point(200, 200) };
+                form.Controls.AddRange(new Control[] { b1, b2 });
+                form.Show();
+
+                bool girildi = false;
+                var tur = new CoachTour(form, new List<CoachTourStep>
+                {
+                    new CoachTourStep { Target = b1, Title = "Birinci", Body = "ilk adım" },
+                    new CoachTourStep { DynamicTarget = () => b2, Title = "İkinci", Body = "son adım", OnEnter = () => girildi = true }
+                });
+
+                tur.Start();
+                Assert.True(form.Controls.Count > 2);
+                var etiketler = form.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<Label>()).ToList();
+                Assert.Contains(etiketler, l => l.Text == "Birinci");
+
+                Button Buton(string metin) => form.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<Button>()).First(b => b.Text == metin);
+                Buton("İleri ▶").PerformClick();
+                Assert.True(girildi);
+                Assert.Contains(form.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<Label>()), l => l.Text == "İkinci");
+
+                Buton("Bitir").PerformClick();
+                Assert.Equal(2, form.Controls.Count);
+
+                // Bitmiş tur yeniden başlatılabilir.
+                tur.Start();
+                Assert.Contains(form.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<Label>()), l => l.Text == "Birinci");
+                Buton("Kapat").PerformClick();
+                Assert.Equal(2, form.Controls.Count);
+            }
+        }
+    }
+}
