@@ -194,3 +194,111 @@ namespace ideal.Tests
         }
     }
 }
+
+namespace ideal.Tests
+{
+    using ideal.Indikatorler;
+
+    public class IndikatorDataServisTests
+    {
+        // Yükselen bir trend üstünde dalgalanan yapılmış barlar.
+        private static GrafikVerileri Barlar(int adet, Func<int, float> kapanis)
+        {
+            var gv = new GrafikVerileri { BarSayisi = adet };
+            for (int i = 0; i < adet; i++)
+            {
+                float c = kapanis(i);
+                gv.T.Add(new DateTime(2024, 1, 1).AddDays(i));
+                gv.O.Add(c * 0.995f);
+                gv.H.Add(c * 1.01f);
+                gv.L.Add(c * 0.99f);
+                gv.C.Add(c);
+                gv.V.Add(1000 + i);
+            }
+            return gv;
+        }
+
+        private static object Bul(List<SistemSonDeger> d, string sistem, string ad) =>
+            d.Single(x => x.SistemAdi == sistem && x.DegerAdi == ad).Deger;
+
+        [Fact]
+        public void HesaplaDegerlerYapilmisBarlardanSonBarDegerleriniVerir()
+        {
+            var gv = Barlar(400, i => 100f + i * 0.1f + 8f * (float)Math.Sin(i / 9.0));
+            var sistem = new cxSistem();
+
+            var d = IndikatorDataServis.Hesapla(sistem, gv, gv, "IMKBH'TEST", "G", 0, true, true, true, true, true, true);
+
+            Assert.Equal(gv.C[399], Convert.ToSingle(Bul(d, "fiyat", "Kapanis")));
+            Assert.Equal((gv.C[399] - gv.C[398]) / gv.C[398] * 100f, Convert.ToSingle(Bul(d, "fiyat", "YuzdeGun")), 3);
+            Assert.Equal((gv.C[398] - gv.C[397]) / gv.C[397] * 100f, Convert.ToSingle(Bul(d, "fiyat", "YuzdeGunOnceki")), 3);
+
+            var trendYon = TrendYon.HesaplaDetay(sistem, gv);
+            Assert.Equal(trendYon.trendyonnedir.Last(), Bul(d, "trendyon", "TrendYonNedir"));
+            Assert.Equal(trendYon.sayac.Last(), Bul(d, "trendyon", "YonKacBar"));
+
+            var pivot = Pivot1453.Hesapla(gv);
+            Pivot1453.HesaplaSonBarBilgileri(pivot, "IMKBH'TEST");
+            Assert.Equal(pivot.SonBarBilgileri.Last().Durum, Bul(d, "pivot1453", "Yön"));
+
+            var ftrend = Ftrend.Hesapla(sistem, gv);
+            Assert.Equal(ftrend.GriYon.Last(), Bul(d, "ftrend", "GriYon"));
+
+            var formasyon = gv.GetFormasyon(sistem);
+            Assert.Equal(formasyon.FormasyonTrendi.Last(), Bul(d, "formasyon", "FormasyonTrendi"));
+
+            // Her değer, seçim listelerinin (kolonlar, filtreler) okuduğu adla çıkar.
+            var adlar = IndikatorAdServisi.TumAdlar;
+            Assert.All(d, x => Assert.Contains(x.SistemAdi + "_" + x.DegerAdi, adlar));
+            Assert.All(d, x => Assert.Equal(399, x.BarIndex));
+        }
+
+        [Fact]
+        public void SecilmeyenSistemHesaplanmazVeBarOffsetGeriGider()
+        {
+            var gv = Barlar(60, i => 10f + i);
+
+            var d = IndikatorDataServis.Hesapla(new cxSistem(), gv, gv, "IMKBH'TEST", "60", 1, true, false, false, false, false, true);
+
+            Assert.Equal(new[] { "basic", "fiyat" }, d.Select(x => x.SistemAdi).Distinct().OrderBy(x => x).ToArray());
+            Assert.Equal(gv.C[58], Convert.ToSingle(Bul(d, "fiyat", "Kapanis")));
+            // Hep yükselen kapanışlarda RSI 100'dür.
+            Assert.Equal(100f, Convert.ToSingle(Bul(d, "basic", "idealRsi")));
+        }
+    }
+
+    public class VeriYonetimServisiTests
+    {
+        [Fact]
+        public void ArkaPlanDongusuHesapladiginiGetirIleVerir()
+        {
+            var sistem = new cxSistem();
+            var servis = new VeriYonetimServisi(sistem);
+            servis.Baslat("IMKBH");
+            try
+            {
+                List<SistemSonDeger> d = null;
+                var bitis = DateTime.Now.AddSeconds(60);
+                while (d == null && DateTime.Now < bitis)
+                {
+                    System.Threading.Thread.Sleep(50);
+                    d = servis.Getir("EREGL", "A");
+                }
+
+                Assert.NotNull(d);
+                // Pazarsız sembol o anki pazarın anahtarıyla okunur.
+                Assert.Same(d, servis.Getir("IMKBH'EREGL", "A"));
+
+                var dogrudan = IndikatorDataServis.HesaplaDegerler(sistem, "IMKBH'EREGL", "A", new GrafikServisi(),
+                    boolfiyat: true, booltrendyon: true, boolformasyon: true, boolftrend: true, boolpivot1453: true, boolbasic: true);
+                Assert.Equal(dogrudan.Select(x => x.SistemAdi + "_" + x.DegerAdi + "=" + x.Deger), d.Select(x => x.SistemAdi + "_" + x.DegerAdi + "=" + x.Deger));
+            }
+            finally
+            {
+                servis.Durdur();
+            }
+
+            Assert.Null(servis.Getir("EREGL", "A"));
+        }
+    }
+}
