@@ -103,7 +103,7 @@ namespace ideal.Indikatorler
         }
 
         // Wilder RSI, seeded by the plain average of the first len changes; 50 before that.
-        private static List<float> Rsi(List<float> src, int len)
+        internal static List<float> Rsi(List<float> src, int len)
         {
             var r = Enumerable.Repeat(50f, src.Count).ToList();
             double yukari = 0, asagi = 0;

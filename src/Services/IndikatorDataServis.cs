@@ -123,7 +123,7 @@ namespace ideal.Services
 
             // ---------------- basic ----------------
             if (boolbasic)
-                Ekle("basic", "idealRsi", Rsi(veriler.C, n, 14));
+                Ekle("basic", "idealRsi", FormasyonVeTrendler.Rsi(veriler.C, 14)[n]);
 
             // ---------------- trendyon ----------------
             if (booltrendyon)
@@ -319,33 +319,6 @@ namespace ideal.Services
             if (yukari && onceki2 <= seviye && onceki > seviye && son > seviye) return "Önceki bar yukarı kırdı";
             if (asagi && onceki2 >= seviye && onceki < seviye && son < seviye) return "Önceki bar aşağı kırdı";
             return son > seviye ? "Üstünde" : son < seviye ? "Altında" : "Eşit";
-        }
-
-        /// <summary>
-        /// Classic RSI of the closes (Wilder smoothing) on bar n; 50 until there are enough bars.
-        /// </summary>
-        private static float Rsi(IList<float> c, int n, int uzunluk)
-        {
-            if (n < uzunluk) return 50f;
-
-            double kazanc = 0, kayip = 0;
-            for (int i = 1; i <= uzunluk; i++)
-            {
-                double fark = c[i] - c[i - 1];
-                if (fark > 0) kazanc += fark; else kayip -= fark;
-            }
-            kazanc /= uzunluk;
-            kayip /= uzunluk;
-
-            for (int i = uzunluk + 1; i <= n; i++)
-            {
-                double fark = c[i] - c[i - 1];
-                kazanc = (kazanc * (uzunluk - 1) + Math.Max(fark, 0)) / uzunluk;
-                kayip = (kayip * (uzunluk - 1) + Math.Max(-fark, 0)) / uzunluk;
-            }
-
-            if (kayip == 0) return kazanc == 0 ? 50f : 100f;
-            return (float)(100 - 100 / (1 + kazanc / kayip));
         }
     }
 }

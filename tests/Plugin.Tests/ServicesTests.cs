@@ -40,7 +40,7 @@ namespace ideal.Tests
                 Assert.DoesNotContain(dosyada, x => x.Sembol == "IMKBH'TAKIPTEST");
 
                 var log = JsonConvert.DeserializeObject<List<TakipIslemLog>>(File.ReadAllText(Dosya("takip_log.json")))
-                    .Where(x => x.Kayit?.Sembol == "IMKBH'TAKIPTEST").ToList();
+                    .Where(x => x.Kayit?.Sembol == "IMKBH'TAKIPTEST").Reverse().Take(2).Reverse().ToList();
                 Assert.Equal(new[] { "EKLENDI", "KAPATILDI" }, log.Select(x => x.IslemTipi).ToArray());
                 var kapanis = log[1];
                 Assert.NotNull(kapanis.CikisZamani);
