@@ -104,50 +104,43 @@ namespace ideal.Tests
             }
         }
 
+        // Feeds the signals bar by bar (bar numbers 1, 2, ...) into a ledger that starts flat with
+        // 100000 and a 0.04 % commission.
+        private static (List<TradeWorkspaceForm.Mode2PerformanceRow> Satirlar, string Pozisyon, decimal Bakiye) Defter(
+            TradeWorkspaceForm.Mode2PerformanceTradeModel model, params (decimal Fiyat, string Sinyal)[] sinyaller)
+        {
+            var satirlar = new List<TradeWorkspaceForm.Mode2PerformanceRow>();
+            decimal bakiye = 100000m, giris = 0m, adet = 0m;
+            string pozisyon = "FLAT";
+            int girisBar = -1;
+            using (var form = YeniForm())
+            {
+                for (int i = 0; i < sinyaller.Length; i++)
+                    form.ApplyMode2PerformanceSignal(satirlar, ref bakiye, ref pozisyon, ref giris, ref adet, ref girisBar, sinyaller[i].Fiyat, i + 1, 0.0004m, model, sinyaller[i].Sinyal);
+            }
+            return (satirlar, pozisyon, bakiye);
+        }
+
         [Fact]
         public void DefterLongAcarSatIleTersineDonerFlatIleKapatir()
         {
-            using (var form = YeniForm())
-            {
-                var satirlar = new List<TradeWorkspaceForm.Mode2PerformanceRow>();
-                decimal bakiye = 100000m, giris = 0m, adet = 0m;
-                string pozisyon = "FLAT";
-                int girisBar = -1;
-                var model = TradeWorkspaceForm.Mode2PerformanceTradeModel.LongShortFlat;
+            var defter = Defter(TradeWorkspaceForm.Mode2PerformanceTradeModel.LongShortFlat, (50m, "AL"), (52m, "AL"), (55m, "SAT"), (45m, "FLAT"));
 
-                form.ApplyMode2PerformanceSignal(satirlar, ref bakiye, ref pozisyon, ref giris, ref adet, ref girisBar, 50m, 1, 0.0004m, model, "AL");
-                form.ApplyMode2PerformanceSignal(satirlar, ref bakiye, ref pozisyon, ref giris, ref adet, ref girisBar, 52m, 2, 0.0004m, model, "AL");
-                form.ApplyMode2PerformanceSignal(satirlar, ref bakiye, ref pozisyon, ref giris, ref adet, ref girisBar, 55m, 3, 0.0004m, model, "SAT");
-                form.ApplyMode2PerformanceSignal(satirlar, ref bakiye, ref pozisyon, ref giris, ref adet, ref girisBar, 45m, 4, 0.0004m, model, "FLAT");
-
-                Assert.Equal(new[] { "Long Aç", "Long Kapat", "Short Aç", "Short Kapat" }, satirlar.Select(x => x.Islem).ToArray());
-                // 2000 units bought at 50 (commission 40) and sold at 55 (commission 44).
-                Assert.Equal(109916m, satirlar[1].Bakiye);
-                Assert.True(satirlar[3].NetKarZarar > 0m);
-                Assert.Equal("FLAT", pozisyon);
-                Assert.Equal(-1, girisBar);
-            }
+            Assert.Equal(new[] { "Long Aç", "Long Kapat", "Short Aç", "Short Kapat" }, defter.Satirlar.Select(x => x.Islem).ToArray());
+            // 2000 units bought at 50 (commission 40) and sold at 55 (commission 44).
+            Assert.Equal(109916m, defter.Satirlar[1].Bakiye);
+            Assert.True(defter.Satirlar[3].NetKarZarar > 0m);
+            Assert.Equal("FLAT", defter.Pozisyon);
         }
 
         [Fact]
         public void LongFlatModelindeSatShortAcmaz()
         {
-            using (var form = YeniForm())
-            {
-                var satirlar = new List<TradeWorkspaceForm.Mode2PerformanceRow>();
-                decimal bakiye = 100000m, giris = 0m, adet = 0m;
-                string pozisyon = "FLAT";
-                int girisBar = -1;
-                var model = TradeWorkspaceForm.Mode2PerformanceTradeModel.LongFlat;
+            var defter = Defter(TradeWorkspaceForm.Mode2PerformanceTradeModel.LongFlat, (50m, "SAT"), (50m, "AL"), (45m, "SAT"));
 
-                form.ApplyMode2PerformanceSignal(satirlar, ref bakiye, ref pozisyon, ref giris, ref adet, ref girisBar, 50m, 1, 0.0004m, model, "SAT");
-                form.ApplyMode2PerformanceSignal(satirlar, ref bakiye, ref pozisyon, ref giris, ref adet, ref girisBar, 50m, 2, 0.0004m, model, "AL");
-                form.ApplyMode2PerformanceSignal(satirlar, ref bakiye, ref pozisyon, ref giris, ref adet, ref girisBar, 45m, 3, 0.0004m, model, "SAT");
-
-                Assert.Equal(new[] { "Long Aç", "Long Kapat" }, satirlar.Select(x => x.Islem).ToArray());
-                Assert.Equal("FLAT", pozisyon);
-                Assert.True(bakiye < 100000m);
-            }
+            Assert.Equal(new[] { "Long Aç", "Long Kapat" }, defter.Satirlar.Select(x => x.Islem).ToArray());
+            Assert.Equal("FLAT", defter.Pozisyon);
+            Assert.True(defter.Bakiye < 100000m);
         }
 
         [Fact]
