@@ -4,10 +4,12 @@ using System.Configuration;
 using System.Linq;
 using System.Windows.Forms;
 using ideal.GrafikAyarlar;
+using ideal.Helpers;
 using ideal.Indikatorler;
 using ideal.indikatorParametre;
 using ideal.Models;
 using ideal.Properties;
+using ideal.Services;
 using Xunit;
 
 namespace ideal.Tests
@@ -192,6 +194,112 @@ namespace ideal.Tests
             Pivot1453.Ciz(sistem, gv);
             Assert.True(sistem.Cizgiler[2].ActiveBool);
             Assert.Equal(Pivot1453.Hesapla(gv).Mov360, sistem.Cizgiler[2].Deger);
+        }
+    }
+
+    public class TrendYonPeriyotlarTests
+    {
+        private static readonly string[] Periyotlar = { "1", "2", "4", "8", "15", "30", "60", "120", "240", "G", "H", "A" };
+
+        // Bars moving adim a bar from 100.
+        private static GrafikVerileri Barlar(int adet, float adim)
+        {
+            var gv = new GrafikVerileri();
+            for (int i = 0; i < adet; i++)
+            {
+                float k = 100f + adim * i;
+                gv.O.Add(k);
+                gv.H.Add(k + 0.5f);
+                gv.L.Add(k - 0.5f);
+                gv.C.Add(k);
+                gv.V.Add(1000);
+            }
+            gv.BarSayisi = adet;
+            return gv;
+        }
+
+        // The data service as the background loop leaves it: every period of both symbols holds
+        // the last-bar values computed from its bars. TEST'A rises everywhere except on 60 (only
+        // 9 bars) and G (falling); TEST'B falls everywhere.
+        private static VeriYonetimServisi Servis(cxSistem sistem)
+        {
+            var servis = new VeriYonetimServisi(sistem);
+            foreach (string p in Periyotlar)
+            {
+                GrafikVerileri a = p == "G" ? Barlar(15, -1f) : p == "60" ? Barlar(9, 1f) : Barlar(15, 1f);
+                servis.Setir("TEST'A", p, IndikatorDataServis.Hesapla(sistem, a, null, "TEST'A", p, 0, false, true, false, false, false, false));
+                servis.Setir("TEST'B", p, IndikatorDataServis.Hesapla(sistem, Barlar(15, -1f), null, "TEST'B", p, 0, false, true, false, false, false, false));
+            }
+            return servis;
+        }
+
+        private static IEnumerable<Control> Tum(Control kok)
+        {
+            foreach (Control c in kok.Controls)
+            {
+                yield return c;
+                foreach (Control alt in Tum(c))
+                    yield return alt;
+            }
+        }
+
+        private static string[] Satirlar(Form frm)
+        {
+            return Tum(frm).OfType<Label>().Select(l => l.Text).ToArray();
+        }
+
+        private static void Tikla(Form frm, string yazi)
+        {
+            Tum(frm).OfType<Button>().Single(b => b.Text == yazi).PerformClick();
+        }
+
+        [Fact]
+        public void PeriyotBasinaTrendYonGosterilir()
+        {
+            var sistem = new cxSistem();
+            using (var frm = new TrendYonPeriyotlar(Servis(sistem), new GrafikServisi(), "TEST", "TEST'A"))
+            {
+                frm.Show();
+                string[] satirlar = Satirlar(frm);
+
+                Assert.Equal(12, satirlar.Length);
+                Assert.Equal("  1 → BOĞA AŞIRI ALIŞ (6 bar)", satirlar[0]);
+                Assert.Equal(" 60 → BOĞA (8 bar)", satirlar[6]);
+                Assert.Equal("  G → AYI AŞIRI SATIŞ (15 bar)", satirlar[9]);
+                Assert.Equal("  A → BOĞA AŞIRI ALIŞ (6 bar)", satirlar[11]);
+            }
+        }
+
+        [Fact]
+        public void SonrakiOncekiAramaVeGuncelle()
+        {
+            var sistem = new cxSistem();
+            VeriYonetimServisi servis = Servis(sistem);
+            using (var frm = new TrendYonPeriyotlar(servis, new GrafikServisi(), "TEST", "TEST'A"))
+            {
+                frm.Show();
+                frm.SetSembolListesi(new List<string> { "TEST'A", "TEST'B" }, 0);
+
+                // Paging stops at the end of the list.
+                Tikla(frm, "Sonraki →");
+                Tikla(frm, "Sonraki →");
+                Assert.Equal("Trend Yön Detayı - TEST'B", frm.Text);
+                Assert.Equal("  G → AYI AŞIRI SATIŞ (15 bar)", Satirlar(frm)[9]);
+
+                Tikla(frm, "← Önceki");
+                Assert.Equal("Trend Yön Detayı - TEST'A", frm.Text);
+                Assert.Equal(" 60 → BOĞA (8 bar)", Satirlar(frm)[6]);
+
+                // A typed code takes the window's market.
+                Tum(frm).OfType<TextBox>().Single().Text = "b";
+                Tikla(frm, "Getir");
+                Assert.Equal("Trend Yön Detayı - TEST'B", frm.Text);
+
+                // Güncelle reads the data service again.
+                servis.Setir("TEST'B", "60", IndikatorDataServis.Hesapla(sistem, Barlar(9, 1f), null, "TEST'B", "60", 0, false, true, false, false, false, false));
+                Tikla(frm, "⟳ Güncelle");
+                Assert.Equal(" 60 → BOĞA (8 bar)", Satirlar(frm)[6]);
+            }
         }
     }
 }
