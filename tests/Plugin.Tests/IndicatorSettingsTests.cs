@@ -51,7 +51,7 @@ namespace ideal.Tests
             return new Settings();
         }
 
-        private static IEnumerable<Control> Tum(Control kok)
+        internal static IEnumerable<Control> Tum(Control kok)
         {
             foreach (Control c in kok.Controls)
             {
@@ -233,24 +233,14 @@ namespace ideal.Tests
             return servis;
         }
 
-        private static IEnumerable<Control> Tum(Control kok)
-        {
-            foreach (Control c in kok.Controls)
-            {
-                yield return c;
-                foreach (Control alt in Tum(c))
-                    yield return alt;
-            }
-        }
-
         private static string[] Satirlar(Form frm)
         {
-            return Tum(frm).OfType<Label>().Select(l => l.Text).ToArray();
+            return IndicatorSettingsTests.Tum(frm).OfType<Label>().Select(l => l.Text).ToArray();
         }
 
         private static void Tikla(Form frm, string yazi)
         {
-            Tum(frm).OfType<Button>().Single(b => b.Text == yazi).PerformClick();
+            IndicatorSettingsTests.Tum(frm).OfType<Button>().Single(b => b.Text == yazi).PerformClick();
         }
 
         [Fact]
@@ -291,7 +281,7 @@ namespace ideal.Tests
                 Assert.Equal(" 60 → BOĞA (8 bar)", Satirlar(frm)[6]);
 
                 // A typed code takes the window's market.
-                Tum(frm).OfType<TextBox>().Single().Text = "b";
+                IndicatorSettingsTests.Tum(frm).OfType<TextBox>().Single().Text = "b";
                 Tikla(frm, "Getir");
                 Assert.Equal("Trend Yön Detayı - TEST'B", frm.Text);
 
