@@ -705,11 +705,11 @@ namespace ideal.Robot
             // Passing the connection flag lets the cached licence lookup know a connection exists.
             // The code after the await runs on the UI thread, so the radio buttons can be changed
             // directly.
-            var lic = await DemoLisans.CheckCachedAsync(mp, baglantiVar: baglanti);
+            var lic = await DemoLisans.CheckCachedAsync(mp, networkAvailable: baglanti);
             var allowed = lic.allowed;
-            var validUntil = lic.validUntil;
-            var botAllowed = lic.botAllowed;
-            var reason = lic.reason;
+            var validUntil = lic.expires;
+            var botAllowed = lic.bot;
+            var reason = lic.error;
 
             // A licence without bot permission locks simulation, whatever WELROVIO or the expiry
             // says.

@@ -292,12 +292,12 @@ namespace ideal.Robot
 
                                 if (perGroups.Count == 0)
                                 {
-                                    RobotEvaluator.UyarMiFiltreBazli(bot, sembol, new List<Filtre> { f }, filtreninDegerleri, gercekVeri: true, satisModu: satisModu);
+                                    RobotEvaluator.UyarMiFiltreBazli(bot, sembol, new List<Filtre> { f }, filtreninDegerleri, andMode: true, satisModu: satisModu);
                                     continue;
                                 }
 
                                 bool filtreAnyPeriyot = perGroups.Any(g =>
-                                    RobotEvaluator.UyarMiFiltreBazli(bot, sembol, new List<Filtre> { f }, g.ToList(), gercekVeri: true, satisModu: satisModu)
+                                    RobotEvaluator.UyarMiFiltreBazli(bot, sembol, new List<Filtre> { f }, g.ToList(), andMode: true, satisModu: satisModu)
                                 );
                             }
 
@@ -336,9 +336,9 @@ namespace ideal.Robot
                                         .ToList();
 
                                     if (perGroups.Count == 0)
-                                        fSinyal = RobotEvaluator.UyarMiFiltreBazli(bot, sembol, new List<Filtre> { f }, fDegerleri, gercekVeri: true, satisModu: satisModu);
+                                        fSinyal = RobotEvaluator.UyarMiFiltreBazli(bot, sembol, new List<Filtre> { f }, fDegerleri, andMode: true, satisModu: satisModu);
                                     else
-                                        fSinyal = perGroups.Any(g => RobotEvaluator.UyarMiFiltreBazli(bot, sembol, new List<Filtre> { f }, g.ToList(), gercekVeri: true, satisModu: satisModu));
+                                        fSinyal = perGroups.Any(g => RobotEvaluator.UyarMiFiltreBazli(bot, sembol, new List<Filtre> { f }, g.ToList(), andMode: true, satisModu: satisModu));
                                 }
 
                                 if (andMode) { if (!fSinyal) { sinyal = false; break; } }
@@ -1512,7 +1512,7 @@ namespace ideal.Robot
                 int toplamLot = 0;
                 foreach (var f in fifo)
                 {
-                    var p = f.fiyat;
+                    var p = f.price;
                     var lot = f.lot;
                     if (lot <= 0) continue;
                     toplamTutar += p * lot;
