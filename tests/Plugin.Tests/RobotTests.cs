@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using ideal.Domain;
 using ideal.Models;
 using ideal.Robot;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace ideal.Tests
@@ -64,6 +65,178 @@ namespace ideal.Tests
             var degerler = Degerler(("SISTEMGETIR", "X_C0", 5m));
 
             Assert.False(RobotEvaluator.UyarMiFiltreBazli(null, "IMKBH'EREGL", filtre, degerler, true, false));
+        }
+    }
+
+    [Collection("WELROVIO klasoru")]
+    public class RobotBotTests
+    {
+        private static T Bekle<T>(Func<T> al, Func<T, bool> tamam) where T : class
+        {
+            var sure = DateTime.Now.AddSeconds(20);
+            while (true)
+            {
+                var x = al();
+                if (x != null && tamam(x)) return x;
+                if (DateTime.Now > sure) return x;
+                Thread.Sleep(20);
+            }
+        }
+
+        private static TradeBot Kayitli(string ad)
+            => BotManager.Yukle().FirstOrDefault(b => string.Equals(b.Ad, ad, StringComparison.OrdinalIgnoreCase));
+
+        [Fact]
+        public void BotKaydedilirYuklenirGuncellenirSilinir()
+        {
+            var ad = "KayitBot_" + Guid.NewGuid().ToString("N");
+            var bot = new TradeBot
+            {
+                Ad = ad,
+                Periyot = "G,60",
+                Semboller = new List<string> { "IMKBH'EREGL" },
+                AlisFiltreler = new List<Filtre> { new Filtre { Ad = "al", Kosul = "{\"fiyat_Kapanis\":{\"Item1\":\"10\",\"Item2\":\"\"}}" } },
+                AlisAndMode = false,
+                SatisAndMode = true,
+                LotMiktar = 5
+            };
+            bot.AktifPozisyonlar.Add("IMKBH'EREGL");
+            bot.FifoAlislar["IMKBH'EREGL"] = new List<(decimal price, int lot, decimal initLot)> { (10.5m, 5, 0.021m) };
+            bot.Islemler.Add(new BotIslemKaydi { Sembol = "IMKBH'EREGL", Yon = "AL", Fiyat = 10.5m, Miktar = 5 });
+
+            BotManager.KaydetYeni(bot);
+            var okunan = Bekle(() => Kayitli(ad), b => true);
+
+            Assert.NotNull(okunan);
+            Assert.Equal("G,60", okunan.Periyot);
+            Assert.False(okunan.AlisAndMode);
+            Assert.True(okunan.SatisAndMode);
+            Assert.Equal(bot.AlisFiltreler[0].Kosul, okunan.AlisFiltreler.Single().Kosul);
+            Assert.Contains("imkbh'eregl", okunan.AktifPozisyonlar);
+            Assert.Equal((10.5m, 5, 0.021m), okunan.FifoAlislar["IMKBH'EREGL"].Single());
+            Assert.Equal(52.5m, okunan.Islemler.Single().Tutar);
+
+            BotManager.Guncelle(ad, new TradeBot { Ad = ad.ToUpperInvariant(), LotMiktar = 7 });
+            okunan = Bekle(() => Kayitli(ad), b => b.LotMiktar == 7);
+            Assert.Equal(7, okunan.LotMiktar);
+            Assert.Single(BotManager.Yukle(), b => string.Equals(b.Ad, ad, StringComparison.OrdinalIgnoreCase));
+
+            BotManager.Sil(ad);
+            Assert.Null(Kayitli(ad));
+        }
+
+        [Fact]
+        public void CalisanBotSimulasyondaAlipSatar()
+        {
+            // The bot's values come from a host system that the test registers: line 0 gives
+            // the buy signal and line 1 the sell signal.
+            var sistemAdi = "RobotTestSinyal_" + Guid.NewGuid().ToString("N");
+            cxSistem.Dictionary[sistemAdi] = s =>
+            {
+                s.Cizgiler[0].Deger = new List<float> { 0f, 1f };
+                s.Cizgiler[1].Deger = new List<float> { 0f, 1f };
+            };
+            string Kosul(int cizgi) => JsonConvert.SerializeObject(new Dictionary<string, Dictionary<string, string>>
+            {
+                ["BASIC_SISTEMGETIR"] = new Dictionary<string, string>
+                {
+                    ["Item1"] = JsonConvert.SerializeObject(new[] { new { Sistem = sistemAdi, CizgiNo = cizgi, Min = "1" } }),
+                    ["Item2"] = ""
+                }
+            });
+
+            var ad = "SimBot_" + Guid.NewGuid().ToString("N");
+            var bot = new TradeBot
+            {
+                Ad = ad,
+                Periyot = "G",
+                Semboller = new List<string> { "IMKBH'EREGL" },
+                AlisFiltreler = new List<Filtre> { new Filtre { Ad = "al", Kosul = Kosul(0) } },
+                SatisFiltreler = new List<Filtre> { new Filtre { Ad = "sat", Kosul = Kosul(1) } },
+                AlisAndMode = true,
+                SatisAndMode = true,
+                LotMiktar = 10,
+                EmirTipi = "Piyasadan Limite"
+            };
+
+            // First round: no position, so the buy filter is read and the bot buys at the ask.
+            Calistir(bot, b => b.Islemler.Count >= 1);
+            Assert.Equal(new[] { "IMKBH'EREGL" }, bot.AktifPozisyonlar.ToArray());
+            var al = bot.Islemler.Single();
+            Assert.Equal("AL", al.Yon);
+            Assert.Equal(87.55m, al.Fiyat);
+            Assert.False(al.GercekModdaMi);
+
+            // The saved copy carries the open position into the next start.
+            Bekle(() => Kayitli(ad), b => b.Islemler.Count == 1);
+
+            // Second round: the position is open, so the sell filter is read and the bot sells at the bid.
+            Calistir(bot, b => b.Islemler.Count >= 2);
+            var sat = bot.Islemler[1];
+            Assert.Equal("SAT", sat.Yon);
+            Assert.Equal(87.5m, sat.Fiyat);
+            Assert.Equal(10, sat.Miktar);
+            Assert.Equal(-0.5m, sat.BrutKarZarar);
+            Assert.Equal(-0.5m - (875.5m + 875m) * 0.0004m, sat.NetKarZarar);
+            Assert.Empty(bot.AktifPozisyonlar);
+            Assert.Equal(bot.BaslangicSermaye + sat.NetKarZarar, bot.MevcutSermaye);
+
+            cxSistem.Dictionary.Remove(sistemAdi);
+        }
+
+        private static void Calistir(TradeBot bot, Func<TradeBot, bool> bitti)
+        {
+            using (var cts = new CancellationTokenSource())
+            {
+                var is_ = Task.Run(() => RobotWorker.Calistir(bot, cts.Token));
+                Bekle(() => bot, bitti);
+                cts.Cancel();
+                is_.Wait(TimeSpan.FromSeconds(20));
+                RobotWorker.CanliBotlar.Remove(bot.Ad);
+            }
+            Assert.True(bitti(bot), string.Join(" / ", ideal.Services.RobotLogServisi.TumLoglar().Where(l => l.BotAdi == bot.Ad).Select(l => l.Durum)));
+        }
+    }
+
+    [Collection("WELROVIO klasoru")]
+    public class RobotGercekModTests
+    {
+        private static T Alan<T>(object nesne, string ad)
+            => (T)nesne.GetType().GetField(ad, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(nesne);
+
+        private static object Cagir(object nesne, string ad)
+            => nesne.GetType().GetMethod(ad, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(nesne, null);
+
+        [Fact]
+        public async Task GercekModIzniReddedilir()
+        {
+            // The bot form asks the licence and the host's flag and falls back to simulation.
+            using (var frm = new RobotKriterForm())
+            {
+                var rbGercek = Alan<RadioButton>(frm, "rbGercek");
+                rbGercek.Checked = true;
+
+                await (Task)Cagir(frm, "ApplyBotPermissionAsync");
+
+                Assert.False(rbGercek.Enabled);
+                Assert.False(rbGercek.Checked);
+                Assert.True(Alan<RadioButton>(frm, "rbSim").Checked);
+                Assert.EndsWith("gerçek emir kapalı.", (string)rbGercek.Tag);
+            }
+
+            // Starting a real-mode bot asks the same check, which refuses.
+            var ctl = new RobotControl();
+            try
+            {
+                var (allowed, errorMsg) = await (Task<(bool, string)>)Cagir(ctl, "CheckRealTradePermissionAsync");
+                Assert.False(allowed);
+                Assert.False(string.IsNullOrWhiteSpace(errorMsg));
+            }
+            finally
+            {
+                ctl.Dispose();
+                RobotControl.UI = null;
+            }
         }
     }
 }
