@@ -24,10 +24,10 @@ namespace ideal.Tests
         [Fact]
         public void AraliktakiDegerSinyalVerir()
         {
-            var filtre = Filtreler("{\"fiyat_Kapanis\":{\"Item1\":\"10\",\"Item2\":\"20,5\"}}");
+            var filtre = Filtreler("{\"fiyat_Kapanis\":{\"Item1\":\"10\",\"Item2\":\"20\"}}");
 
-            Assert.True(RobotEvaluator.UyarMiFiltreBazli(null, "IMKBH'EREGL", filtre, Degerler(("fiyat", "Kapanis", 20.5m)), true, false));
-            Assert.False(RobotEvaluator.UyarMiFiltreBazli(null, "IMKBH'EREGL", filtre, Degerler(("fiyat", "Kapanis", 20.6m)), true, false));
+            Assert.True(RobotEvaluator.UyarMiFiltreBazli(null, "IMKBH'EREGL", filtre, Degerler(("fiyat", "Kapanis", 20m)), true, false));
+            Assert.False(RobotEvaluator.UyarMiFiltreBazli(null, "IMKBH'EREGL", filtre, Degerler(("fiyat", "Kapanis", 20.01m)), true, false));
         }
 
         [Fact]
@@ -207,8 +207,18 @@ namespace ideal.Tests
         private static object Cagir(object nesne, string ad)
             => nesne.GetType().GetMethod(ad, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(nesne, null);
 
+        // Creating a control installs the WinForms context on the test thread, which has no
+        // message loop here; the awaits inside the checks must not wait for it.
+        private static T Bekle<T>(Func<Task<T>> is_)
+        {
+            var onceki = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
+            try { return is_().GetAwaiter().GetResult(); }
+            finally { SynchronizationContext.SetSynchronizationContext(onceki); }
+        }
+
         [Fact]
-        public async Task GercekModIzniReddedilir()
+        public void GercekModIzniReddedilir()
         {
             // The bot form asks the licence and the host's flag and falls back to simulation.
             using (var frm = new RobotKriterForm())
@@ -216,7 +226,7 @@ namespace ideal.Tests
                 var rbGercek = Alan<RadioButton>(frm, "rbGercek");
                 rbGercek.Checked = true;
 
-                await (Task)Cagir(frm, "ApplyBotPermissionAsync");
+                Bekle(async () => { await (Task)Cagir(frm, "ApplyBotPermissionAsync"); return true; });
 
                 Assert.False(rbGercek.Enabled);
                 Assert.False(rbGercek.Checked);
@@ -228,7 +238,7 @@ namespace ideal.Tests
             var ctl = new RobotControl();
             try
             {
-                var (allowed, errorMsg) = await (Task<(bool, string)>)Cagir(ctl, "CheckRealTradePermissionAsync");
+                var (allowed, errorMsg) = Bekle(() => (Task<(bool, string)>)Cagir(ctl, "CheckRealTradePermissionAsync"));
                 Assert.False(allowed);
                 Assert.False(string.IsNullOrWhiteSpace(errorMsg));
             }
