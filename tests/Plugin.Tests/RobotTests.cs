@@ -249,4 +249,39 @@ namespace ideal.Tests
             }
         }
     }
+
+    public class EmirDurumFormTests
+    {
+        private static object Cagir(object nesne, string ad, params object[] args)
+            => nesne.GetType().GetMethod(ad, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(nesne, args);
+
+        private static T Alan<T>(object nesne, string ad)
+            => (T)nesne.GetType().GetField(ad, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(nesne);
+
+        [Fact]
+        public void HesaplarEmirlerVePozisyonlarGosterilir()
+        {
+            cxPortfolio.Request.ImkbSendOrder(new cxPortfolio.BuySellRecord
+            {
+                AccountName = "DEMO2", AccountNo = "200001", Symbol = "THYAO", Direction = "Alış",
+                Amount = 3, OrderType = "Piyasadan Limite", LocalOrderKey = "emirdurum", Duration = "KIE"
+            });
+
+            using (var frm = new EmirDurumForm())
+            {
+                // With the handle made on the test thread, the form's calls run here in order.
+                var _ = frm.Handle;
+                Cagir(frm, "HesaplariYukle");
+                Assert.Contains("DEMO2;200001", Alan<ComboBox>(frm, "boxHesaplar").Items.Cast<string>());
+
+                Cagir(frm, "EmirleriYazdir", "DEMO2;200001", false);
+                Cagir(frm, "EmirleriYazdir", "DEMO2;200001", true);
+
+                var log = Alan<RichTextBox>(frm, "txtLog").Text;
+                Assert.Contains("=== BEKLEYEN EMİRLER ===", log);
+                Assert.Matches(@"THYAO\s+\| Alış\s+\|\s+3 lot @ .*\| Gerçekleşti", log);
+                Assert.Matches(@"THYAO\s+\| Lot=\s+3 \|", log);
+            }
+        }
+    }
 }
