@@ -284,4 +284,36 @@ namespace ideal.Tests
             }
         }
     }
+
+    [Collection("WELROVIO klasoru")]
+    public class RobotDetayFormTests
+    {
+        [Fact]
+        public void IslemlerAlisSatisCiftiOlarakListelenir()
+        {
+            var t = DateTime.Today.AddHours(10);
+            var bot = new TradeBot { Ad = "DetayBot_" + Guid.NewGuid().ToString("N"), BaslangicSermaye = 1000m };
+            bot.Islemler.Add(new BotIslemKaydi { Tarih = t, Sembol = "IMKBH'EREGL", Yon = "AL", Fiyat = 10m, Miktar = 10 });
+            bot.Islemler.Add(new BotIslemKaydi { Tarih = t.AddMinutes(5), Sembol = "IMKBH'EREGL", Yon = "SAT", Fiyat = 11m, Miktar = 10, BrutKarZarar = 10m, Komisyon = 0.044m, NetKarZarar = 9.916m });
+            bot.Islemler.Add(new BotIslemKaydi { Tarih = t.AddMinutes(9), Sembol = "IMKBH'EREGL", Yon = "AL", Fiyat = 12m, Miktar = 10 });
+
+            using (var frm = new RobotDetayForm(bot))
+            {
+                var grid = (DataGridView)typeof(RobotDetayForm).GetField("grid", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(frm);
+                Assert.Equal(2, grid.Rows.Count);
+
+                // The open buy comes first, without a sell; the earlier buy is paired with the sell after it.
+                var acik = grid.Rows[0];
+                Assert.Equal("12", acik.Cells["AlisFiyat"].Value);
+                Assert.Equal("-", acik.Cells["SatisFiyat"].Value);
+
+                var kapali = grid.Rows[1];
+                Assert.Equal("10", kapali.Cells["AlisFiyat"].Value);
+                Assert.Equal("11", kapali.Cells["SatisFiyat"].Value);
+                Assert.Equal(9.916m.ToString("N4"), kapali.Cells["NetKZ"].Value);
+                Assert.Equal(9.92m.ToString("N2") + " %", kapali.Cells["NetKZYuzde"].Value);
+                Assert.Equal("Simülasyon", kapali.Cells["Mod"].Value);
+            }
+        }
+    }
 }
