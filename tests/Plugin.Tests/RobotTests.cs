@@ -182,6 +182,8 @@ namespace ideal.Tests
             Assert.Equal(bot.BaslangicSermaye + sat.NetKarZarar, bot.MevcutSermaye);
 
             cxSistem.Dictionary.Remove(sistemAdi);
+            BotManager.Flush();
+            BotManager.Sil(ad);
         }
 
         private static void Calistir(TradeBot bot, Func<TradeBot, bool> bitti)
@@ -313,6 +315,62 @@ namespace ideal.Tests
                 Assert.Equal(9.916m.ToString("N4"), kapali.Cells["NetKZ"].Value);
                 Assert.Equal(9.92m.ToString("N2") + " %", kapali.Cells["NetKZYuzde"].Value);
                 Assert.Equal("Simülasyon", kapali.Cells["Mod"].Value);
+            }
+        }
+    }
+
+    [Collection("WELROVIO klasoru")]
+    public class RobotControlTests
+    {
+        private static T Alan<T>(object nesne, string ad)
+            => (T)nesne.GetType().GetField(ad, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(nesne);
+
+        private static object Cagir(object nesne, string ad)
+            => nesne.GetType().GetMethod(ad, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(nesne, null);
+
+        [Fact]
+        public void SeciliBotBaslatilipDurdurulur()
+        {
+            var ad = "GridBot_" + Guid.NewGuid().ToString("N");
+            BotManager.KaydetYeni(new TradeBot { Ad = ad, Periyot = "G", Semboller = new List<string> { "IMKBH'EREGL" }, LotMiktar = 1 });
+            var bitis = DateTime.Now.AddSeconds(20);
+            while (!BotManager.Yukle().Any(b => b.Ad == ad) && DateTime.Now < bitis)
+                Thread.Sleep(20);
+
+            var ctl = new RobotControl();
+            try
+            {
+                var _ = ctl.Handle;
+                var grid = Alan<DataGridView>(ctl, "gridBots");
+                var satir = grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["Ad"].Value == ad);
+                Assert.Equal("Simülasyon", satir.Cells["Mod"].Value);
+                Assert.Equal("Hazır", satir.Cells["Durum"].Value);
+                grid.ClearSelection();
+                satir.Selected = true;
+
+                Assert.True(((Task)Cagir(ctl, "BaslatAsync")).IsCompleted);
+                Assert.Equal("Çalışıyor", satir.Cells["Durum"].Value);
+                Assert.True(Alan<Dictionary<string, Task>>(ctl, "_botTasks").ContainsKey(ad));
+
+                var calisan = Alan<Dictionary<string, Task>>(ctl, "_botTasks")[ad];
+                Cagir(ctl, "StopSelectedBot");
+                Assert.False(Alan<Dictionary<string, Task>>(ctl, "_botTasks").ContainsKey(ad));
+                Assert.True(calisan.Wait(TimeSpan.FromSeconds(20)));
+                Assert.Contains(ad + " → Bot durduruldu.", Alan<RichTextBox>(ctl, "txtLog").Text);
+
+                bitis = DateTime.Now.AddSeconds(20);
+                TradeBot kayitli;
+                while (((kayitli = BotManager.Yukle().FirstOrDefault(b => b.Ad == ad)) == null || kayitli.Aktif || kayitli.Durum != "Hazır") && DateTime.Now < bitis)
+                    Thread.Sleep(20);
+                Assert.False(kayitli.Aktif);
+                Assert.Equal("Hazır", kayitli.Durum);
+            }
+            finally
+            {
+                ctl.Dispose();
+                RobotControl.UI = null;
+                BotManager.Flush();
+                BotManager.Sil(ad);
             }
         }
     }
