@@ -7,7 +7,6 @@ using System.Net.Http;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using ideal.GrafikAyarlar;
-using ideal.Taraid;
 
 namespace ideal.TradeWorkspace
 {
@@ -28,8 +27,7 @@ namespace ideal.TradeWorkspace
                 TextAlign = ContentAlignment.MiddleCenter,
                 BorderStyle = BorderStyle.FixedSingle,
                 Cursor = Cursors.Hand,
-                AutoSize = false,
-                Text = "⛶"
+                AutoSize = false
             };
         }
 
@@ -121,7 +119,7 @@ namespace ideal.TradeWorkspace
                     // one bad period never stops the rest.
                     try
                     {
-                        _sistem.GrafikVerisiIndir(symbol, periodText);
+                        ((cxSistem)_sistem).GrafikVerisiIndir(symbol, periodText);
                         ok++;
                     }
                     catch
