@@ -10,9 +10,45 @@ using ideal.Models;
 using ideal.Robot;
 using Newtonsoft.Json;
 using Xunit;
+using static ideal.Tests.RobotTestAraclari;
 
 namespace ideal.Tests
 {
+    internal static class RobotTestAraclari
+    {
+        public static T Alan<T>(object nesne, string ad)
+            => (T)nesne.GetType().GetField(ad, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(nesne);
+
+        public static object Cagir(object nesne, string ad, params object[] args)
+            => nesne.GetType().GetMethod(ad, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(nesne, args);
+
+        /// <summary>Polls until the value is there and done, for at most 20 seconds; returns the last value read.</summary>
+        public static T Bekle<T>(Func<T> al, Func<T, bool> tamam) where T : class
+        {
+            var sure = DateTime.Now.AddSeconds(20);
+            while (true)
+            {
+                var x = al();
+                if (x != null && tamam(x)) return x;
+                if (DateTime.Now > sure) return x;
+                Thread.Sleep(20);
+            }
+        }
+
+        // Creating a control installs the WinForms context on the test thread, which has no
+        // message loop here; the awaits inside the checks must not wait for it.
+        public static T BaglamsizBekle<T>(Func<Task<T>> is_)
+        {
+            var onceki = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
+            try { return is_().GetAwaiter().GetResult(); }
+            finally { SynchronizationContext.SetSynchronizationContext(onceki); }
+        }
+
+        public static TradeBot Kayitli(string ad)
+            => BotManager.Yukle().FirstOrDefault(b => string.Equals(b.Ad, ad, StringComparison.OrdinalIgnoreCase));
+    }
+
     public class RobotEvaluatorTests
     {
         private static List<Filtre> Filtreler(params string[] kosullar)
@@ -71,21 +107,6 @@ namespace ideal.Tests
     [Collection("WELROVIO klasoru")]
     public class RobotBotTests
     {
-        private static T Bekle<T>(Func<T> al, Func<T, bool> tamam) where T : class
-        {
-            var sure = DateTime.Now.AddSeconds(20);
-            while (true)
-            {
-                var x = al();
-                if (x != null && tamam(x)) return x;
-                if (DateTime.Now > sure) return x;
-                Thread.Sleep(20);
-            }
-        }
-
-        private static TradeBot Kayitli(string ad)
-            => BotManager.Yukle().FirstOrDefault(b => string.Equals(b.Ad, ad, StringComparison.OrdinalIgnoreCase));
-
         [Fact]
         public void BotKaydedilirYuklenirGuncellenirSilinir()
         {
@@ -159,31 +180,36 @@ namespace ideal.Tests
                 EmirTipi = "Piyasadan Limite"
             };
 
-            // First round: no position, so the buy filter is read and the bot buys at the ask.
-            Calistir(bot, b => b.Islemler.Count >= 1);
-            Assert.Equal(new[] { "IMKBH'EREGL" }, bot.AktifPozisyonlar.ToArray());
-            var al = bot.Islemler.Single();
-            Assert.Equal("AL", al.Yon);
-            Assert.Equal(87.55m, al.Fiyat);
-            Assert.False(al.GercekModdaMi);
+            try
+            {
+                // First round: no position, so the buy filter is read and the bot buys at the ask.
+                Calistir(bot, b => b.Islemler.Count >= 1);
+                Assert.Equal(new[] { "IMKBH'EREGL" }, bot.AktifPozisyonlar.ToArray());
+                var al = bot.Islemler.Single();
+                Assert.Equal("AL", al.Yon);
+                Assert.Equal(87.55m, al.Fiyat);
+                Assert.False(al.GercekModdaMi);
 
-            // The saved copy carries the open position into the next start.
-            Bekle(() => Kayitli(ad), b => b.Islemler.Count == 1);
+                // The saved copy carries the open position into the next start.
+                Assert.Single(Bekle(() => Kayitli(ad), b => b.Islemler.Count == 1).Islemler);
 
-            // Second round: the position is open, so the sell filter is read and the bot sells at the bid.
-            Calistir(bot, b => b.Islemler.Count >= 2);
-            var sat = bot.Islemler[1];
-            Assert.Equal("SAT", sat.Yon);
-            Assert.Equal(87.5m, sat.Fiyat);
-            Assert.Equal(10, sat.Miktar);
-            Assert.Equal(-0.5m, sat.BrutKarZarar);
-            Assert.Equal(-0.5m - (875.5m + 875m) * 0.0004m, sat.NetKarZarar);
-            Assert.Empty(bot.AktifPozisyonlar);
-            Assert.Equal(bot.BaslangicSermaye + sat.NetKarZarar, bot.MevcutSermaye);
-
-            cxSistem.Dictionary.Remove(sistemAdi);
-            BotManager.Flush();
-            BotManager.Sil(ad);
+                // Second round: the position is open, so the sell filter is read and the bot sells at the bid.
+                Calistir(bot, b => b.Islemler.Count >= 2);
+                var sat = bot.Islemler[1];
+                Assert.Equal("SAT", sat.Yon);
+                Assert.Equal(87.5m, sat.Fiyat);
+                Assert.Equal(10, sat.Miktar);
+                Assert.Equal(-0.5m, sat.BrutKarZarar);
+                Assert.Equal(-0.5m - (875.5m + 875m) * 0.0004m, sat.NetKarZarar);
+                Assert.Empty(bot.AktifPozisyonlar);
+                Assert.Equal(bot.BaslangicSermaye + sat.NetKarZarar, bot.MevcutSermaye);
+            }
+            finally
+            {
+                cxSistem.Dictionary.Remove(sistemAdi);
+                BotManager.Flush();
+                BotManager.Sil(ad);
+            }
         }
 
         private static void Calistir(TradeBot bot, Func<TradeBot, bool> bitti)
@@ -203,22 +229,6 @@ namespace ideal.Tests
     [Collection("WELROVIO klasoru")]
     public class RobotGercekModTests
     {
-        private static T Alan<T>(object nesne, string ad)
-            => (T)nesne.GetType().GetField(ad, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(nesne);
-
-        private static object Cagir(object nesne, string ad)
-            => nesne.GetType().GetMethod(ad, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(nesne, null);
-
-        // Creating a control installs the WinForms context on the test thread, which has no
-        // message loop here; the awaits inside the checks must not wait for it.
-        private static T Bekle<T>(Func<Task<T>> is_)
-        {
-            var onceki = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(null);
-            try { return is_().GetAwaiter().GetResult(); }
-            finally { SynchronizationContext.SetSynchronizationContext(onceki); }
-        }
-
         [Fact]
         public void GercekModIzniReddedilir()
         {
@@ -228,7 +238,7 @@ namespace ideal.Tests
                 var rbGercek = Alan<RadioButton>(frm, "rbGercek");
                 rbGercek.Checked = true;
 
-                Bekle(async () => { await (Task)Cagir(frm, "ApplyBotPermissionAsync"); return true; });
+                BaglamsizBekle(async () => { await (Task)Cagir(frm, "ApplyBotPermissionAsync"); return true; });
 
                 Assert.False(rbGercek.Enabled);
                 Assert.False(rbGercek.Checked);
@@ -240,7 +250,7 @@ namespace ideal.Tests
             var ctl = new RobotControl();
             try
             {
-                var (allowed, errorMsg) = Bekle(() => (Task<(bool, string)>)Cagir(ctl, "CheckRealTradePermissionAsync"));
+                var (allowed, errorMsg) = BaglamsizBekle(() => (Task<(bool, string)>)Cagir(ctl, "CheckRealTradePermissionAsync"));
                 Assert.False(allowed);
                 Assert.False(string.IsNullOrWhiteSpace(errorMsg));
             }
@@ -254,12 +264,6 @@ namespace ideal.Tests
 
     public class EmirDurumFormTests
     {
-        private static object Cagir(object nesne, string ad, params object[] args)
-            => nesne.GetType().GetMethod(ad, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(nesne, args);
-
-        private static T Alan<T>(object nesne, string ad)
-            => (T)nesne.GetType().GetField(ad, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(nesne);
-
         [Fact]
         public void HesaplarEmirlerVePozisyonlarGosterilir()
         {
@@ -322,20 +326,12 @@ namespace ideal.Tests
     [Collection("WELROVIO klasoru")]
     public class RobotControlTests
     {
-        private static T Alan<T>(object nesne, string ad)
-            => (T)nesne.GetType().GetField(ad, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(nesne);
-
-        private static object Cagir(object nesne, string ad)
-            => nesne.GetType().GetMethod(ad, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(nesne, null);
-
         [Fact]
         public void SeciliBotBaslatilipDurdurulur()
         {
             var ad = "GridBot_" + Guid.NewGuid().ToString("N");
             BotManager.KaydetYeni(new TradeBot { Ad = ad, Periyot = "G", Semboller = new List<string> { "IMKBH'EREGL" }, LotMiktar = 1 });
-            var bitis = DateTime.Now.AddSeconds(20);
-            while (!BotManager.Yukle().Any(b => b.Ad == ad) && DateTime.Now < bitis)
-                Thread.Sleep(20);
+            Bekle(() => Kayitli(ad), b => true);
 
             var ctl = new RobotControl();
             try
@@ -355,13 +351,10 @@ namespace ideal.Tests
                 var calisan = Alan<Dictionary<string, Task>>(ctl, "_botTasks")[ad];
                 Cagir(ctl, "StopSelectedBot");
                 Assert.False(Alan<Dictionary<string, Task>>(ctl, "_botTasks").ContainsKey(ad));
-                Assert.True(calisan.Wait(TimeSpan.FromSeconds(20)));
+                Assert.True(Bekle(() => calisan, t => t.IsCompleted).IsCompleted);
                 Assert.Contains(ad + " → Bot durduruldu.", Alan<RichTextBox>(ctl, "txtLog").Text);
 
-                bitis = DateTime.Now.AddSeconds(20);
-                TradeBot kayitli;
-                while (((kayitli = BotManager.Yukle().FirstOrDefault(b => b.Ad == ad)) == null || kayitli.Aktif || kayitli.Durum != "Hazır") && DateTime.Now < bitis)
-                    Thread.Sleep(20);
+                var kayitli = Bekle(() => Kayitli(ad), b => !b.Aktif && b.Durum == "Hazır");
                 Assert.False(kayitli.Aktif);
                 Assert.Equal("Hazır", kayitli.Durum);
             }
