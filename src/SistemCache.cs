@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using Newtonsoft.Json;
 
 namespace ideal
 {
@@ -51,6 +53,37 @@ namespace ideal
             }
             return _aktifSistem;
         }
-        
+
+        /// <summary>
+        /// The symbol and period last chosen for following (the detail chart's heart). Kept in
+        /// WELROVIO/takip_hedef.json and read back on first use.
+        /// </summary>
+        public static SistemCache Current { get; } = TakipHedefiOku();
+
+        public string GlobalTakipSembol { get; set; }
+        public string GlobalTakipPeriyot { get; set; }
+
+        private static string TakipHedefDosyasi => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WELROVIO", "takip_hedef.json");
+
+        public void PersistTakip()
+        {
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(TakipHedefDosyasi));
+                File.WriteAllText(TakipHedefDosyasi, JsonConvert.SerializeObject(this, Formatting.Indented));
+            }
+            catch { }
+        }
+
+        private static SistemCache TakipHedefiOku()
+        {
+            try
+            {
+                if (File.Exists(TakipHedefDosyasi))
+                    return JsonConvert.DeserializeObject<SistemCache>(File.ReadAllText(TakipHedefDosyasi)) ?? new SistemCache();
+            }
+            catch { }
+            return new SistemCache();
+        }
     }
 }

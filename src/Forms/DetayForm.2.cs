@@ -132,7 +132,7 @@ namespace ideal.Forms
     Color colortext,
     string value,
     Color colorvalue,
-    FlowDirection flow)
+    FlowDirection flow = FlowDirection.LeftToRight)
         {
             // Aynı key için daha önce eklenmiş mi kontrol et
             var existingFlow = targetPanel.Controls
@@ -250,6 +250,10 @@ namespace ideal.Forms
 
             _isRefreshing = true;
 
+            // Charts and info panels are rebuilt by VeriYenile; the task below checks Binance and
+            // refreshes the price header from its candles.
+            VeriYenile();
+
             // ♦ En kritik kısım:
             // _aktifSembol ve timer thread'inde değişmesin diye yerel kopya al
             string sembol = _aktifSembol;
@@ -267,10 +271,9 @@ namespace ideal.Forms
                     // Zaten iptal edilmişse hiç uğraşma
                     token.ThrowIfCancellationRequested();
 
-                    // Read on the background thread, so this is the mode period as of when the
-                    // task runs, not when the refresh was requested. The mode period falls back to
-                    // the raw active period when it is null.
-                    string periyot = _currentModPeriyot ?? _aktifPeriyotRaw;
+                    // Read on the background thread, so this is the period as of when the task
+                    // runs, not when the refresh was requested.
+                    string periyot = _periyot;
 
 
 
@@ -278,7 +281,7 @@ namespace ideal.Forms
                     // 2) BINANCE AKTIFLIK KONTROLU (THREAD-SAFE)
                     // ==================================================
                     string hedefAdres =
-        "https://api.binance.com/api/v3/trades?symbol=ETHUSDT&limt=1";
+        Properties.Settings.Default.BinanceSpotBaseUrl.TrimEnd('/') + "/api/v3/trades?symbol=ETHUSDT&limit=1";
 
                     HttpResponseMessage response;
 
@@ -328,10 +331,10 @@ namespace ideal.Forms
                     const int fixedBarCount = 500;
 
                     // JSON → Candle listesi (async)
-                    List<FiyatVerisi_Yeni_Refactor_Candle> mumlar =
-                        await VeriServisi_Refactor.FiyatGetir500Candle(
+                    List<BinanceCandle> mumlar =
+                        await new BinanceRestService().GetCandlesAsync(
                             sembol,
-                            periyot,
+                            BinanceRestService.MapPeriyotToBinanceInterval(periyot),
                              fixedBarCount
                         );
 
@@ -347,8 +350,8 @@ namespace ideal.Forms
                         // check above protects against a symbol switch.
                         RefreshCombo_SembolFiyatlari(
                             _aktifSembol,
-                            _currentModPeriyot,
-                            _aktifMarketSecim,
+                            _periyot,
+                            _marketKod,
                             mumlar);
                     }
                 }
@@ -371,6 +374,26 @@ namespace ideal.Forms
             }, token);
         }
 
+
+        /// <summary>
+        /// Shows the last candle's close and its change against the previous candle's close in the
+        /// symbol header. Runs on the refresh task, so the label is set through BeginInvoke.
+        /// </summary>
+        private void RefreshCombo_SembolFiyatlari(string sembol, string periyot, string market, List<BinanceCandle> mumlar)
+        {
+            if (mumlar == null || mumlar.Count == 0 || _isClosing || IsDisposed || !IsHandleCreated)
+                return;
+
+            float sonFiyat = mumlar[mumlar.Count - 1].Close;
+            float oncekiKapanis = mumlar.Count > 1 ? mumlar[mumlar.Count - 2].Close : mumlar[0].Open;
+            float yuzde = oncekiKapanis != 0 ? (sonFiyat - oncekiKapanis) / oncekiKapanis * 100f : 0f;
+            string sadeceSembol = sembol?.Split('\'').LastOrDefault() ?? sembol;
+
+            BeginInvoke((Action)(() =>
+            {
+                _lblSembolPeriyot.Text = $"{sadeceSembol}   ({sonFiyat})  ({periyot}) %{yuzde:F2}";
+            }));
+        }
 
         /// <summary>
         /// The tour is built once and reused. The steps capture the control references held at that
@@ -412,21 +435,21 @@ new CoachTourStep
 
         new CoachTourStep
     {
-        DynamicTarget = () => cmbMarketSecim,
+        DynamicTarget = () => GetCmbMarket(),
         Title = "Market Seçimi",
         Body = "Market değiştirince sembol listesi yenilenir ve ilk sembol yüklenir."
     },
 
     new CoachTourStep
     {
-        DynamicTarget = () => txtSembolAra,
+        DynamicTarget = () => GetTxtSembolAra(),
         Title = "Sembol Arama",
          Body = "ilk 2  Sembol kodunu yaz ,soldaki markete gore eşleşenler gelir. seçili üzerinde ise Enter’a basabilir veya 'Sembol Getir' ile geçebilirsin."
     },
 
     new CoachTourStep
     {
-        DynamicTarget = () => btnSembolGetir,
+        DynamicTarget = () => GetBtnSembolGetir(),
             Title = "Sembol Getir",
   Body = "Yazdığın sembol soldaki seçili markette bulunursa yükler. Bulunamazsa seçili marketten listeyi tazeler ve tekrar dener."
     },
@@ -439,14 +462,14 @@ new CoachTourStep
     },
         new CoachTourStep
     {
-        DynamicTarget = () => _chkAutoUpdate,
+        DynamicTarget = () => GetChkAutoRefresh(),
         Title = "Oto Güncelle",
            Body = "Seçili ise ,yazılı zaman aralığı kadar otomatik bilgileri günceller, Güncelle butonu devre dışı kalır."
     },
 
              new CoachTourStep
     {
-        DynamicTarget = () => btnYenile,   // gerçek güncelle butonu
+        DynamicTarget = () => GetBtnGuncelle(),   // gerçek güncelle butonu
         Title = "Manuel Güncelle",
         Body = "Oto kapalıyken tek sefer veri yenilersin."
     },
@@ -460,7 +483,7 @@ new CoachTourStep
 
      new CoachTourStep
     {
-        DynamicTarget = () => pnlSembolFiyatBilgisi,
+        DynamicTarget = () => GetLblSembolPeriyot(),
         Title = "Sembol + Son Fiyat Bilgisi + Periyot + Gün %Primi",
         Body = "Anlık seçili sembol/fiyat + periyot ve gün yüzdesi burada gösterilir."
     },
@@ -474,28 +497,28 @@ new CoachTourStep
 
     new CoachTourStep
     {
-        DynamicTarget = () => FindHeaderLabel("Formasyon"),
+        DynamicTarget = () => FindBilgiLabel("Formasyon"),
         Title = "Formasyon Modu",
         Body = "Bu başlığa tıklayınca grafik Formasyon görünümüne geçer ve Formasyon bilgi paneli açılır."
     },
 
     new CoachTourStep
     {
-        DynamicTarget = () => FindHeaderLabel("FTrend"),
+        DynamicTarget = () => FindBilgiLabel("FTrend"),
         Title = "FTrend Modu",
         Body = "Bu başlığa tıklayınca grafik FTrend (çizgi/nokta) görünümüne geçer ve Ftrend bilgi paneli açılır"
     },
 
          new CoachTourStep
     {
-        DynamicTarget = () => FindHeaderLabel("Pivot1453"),
+        DynamicTarget = () => FindBilgiLabel("Pivot1453"),
         Title = "Pivot1453 Modu",
         Body = "Bu başlığa tıklayınca grafik Pivot1453 görünümüne geçer ve Pivot bilgi paneli açılır"
     },
 
     new CoachTourStep
     {
-        DynamicTarget = () => FindHeaderLabel("TrendYön"),
+        DynamicTarget = () => FindBilgiLabel("TrendYön"),
         Title = "TrendYön Modu",
         Body = "Bu başlığa tıklayınca grafik TrendYön (cc/hh/bar renkleri) görünümüne geçer ve Trend Yön bilgi paneli açılır."
     },

@@ -5,12 +5,10 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
-using calistir_testlik1;
 using ideal.Helpers;
 using ideal.Indikatorler;
 using ideal.Models;
 using ideal.Services;
-using ideal.Themes;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -287,6 +285,9 @@ namespace ideal.Forms
                 var fibo = fpivot.FibonacciBilgileri[fpivot.FibonacciBilgileri.Count - 1];
                 int barsayisi = fpivot.BarSayisi;
                 int i = barsayisi - 1;
+
+                // One line per ratio at the last bar; empty when the ratio is missing or not shown.
+                string FiboSatiri(string etiket, List<float> oranlar, bool negatifOlabilir) => FormatDegerSatiri(etiket, oranlar, i, negatifOlabilir);
                 
                 StringBuilder fiboTxt = new StringBuilder();
                 
@@ -464,7 +465,7 @@ namespace ideal.Forms
         if (trendYonDetay != null && trendYonDetay.hh.Count > 0)
         {
             // hh, cc, trendyonnedir, trendyonnedirnumber and sayac are read at the chart's last
-            // bar index. Only kosul and modeller are length-checked and fall back to 0 or an empty
+            // bar index. Only kosul and modeller are length-checked and fall back to an empty
             // string.
             int lastIndex = gv.BarSayisi - 1;
             float hhValue = trendYonDetay.hh[lastIndex];       // Histogram
@@ -472,7 +473,7 @@ namespace ideal.Forms
             string yon = trendYonDetay.trendyonnedir[lastIndex];
             int yonNo = trendYonDetay.trendyonnedirnumber[lastIndex];
             int yonSayac = trendYonDetay.sayac[lastIndex];
-            int kosulValue = trendYonDetay.kosul != null && trendYonDetay.kosul.Count > lastIndex ? trendYonDetay.kosul[lastIndex] : 0;
+            string kosulValue = trendYonDetay.kosul != null && trendYonDetay.kosul.Count > lastIndex ? trendYonDetay.kosul[lastIndex] : "";
             string modelValue = trendYonDetay.modeller != null && trendYonDetay.modeller.Count > lastIndex ? trendYonDetay.modeller[lastIndex] : "";
 
             Color trendColor = Color.Gray;
@@ -669,6 +670,28 @@ namespace ideal.Forms
         string formasyon = fpivot.FormasyonTrendi != null && fpivot.FormasyonTrendi.Count > 0 ? fpivot.FormasyonTrendi.Last() : "";
         float ort1 = fpivot.HareketlilikOrtalamasi != null && fpivot.HareketlilikOrtalamasi.Count > 0 ? fpivot.HareketlilikOrtalamasi.Last() : 0f;
         float ort2 = fpivot.HareketlilikOrtalamasi2 != null && fpivot.HareketlilikOrtalamasi2.Count > 0 ? fpivot.HareketlilikOrtalamasi2.Last() : 0f;
+
+        // Highest high / lowest low from the given chart bar to the last one, the earliest bar
+        // on ties; -1 when the bar is outside the chart.
+        int EnYuksekBarBul(int baslangic)
+        {
+            if (baslangic < 0 || baslangic >= ohlcData.Count) return -1;
+            int enIdx = baslangic;
+            for (int j = baslangic + 1; j < ohlcData.Count; j++)
+                if (ohlcData[j].H > ohlcData[enIdx].H) enIdx = j;
+            return enIdx;
+        }
+
+        int EnDusukBarBul(int baslangic)
+        {
+            if (baslangic < 0 || baslangic >= ohlcData.Count) return -1;
+            int enIdx = baslangic;
+            for (int j = baslangic + 1; j < ohlcData.Count; j++)
+                if (ohlcData[j].L < ohlcData[enIdx].L) enIdx = j;
+            return enIdx;
+        }
+
+        void HedefCizgileriEkle(int bar, float fiyat, bool yukari) => TrendCizgisiCiz(ohlcData, bar, fiyat, ort1, ort2, trendCizgiler, yukari);
         // No target lines are built when both averages are zero or missing.
         if (ort1 != 0f || ort2 != 0f)
         {

@@ -1,4 +1,3 @@
-using ideal.Doji;
 using ideal.Services;
 using ideal.Helpers;
 using Newtonsoft.Json;

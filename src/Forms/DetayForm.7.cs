@@ -12,6 +12,15 @@ namespace ideal.Forms
 {
 public partial class DetayForm : Form
     {
+        /// <summary>
+        /// The auto-refresh timer's work: the same refresh as the Güncelle button.
+        /// </summary>
+        private Task LoadLastBarAsync()
+        {
+            LoadSonBarBilgileri();
+            return Task.CompletedTask;
+        }
+
         private void VeriYenile()
         {
             // Refreshing is skipped when no symbol is active or the form is closing, disposed or

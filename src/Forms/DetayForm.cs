@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
+using System.Net.Http;
 using System.Threading;
 using System.Windows.Forms;
 using Timer = System.Windows.Forms.Timer;
@@ -68,7 +69,10 @@ namespace ideal.Forms
 
         private readonly GrafikServisi _grafikServisi = new GrafikServisi();
         private CancellationTokenSource _cts = new CancellationTokenSource();
+        private CancellationTokenSource _refreshCts;
         private bool _isClosing = false;
+        private static readonly HttpClient _http = new HttpClient();
+        private Button _btnSembolPozitif;
     
 
         private IContainer components;
@@ -212,7 +216,7 @@ namespace ideal.Forms
                 SistemCache.Current.GlobalTakipPeriyot = _periyot;
                 SistemCache.Current.PersistTakip();
 
-                DemoTakip();
+                ToggleTakipDurumu();
 
                 TakipFormuCache.SakinOtomatik = true;
                 TakipFormuCache.TakiptekiSembol = _aktifSembol;
@@ -255,7 +259,7 @@ namespace ideal.Forms
                 ForeColor = Color.White
             };
             btnHelpTour.FlatAppearance.BorderSize = 0;
-            btnHelpTour.Click += (_, __) => StartTour();
+            btnHelpTour.Click += (_, __) => StartDetayTour();
 
             // Sıra: kalp + tur + prev/next
             pnlPeriyot.Controls.Add(btnHelpTour);
@@ -537,6 +541,8 @@ namespace ideal.Forms
 
             cmbOranSembol.SelectedIndexChanged += (s, e) =>
             {
+                // "ParaBirimi: USD" gives "USD"; the rate symbol follows the chosen currency.
+                _oranSembol = GetOranSembol(cmbOranSembol.SelectedItem?.ToString().Split(' ').Last());
                 // _sistem is dynamic, so these members are resolved at run time, and the float
                 // conversions happen at run time too.
                 float yuzdeGunFark = _sistem.YuzdeGun(_aktifSembol);
@@ -567,6 +573,18 @@ namespace ideal.Forms
                 Text = $"{takipsembol}   ({sonfiyat})  ({_periyot}) %{yuzde:F2}"
             };
             pnlAltBar.Controls.Add(_lblSembolPeriyot);
+
+            // Shown and coloured by LoadSonBarBilgileri's Binance reachability check.
+            _btnSembolPozitif = new Button
+            {
+                Text = "Binance",
+                AutoSize = true,
+                Visible = false,
+                FlatStyle = FlatStyle.Flat,
+                ForeColor = Color.White,
+                Margin = new Padding(10, 3, 3, 3)
+            };
+            pnlAltBar.Controls.Add(_btnSembolPozitif);
             mainLayout.Controls.Add(pnlAltBar, 0, 1);
 
             //--------------------panel 3. panelkod----------------------

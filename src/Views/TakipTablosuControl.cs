@@ -197,7 +197,7 @@ namespace ideal.Views
                             .Distinct()
                             .ToList();
 
-                        var frm = new DetayForm(market, finalSembol, periyot, paraBirimi, source: "TakipListesi");
+                        var frm = new DetayForm(market, finalSembol, periyot, paraBirimi, "TakipListesi");
                         frm.SetSembolListesi(sembolListesi, finalSembol);
                         frm.Show();
                     }

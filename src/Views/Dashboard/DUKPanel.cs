@@ -172,11 +172,11 @@ namespace ideal.Views.Dashboard
                         string hesaplamaAyarlari = "Düşeni Kıranlar T2-T1";
 
                         var detayForm = new DetayForm(
-                            kaynak: "IMKBH",
-                            sembol: sembol,
-                            periyot: periyot,
-                            renkModu: "Orjinal",
-                            veri: "Veri:" + hesaplamaAyarlari
+                            "IMKBH",
+                            sembol,
+                            periyot,
+                            "Orjinal",
+                            "Veri:" + hesaplamaAyarlari
                         );
 
                         // Setting the owner keeps the detail window tied to the dashboard's form.
