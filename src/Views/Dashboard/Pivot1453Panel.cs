@@ -245,7 +245,7 @@ namespace ideal.Views.Dashboard
                         // dropped. For example, -3.5 is excluded and 2.9 is kept.
                         if (Math.Abs(onceki) > 3f) continue;
 
-                        var veri = _grafikServisi.GrafikVerileriniAl(_sistem, sembol, "G", 1, kapanisaGoreHesapla: false, altKirilimHesapla: true);
+                        var veri = _grafikServisi.GrafikVerileriniAl(_sistem, sembol, "G", 1);
                         decimal son = 0;
                         if (veri?.C != null && veri.C.Count > 0) son = Convert.ToDecimal(veri.C.Last());
 
