@@ -287,6 +287,10 @@ namespace ideal.Forms
                     ? CandleChartControl.ChartTheme.Dark
                     : CandleChartControl.ChartTheme.Light;
 
+                // Saved so the next detail window opens in the chosen theme.
+                Settings.Default.detayformkoyuzemin = _cmbTema.SelectedIndex == 1;
+                Settings.Default.Save();
+
                 ApplyTheme();
             };
 

@@ -26,6 +26,7 @@ namespace ideal.Servers
                 server.Routes[prefix + "/ticker/24hr"] = r => Ticker24hr(folder, market, r);
                 server.Routes[prefix + "/ticker/price"] = r => TickerPrice(folder, market, r);
                 server.Routes[prefix + "/klines"] = r => Klines(folder, market, maxLimit, r);
+                server.Routes[prefix + "/trades"] = r => Trades(folder, market, maxLimit, r);
             }
         }
 
@@ -186,6 +187,32 @@ namespace ideal.Servers
             {
                 b.OpenTime, Num(b.Open), Num(b.High), Num(b.Low), Num(b.Close), Num(b.Volume),
                 NextOpen(b.OpenTime, interval, intervalMs) - 1, Num(b.Volume * b.Close)
+            });
+            return ServerAnswer.Ok(JsonConvert.SerializeObject(rows));
+        }
+
+        /// <summary>
+        /// Recent trades: one per bar of the finest file, the latest ones, at the bar's close and
+        /// volume, timed at the bar's close.
+        /// </summary>
+        private static ServerAnswer Trades(string folder, string market, int maxLimit, HttpListenerRequest r)
+        {
+            if (string.IsNullOrWhiteSpace(r.QueryString["symbol"]))
+                return Error(-1102, "Mandatory parameter 'symbol' was not sent, was empty/null, or malformed.");
+            if (!TryGetSymbols(folder, market, r, out var symbols, out var error))
+                return error;
+
+            int limit = Math.Max(1, Math.Min(maxLimit, ParseInt(r.QueryString["limit"], 500)));
+            var (interval, bars) = FinestBars(folder, symbols[0].Symbol, 0);
+            var rows = bars.Skip(Math.Max(0, bars.Count - limit)).Select(b => new
+            {
+                id = b.OpenTime / Math.Max(1L, interval),
+                price = Num(b.Close),
+                qty = Num(b.Volume),
+                quoteQty = Num(b.Volume * b.Close),
+                time = b.OpenTime + interval - 1,
+                isBuyerMaker = b.Close < b.Open,
+                isBestMatch = true
             });
             return ServerAnswer.Ok(JsonConvert.SerializeObject(rows));
         }

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -106,7 +108,7 @@ namespace ideal.Tests
             return gv;
         }
 
-        private static object Alan(object nesne, string ad)
+        internal static object Alan(object nesne, string ad)
         {
             return nesne.GetType().GetField(ad, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(nesne);
         }
@@ -213,6 +215,44 @@ namespace ideal.Tests
             var azalan = satirlar.ToList();
             azalan.Sort((x, y) => new ListViewItemComparer(1, false).Compare(x, y));
             Assert.Equal(new[] { "B", "A", "C" }, azalan.Select(s => s.Text));
+        }
+    }
+
+    /// <summary>
+    /// The detail window as the menu opens it, with the Binance addresses on the replacement
+    /// server: its loading runs through the licence check (placeholder bars), the reachability
+    /// check asks the spot address.
+    /// </summary>
+    [Collection("Binance")]
+    public class DetailChartPencereTests
+    {
+        private static void Bekle(Func<bool> kosul)
+        {
+            var sure = Stopwatch.StartNew();
+            while (!kosul() && sure.ElapsedMilliseconds < 15000)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(10);
+            }
+            Assert.True(kosul());
+        }
+
+        [Fact]
+        public void DetayGrafik_AcilirYuklerVeSonrakiSembole_Gecer()
+        {
+            using (var form = new DetayForm("IMKBH", "IMKBH'EREGL", "G", "Orjinal"))
+            {
+                form.Show();
+
+                var binance = (Button)DetailChartTests.Alan(form, "_btnSembolPozitif");
+                Bekle(() => binance.Visible && form.Text.StartsWith("Sembol Detay Penceresi") && !(bool)DetailChartTests.Alan(form, "_isRefreshing"));
+                Assert.Equal(Color.Green, binance.BackColor);
+                Assert.Equal("Sembol Detay Penceresi - IMKBH'EREGL (EREĞLİ DEMİR ÇELİK) [G]", form.Text);
+
+                ((Button)DetailChartTests.Alan(form, "btnNext")).PerformClick();
+                Bekle(() => form.Text.Contains("IMKBH'THYAO"));
+                Assert.Equal("Sembol Detay Penceresi - IMKBH'THYAO (TÜRK HAVA YOLLARI) [G]", form.Text);
+            }
         }
     }
 }
