@@ -318,12 +318,12 @@ namespace ideal.Views
                                 _sistem,
                                 $"{market}'{sembol}",
                                 oranSembol,
-                                "G");
+                                "G", 2);
                         }
                         else
                         {
                             verilerMain = _grafikServisi.GrafikVerileriniAl(
-                                _sistem, $"{market}'{sembol}", "G");
+                                _sistem, $"{market}'{sembol}", "G", 2);
                         }
 
                         if (verilerMain?.C != null && verilerMain.C.Count > 0)
@@ -332,7 +332,7 @@ namespace ideal.Views
                         if (!string.IsNullOrEmpty(market))
                         {
                             var verilerMarket = _grafikServisi.GrafikVerileriniAl(
-                                _sistem, $"IMKBX'XU100", "G");
+                                _sistem, $"IMKBX'XU100", "G", 2);
                             if (verilerMarket?.C != null && verilerMarket.C.Count > 0)
                                 marketFiyat = Convert.ToDecimal(verilerMarket.C[verilerMarket.C.Count - 1]);
                         }
@@ -548,18 +548,19 @@ namespace ideal.Views
                                     veriler = _grafikServisi.GrafikVerileriniAl(
                                         _sistem,
                                         sembol,
-                                        oranSembol);
+                                        oranSembol,
+                                        "G", 2);
                                 }
                                 else
                                 {
                                     veriler = _grafikServisi.GrafikVerileriniAl(
-                                        _sistem, sembol, "G");
+                                        _sistem, sembol, "G", 2);
                                 }
                                 if (veriler?.C != null && veriler.C.Count > 0)
                                     sonFiyat = Convert.ToDecimal(veriler.C[veriler.C.Count - 1]);
 
                                 var veriMarket = _grafikServisi.GrafikVerileriniAl(
-                                    _sistem, $"IMKBX'XU100", "G");
+                                    _sistem, $"IMKBX'XU100", "G", 2);
                                 if (veriMarket?.C != null && veriMarket.C.Count > 0)
                                     marketFiyat = Convert.ToDecimal(veriMarket.C.Last());
 

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using ideal.Formasyon;
 using ideal.Forms;
@@ -11,6 +12,10 @@ using ideal.Helpers;
 using ideal.Indikatorler;
 using ideal.Models;
 using Xunit;
+
+// WinForms under Mono is not safe on several threads at once (libgdiplus font handling, the
+// X11 event queues) and the settings object is not thread-safe: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ideal.Tests
 {
@@ -23,7 +28,7 @@ namespace ideal.Tests
 
         // A bull inverse head and shoulders as the indicators report it: zigzag code A2111AA,
         // X ratio 60 (44..99) and A ratio 150 (101..362), plus the values the score reads.
-        private static List<SistemSonDeger> BogaTobo(object aOrani)
+        internal static List<SistemSonDeger> BogaTobo(object aOrani)
         {
             return new List<SistemSonDeger>
             {
@@ -62,16 +67,16 @@ namespace ideal.Tests
             Assert.Null(FormasyonKuralMotoru.Degerlendir(BogaTobo(100.5f)));
         }
 
-        [Fact]
-        public void KuralMotoru_AyiQmRsiUyumsuzluguPuaniDusurur()
+        // A bear quasimodo (code A1122AA, B ratio 150) with a positive RSI divergence two bars
+        // back, which counts against a bear formation.
+        internal static List<SistemSonDeger> AyiQm()
         {
-            var veriler = new List<SistemSonDeger>
+            return new List<SistemSonDeger>
             {
                 D("formasyon", "FormasyonTrendi", "AYI"),
                 D("formasyon", "Zigzag5No", "3112212"),
                 D("formasyon", "FormasyonOnayaUzaklik%", 4f),
                 D("fibonacci", "AyıD2T2(D1)Fibo-B", 150f),
-                // A positive divergence two bars back counts against a bear formation.
                 D("RSI", "RSIUyumsuzluk", "RSI-KPU"),
                 D("RSI", "RSIUyumsuzlukBarNo", 2),
                 D("ftrend", "GriNoktaFiyataUzaklik%", 12f),
@@ -81,13 +86,59 @@ namespace ideal.Tests
                 D("trendyon", "TrendYonNedir", "AYI"),
                 D("trendyon", "Cizgi", 90f)
             };
+        }
 
-            FormasyonKuralSonuc sonuc = FormasyonKuralMotoru.Degerlendir(veriler);
+        [Fact]
+        public void KuralMotoru_AyiQmRsiUyumsuzluguPuaniDusurur()
+        {
+            FormasyonKuralSonuc sonuc = FormasyonKuralMotoru.Degerlendir(AyiQm());
 
             Assert.Equal(FormasyonTipi.Qm, sonuc.Tip);
             Assert.Equal("AYI", sonuc.Yonu);
             // 5×-.4 + 45×.85 + 15×.15 + 10×.6 + 10×.65 + 2.5×.15 + 5×1 + 5×1 = 61.375 of 97.5 → 63.
             Assert.Equal(63, sonuc.IcGucPuani);
+        }
+
+        private static ListViewItem Satir(string sembol, string fark)
+        {
+            var item = new ListViewItem(sembol);
+            item.SubItems.Add(fark);
+            return item;
+        }
+
+        [Fact]
+        public void Kiyaslama_FarkSutunuSayisalSiralanir()
+        {
+            var satirlar = new[] { Satir("A", (9f).ToString("F2")), Satir("B", (12.5f).ToString("F2")), Satir("C", (-3f).ToString("F2")) };
+
+            var artan = satirlar.ToList();
+            artan.Sort((x, y) => new ListViewItemComparer(1, true).Compare(x, y));
+            Assert.Equal(new[] { "C", "A", "B" }, artan.Select(s => s.Text));
+
+            // A second click on the column turns the order round: the most lagging share first.
+            var azalan = satirlar.ToList();
+            azalan.Sort((x, y) => new ListViewItemComparer(1, false).Compare(x, y));
+            Assert.Equal(new[] { "B", "A", "C" }, azalan.Select(s => s.Text));
+        }
+    }
+
+    /// <summary>
+    /// The detail window as the menu opens it, with the Binance addresses on the replacement
+    /// server: its loading runs through the licence check (placeholder bars), the reachability
+    /// check asks the spot address.
+    /// </summary>
+    [Collection("Binance")]
+    public class DetailChartPencereTests
+    {
+        private static void Bekle(Func<bool> kosul)
+        {
+            var sure = Stopwatch.StartNew();
+            while (!kosul() && sure.ElapsedMilliseconds < 15000)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            Assert.True(kosul());
         }
 
         // Closes in straight lines between the given points; high and low one unit around them.
@@ -108,7 +159,7 @@ namespace ideal.Tests
             return gv;
         }
 
-        internal static object Alan(object nesne, string ad)
+        private static object Alan(object nesne, string ad)
         {
             return nesne.GetType().GetField(ad, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(nesne);
         }
@@ -177,13 +228,6 @@ namespace ideal.Tests
             }
         }
 
-        private static ListViewItem Satir(string sembol, string fark)
-        {
-            var item = new ListViewItem(sembol);
-            item.SubItems.Add(fark);
-            return item;
-        }
-
         [Fact]
         public void Kiyaslama_EndeksinSektorHisseleriniListeler()
         {
@@ -202,39 +246,65 @@ namespace ideal.Tests
             }
         }
 
-        [Fact]
-        public void Kiyaslama_FarkSutunuSayisalSiralanir()
+        private static void Olay(Control kontrol, string yontem)
         {
-            var satirlar = new[] { Satir("A", (9f).ToString("F2")), Satir("B", (12.5f).ToString("F2")), Satir("C", (-3f).ToString("F2")) };
-
-            var artan = satirlar.ToList();
-            artan.Sort((x, y) => new ListViewItemComparer(1, true).Compare(x, y));
-            Assert.Equal(new[] { "C", "A", "B" }, artan.Select(s => s.Text));
-
-            // A second click on the column turns the order round: the most lagging share first.
-            var azalan = satirlar.ToList();
-            azalan.Sort((x, y) => new ListViewItemComparer(1, false).Compare(x, y));
-            Assert.Equal(new[] { "B", "A", "C" }, azalan.Select(s => s.Text));
+            kontrol.GetType().GetMethod(yontem, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(kontrol, new object[] { EventArgs.Empty });
         }
-    }
 
-    /// <summary>
-    /// The detail window as the menu opens it, with the Binance addresses on the replacement
-    /// server: its loading runs through the licence check (placeholder bars), the reachability
-    /// check asks the spot address.
-    /// </summary>
-    [Collection("Binance")]
-    public class DetailChartPencereTests
-    {
-        private static void Bekle(Func<bool> kosul)
+        [Fact]
+        public void FormasyonHeatMap_KartlarSkorVeYoneGoreSuzulurKartDetayAcar()
         {
-            var sure = Stopwatch.StartNew();
-            while (!kosul() && sure.ElapsedMilliseconds < 15000)
+            // The panel reads the shared data service's values first; these are what the
+            // indicators would have stored for the market's three shares on the daily period.
+            var servis = new ideal.Services.VeriYonetimServisi(new cxSistem());
+            servis.Setir("IMKBH'EREGL", "G", DetailChartTests.BogaTobo(150f));
+            servis.Setir("IMKBH'THYAO", "G", DetailChartTests.AyiQm());
+            servis.Setir("IMKBH'ASELS", "G", DetailChartTests.BogaTobo(100.5f));
+
+            // The panel awaits its scan on the UI thread's context, as in the host's window.
+            var oncekiBaglam = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            try
             {
-                Application.DoEvents();
-                System.Threading.Thread.Sleep(10);
+                using (var form = new FormasyonHeatMapForm(new cxSistem(), servis, "IMKBH"))
+                {
+                    form.Show();
+                    var panel = (FormasyonPanel)Alan(form, "_panel");
+                    var durum = (Label)Alan(panel, "_lblDurum");
+                    Bekle(() => durum.Text == "2 kart");
+
+                    Func<List<string>> gorunen = () => ((List<FormasyonKartVeri>)Alan(panel, "_rowsModel")).Select(k => k.Sembol + " " + k.IcGucPuani).ToList();
+                    Assert.Equal(new[] { "EREGL 84", "THYAO 63" }, gorunen());
+
+                    ((Button)Alan(panel, "_btnYonAyi")).PerformClick();
+                    Assert.Equal(new[] { "THYAO 63" }, gorunen());
+
+                    ((Button)Alan(panel, "_btnYonHepsi")).PerformClick();
+                    var minSkor = (TrackBar)Alan(panel, "_trkMinSkor");
+                    minSkor.Value = 84;
+                    Olay(minSkor, "OnScroll");
+                    Assert.Equal(new[] { "EREGL 84" }, gorunen());
+
+                    // In the heat map a tile opens the detail window on its symbol and period.
+                    ((Button)Alan(panel, "_btnHeatMap")).PerformClick();
+                    var tile = ((Control)Alan(panel, "_heatMap")).Controls.Cast<Control>().First(c => c.Visible);
+                    Olay(tile, "OnClick");
+                    var detay = Application.OpenForms.OfType<DetayForm>().Single();
+                    try
+                    {
+                        Bekle(() => detay.Text.StartsWith("Sembol Detay Penceresi"));
+                        Assert.Equal("Sembol Detay Penceresi - IMKBH'EREGL (EREĞLİ DEMİR ÇELİK) [G] | Formasyon", detay.Text);
+                    }
+                    finally
+                    {
+                        detay.Close();
+                    }
+                }
             }
-            Assert.True(kosul());
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(oncekiBaglam);
+            }
         }
 
         [Fact]
@@ -244,12 +314,12 @@ namespace ideal.Tests
             {
                 form.Show();
 
-                var binance = (Button)DetailChartTests.Alan(form, "_btnSembolPozitif");
-                Bekle(() => binance.Visible && form.Text.StartsWith("Sembol Detay Penceresi") && !(bool)DetailChartTests.Alan(form, "_isRefreshing"));
+                var binance = (Button)Alan(form, "_btnSembolPozitif");
+                Bekle(() => binance.Visible && form.Text.StartsWith("Sembol Detay Penceresi") && !(bool)Alan(form, "_isRefreshing"));
                 Assert.Equal(Color.Green, binance.BackColor);
                 Assert.Equal("Sembol Detay Penceresi - IMKBH'EREGL (EREĞLİ DEMİR ÇELİK) [G]", form.Text);
 
-                ((Button)DetailChartTests.Alan(form, "btnNext")).PerformClick();
+                ((Button)Alan(form, "btnNext")).PerformClick();
                 Bekle(() => form.Text.Contains("IMKBH'THYAO"));
                 Assert.Equal("Sembol Detay Penceresi - IMKBH'THYAO (TÜRK HAVA YOLLARI) [G]", form.Text);
             }
