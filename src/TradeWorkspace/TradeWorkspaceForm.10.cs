@@ -8,7 +8,7 @@ namespace ideal.TradeWorkspace
 {
     public sealed partial class TradeWorkspaceForm : Form
     {
-        private bool TryScoreMode3TrendYonWithTolerance(
+        internal bool TryScoreMode3TrendYonWithTolerance(
             Mode3TrendYonSample target,
             Mode3TrendYonSample candidate,
             bool useCizgi,
@@ -694,6 +694,12 @@ namespace ideal.TradeWorkspace
             if (_depthPanelMode == 1 && !_depthPanelCollapsed)
             {
                 UpdateDepthIndicatorInfoAsync(false);
+            }
+            else if (_depthPanelMode == 3 && !_depthPanelCollapsed && _lastSnapshot != null)
+            {
+                // The order book is otherwise filled only by the next refresh, which never comes
+                // while live data is off.
+                UpdateDepthPanel(_txtSymbol.Text.Trim(), _lastSnapshot.Grafik);
             }
 
             SaveWorkspaceUiState();

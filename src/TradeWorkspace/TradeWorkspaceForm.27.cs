@@ -9,8 +9,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Windows.Forms;
 using ideal.Indikatorler;
-using ideal.KurumKuyu;
-using ideal.Takip;
 using Newtonsoft.Json;
 
 namespace ideal.TradeWorkspace
@@ -132,7 +130,7 @@ namespace ideal.TradeWorkspace
         /// Scan sample for one symbol. Most text fields have a nullable numeric twin ending in
         /// Value.
         /// </summary>
-        private sealed class Mode3TrendYonSample
+        internal sealed class Mode3TrendYonSample
         {
             public string Cizgi { get; set; }
             public double? CizgiValue { get; set; }
@@ -152,7 +150,7 @@ namespace ideal.TradeWorkspace
             public TradeWorkspaceSnapshot Snapshot { get; set; }
         }
 
-        private sealed class Mode3Pivot1453Sample
+        internal sealed class Mode3Pivot1453Sample
         {
             public string Durum { get; set; }
             public int? KacBarOldu { get; set; }
@@ -177,7 +175,7 @@ namespace ideal.TradeWorkspace
             public double? PivotPrimValue { get; set; }
         }
 
-        private sealed class Mode3FormasyonSample
+        internal sealed class Mode3FormasyonSample
         {
             public int Index { get; set; }
             public string FormasyonTrendi { get; set; }
@@ -207,7 +205,7 @@ namespace ideal.TradeWorkspace
             public FibonacciBilgi Fibonacci { get; set; }
         }
 
-        private sealed class Mode3TrendBlockSample
+        internal sealed class Mode3TrendBlockSample
         {
             public string Kod { get; set; }
             public string Egim { get; set; }
@@ -218,7 +216,7 @@ namespace ideal.TradeWorkspace
             public double? UzaklikValue { get; set; }
         }
 
-        private sealed class Mode3FtrendSeriesSample
+        internal sealed class Mode3FtrendSeriesSample
         {
             public string Deger { get; set; }
             public double? DegerValue { get; set; }
@@ -828,6 +826,20 @@ namespace ideal.TradeWorkspace
                     color.R + (int)((255 - color.R) * amount),
                     color.G + (int)((255 - color.G) * amount),
                     color.B + (int)((255 - color.B) * amount));
+            }
+
+            /// <summary>
+            /// Moves each channel toward 0 by the given fraction, clamped to 0–1, and keeps alpha
+            /// unchanged. For example, R=100 with 0.24 gives 100 - (int)(100 × 0.24) = 76.
+            /// </summary>
+            private static Color BlendWithBlack(Color color, float amount)
+            {
+                amount = Math.Max(0f, Math.Min(1f, amount));
+                return Color.FromArgb(
+                    color.A,
+                    color.R - (int)(color.R * amount),
+                    color.G - (int)(color.G * amount),
+                    color.B - (int)(color.B * amount));
             }
         }
     }
