@@ -692,6 +692,7 @@ namespace ideal.Forms
         }
 
         void HedefCizgileriEkle(int bar, float fiyat, bool yukari) => TrendCizgisiCiz(ohlcData, bar, fiyat, ort1, ort2, trendCizgiler, yukari);
+
         // No target lines are built when both averages are zero or missing.
         if (ort1 != 0f || ort2 != 0f)
         {

@@ -21,7 +21,7 @@ namespace ideal.Tests
 {
     public class DetailChartTests
     {
-        private static SistemSonDeger D(string sistem, string ad, object deger)
+        internal static SistemSonDeger D(string sistem, string ad, object deger)
         {
             return new SistemSonDeger { SistemAdi = sistem, DegerAdi = ad, Deger = deger };
         }
@@ -304,6 +304,42 @@ namespace ideal.Tests
             finally
             {
                 SynchronizationContext.SetSynchronizationContext(oncekiBaglam);
+            }
+        }
+
+        private static List<SistemSonDeger> PivotDegerleri(string kirilim, float oncekiGun)
+        {
+            return new List<SistemSonDeger>
+            {
+                DetailChartTests.D("pivot1453", "AraVeAnaSeviyeOncekiBarKıranlar", kirilim),
+                DetailChartTests.D("pivot1453", "AraSeviyeAltUzaklik%", 2.5f.ToString()),
+                DetailChartTests.D("pivot1453", "AraSeviyeUstUzaklik%", 4.25f.ToString()),
+                DetailChartTests.D("fiyat", "YuzdeGun", 1.5f.ToString()),
+                DetailChartTests.D("fiyat", "YuzdeGunOnceki", oncekiGun.ToString())
+            };
+        }
+
+        [Fact]
+        public void Pivot1453Paneli_AraSeviyeyiDunKiranlariListeler()
+        {
+            var servis = new ideal.Services.VeriYonetimServisi(new cxSistem());
+            servis.Setir("IMKBH'EREGL", "G", PivotDegerleri("AraSeviye Yukarı Kırdı", 2.9f));
+            // A move of more than 3% the day before, and a break downwards, are left out.
+            servis.Setir("IMKBH'THYAO", "G", PivotDegerleri("AraSeviye Yukarı Kırdı", -3.5f));
+            servis.Setir("IMKBH'ASELS", "G", PivotDegerleri("AraSeviye Aşağı Kırdı", 1f));
+
+            using (var form = new Form())
+            {
+                var panel = new ideal.Views.Dashboard.Pivot1453Panel(new cxSistem());
+                form.Controls.Add(panel);
+                form.Show();
+                panel.Yukle(servis, new List<string> { "IMKBH'EREGL", "IMKBH'THYAO", "IMKBH'ASELS" });
+
+                var alt = (Label)Alan(panel, "_lblAlt");
+                Bekle(() => alt.Text.Contains("Güncellendi"));
+                var satir = Assert.Single(((DataGridView)Alan(panel, "_grid")).Rows.Cast<DataGridViewRow>());
+                Assert.Equal(new[] { "IMKBH'EREGL", "G", 1.5f.ToString("0.00") + "%", 2.5f.ToString("0.00") + "%", 4.25f.ToString("0.00") + "%" },
+                    new[] { 0, 1, 3, 4, 5 }.Select(i => satir.Cells[i].Value.ToString()));
             }
         }
 

@@ -101,6 +101,9 @@ namespace ideal.Views.Dashboard
                     Font = new Font("Segoe UI", 8.5f, FontStyle.Bold)
                 }
             };
+            // Rows are drawn in the grid's own font; Mono does not fall back to it for a cell
+            // style without one.
+            _grid.DefaultCellStyle.Font = _grid.Font;
 
             _grid.Columns.Add("Sembol", "Sembol");
             _grid.Columns.Add("Periyot", "Periyot");
