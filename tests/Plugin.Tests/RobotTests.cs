@@ -305,7 +305,7 @@ namespace ideal.Tests
 
             using (var frm = new RobotDetayForm(bot))
             {
-                var grid = (DataGridView)typeof(RobotDetayForm).GetField("grid", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(frm);
+                var grid = Alan<DataGridView>(frm, "grid");
                 Assert.Equal(2, grid.Rows.Count);
 
                 // The open buy comes first, without a sell; the earlier buy is paired with the sell after it.
@@ -319,6 +319,22 @@ namespace ideal.Tests
                 Assert.Equal(9.916m.ToString("N4"), kapali.Cells["NetKZ"].Value);
                 Assert.Equal(9.92m.ToString("N2") + " %", kapali.Cells["NetKZYuzde"].Value);
                 Assert.Equal("Simülasyon", kapali.Cells["Mod"].Value);
+
+                // A click on the symbol opens the detail chart on it, stepping through the table's symbols.
+                frm.Show();
+                Cagir(frm, "Grid_CellClick", grid, new DataGridViewCellEventArgs(grid.Columns["Sembol"].Index, 1));
+                using (var detay = Assert.Single(frm.OwnedForms.OfType<ideal.Forms.DetayForm>()))
+                {
+                    Assert.Equal(new[] { "IMKBH'EREGL" }, Alan<List<string>>(detay, "_semboller"));
+                    var sure = DateTime.Now.AddSeconds(15);
+                    while ((!detay.Text.StartsWith("Sembol Detay Penceresi") || Alan<bool>(detay, "_isRefreshing")) && DateTime.Now < sure)
+                    {
+                        Application.DoEvents();
+                        Thread.Sleep(10);
+                    }
+                    Assert.StartsWith("Sembol Detay Penceresi - IMKBH'EREGL (", detay.Text);
+                    Assert.EndsWith("[G] | Robot: " + bot.Ad, detay.Text);
+                }
             }
         }
     }
