@@ -101,6 +101,9 @@ namespace ideal.Views.Dashboard
                     Font = new Font("Segoe UI", 8.5f, FontStyle.Bold)
                 }
             };
+            // Rows are drawn in the grid's own font; Mono does not fall back to it for a cell
+            // style without one.
+            _grid.DefaultCellStyle.Font = _grid.Font;
 
             _grid.Columns.Add("Sembol", "Sembol");
             _grid.Columns.Add("Periyot", "Periyot");
@@ -245,7 +248,7 @@ namespace ideal.Views.Dashboard
                         // dropped. For example, -3.5 is excluded and 2.9 is kept.
                         if (Math.Abs(onceki) > 3f) continue;
 
-                        var veri = _grafikServisi.GrafikVerileriniAl(_sistem, sembol, "G", 1, kapanisaGoreHesapla: false, altKirilimHesapla: true);
+                        var veri = _grafikServisi.GrafikVerileriniAl(_sistem, sembol, "G", 1);
                         decimal son = 0;
                         if (veri?.C != null && veri.C.Count > 0) son = Convert.ToDecimal(veri.C.Last());
 
