@@ -11,6 +11,17 @@ namespace ideal.Properties
             get { return defaultInstance; }
         }
 
+        public Settings()
+        {
+            // Mono writes every user-scoped value on Save, an unread one as an empty string: each
+            // value is given to itself first, so the saved file holds what the program reads.
+            SettingsSaving += (s, e) =>
+            {
+                foreach (global::System.Configuration.SettingsProperty p in Properties)
+                    this[p.Name] = this[p.Name];
+            };
+        }
+
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("True")]
         public bool Formasyon_DestekDirencAcKapa

@@ -21,18 +21,11 @@ namespace ideal.Tests
 
         public IndicatorSettingsTests()
         {
-            // Mono's settings provider writes every user-scoped value on Save, and a value not set
-            // in this run goes out blank (a string then reads back ""). Each value is set to itself
-            // first so Save writes what it is; the indicator keys are put back afterwards.
-            var s = Settings.Default;
-            foreach (SettingsProperty p in s.Properties)
+            // The indicator keys the tests change are put back afterwards.
+            foreach (SettingsProperty p in Settings.Default.Properties)
             {
-                if (!(p.Attributes[typeof(UserScopedSettingAttribute)] is UserScopedSettingAttribute))
-                    continue;
-                object deger = s[p.Name];
                 if (p.Name.StartsWith("TrendYon_") || p.Name.StartsWith("Ftrend_") || p.Name.StartsWith("Formasyon_") || p.Name.StartsWith("Pivot1453_"))
-                    _onceki[p.Name] = deger;
-                s[p.Name] = deger;
+                    _onceki[p.Name] = Settings.Default[p.Name];
             }
         }
 
