@@ -27,7 +27,7 @@ namespace ideal
         private PiyasalarControl piyasalarControl;
         private SuperTaramaControl superTaramaControl;
         private AnaSayfaControl anaSayfaForm;
-        private PiyasalarModernControl piyasalarModernControl;
+        private PiyasalarControl piyasalarModernControl;
 
         private DuyuruPanelControl duyuruPanel;
         private DuyuruServisi duyuruServisi;
@@ -77,7 +77,7 @@ namespace ideal
                 bool online = System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable();
 
              
-                var lic = await DemoLisans.CheckCachedAsync(username, online);
+                (bool IsLicensed, DateTime? DemoExpiresAt, bool, string) lic = await DemoLisans.CheckCachedAsync(username, online);
 
                 isLic = lic.IsLicensed;
                 demoExpires = lic.DemoExpiresAt;
@@ -173,13 +173,13 @@ namespace ideal
             tpSuperTarama.Controls.Add(superTaramaControl);
             tpTakipTablosu.Controls.Add(takipEdilenlerControl);
             tpDuyurular.Controls.Add(duyuruPanel);
-            duyuruServisi = new DuyuruServisi("https://portal.example", 100);
-            dashboardLinks = new EgitimlinksPanel("https://portal.example/");
+            duyuruServisi = new DuyuruServisi(Properties.Settings.Default.PortalBaseUrl, 100);
+            dashboardLinks = new EgitimlinksPanel(Properties.Settings.Default.PortalBaseUrl);
 
              dashboardLinks.SetSistem(sistem);
             tpLinkler.Controls.Add(dashboardLinks);
-            linkServisi = new LinkDuyuruServisi("https://portal.example");
-            piyasalarModernControl = new PiyasalarModernControl(_veriServisi);
+            linkServisi = new LinkDuyuruServisi(Properties.Settings.Default.PortalBaseUrl);
+            piyasalarModernControl = piyasalarControl;
             tpPiyasalarModern.Controls.Add(piyasalarModernControl);
 
             tabs.SelectedIndexChanged -= Tabs_SelectedIndexChanged;
@@ -268,7 +268,7 @@ namespace ideal
                 string username = NormalizeUser(GetCurrentUsername());
                 bool online = System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable();
 
-                var lic = await DemoLisans.CheckCachedAsync(username, online);
+                (bool IsLicensed, DateTime? DemoExpiresAt, bool, string) lic = await DemoLisans.CheckCachedAsync(username, online);
 
                 // Demo varsa ve bugüne kadar geçerliyse "aktif" say
                 if (lic.DemoExpiresAt != null && DateTime.Today <= lic.DemoExpiresAt.Value.Date)
@@ -377,7 +377,7 @@ namespace ideal
                 // Online yoksa hiçbir şeye dokunma  sadece cache kullanıyoruz zaten
                 bool online = System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable();
 
-                var lic = await DemoLisans.CheckCachedAsync(username, online);
+                (bool IsLicensed, DateTime? DemoExpiresAt, bool, string) lic = await DemoLisans.CheckCachedAsync(username, online);
 
                 // Demo bitiş tarihi güncel al
                 _demoExpiresAtStart = lic.DemoExpiresAt;

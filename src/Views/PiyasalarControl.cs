@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Reflection;
 using ideal.Forms;
-using cs;
 using ideal.CoachMark;
 using ideal.Services;
 using ideal.Models;
@@ -1173,6 +1172,20 @@ namespace ideal.Views
                 });
             });
         }
+        /// <summary>
+        /// AnaForm calls these as its markets tab is selected or left: the auto-refresh timer runs
+        /// only while the tab is shown, and only if auto refresh is switched on.
+        /// </summary>
+        public void ResumeTopCycle()
+        {
+            if (!_isClosing && chkOto.Checked) otoTimer.Start();
+        }
+
+        public void PauseTopCycle()
+        {
+            otoTimer.Stop();
+        }
+
         public void NotifyClosing()
         {
             // Setting this flag makes the background loops stop and makes SafeInvoke ignore any
