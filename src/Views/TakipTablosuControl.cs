@@ -548,7 +548,8 @@ namespace ideal.Views
                                     veriler = _grafikServisi.GrafikVerileriniAl(
                                         _sistem,
                                         sembol,
-                                        oranSembol);
+                                        oranSembol,
+                                        "G");
                                 }
                                 else
                                 {
