@@ -213,10 +213,14 @@ namespace ideal.Services
     object Sistem,
     string sembol,
     string periyot,
-    int okunacakBarSayisi,
+    int okunacakBarSayisi = 0,
     bool kompozit = false,
-    bool tarama = false)
+    bool tarama = false,
+    int? barSayisi = null, bool useCache = false, bool oranOlmasin = false, bool kapanisaGoreHesapla = false, bool altKirilimHesapla = false)
         {
+            // Dashboard callers name the count barSayisi; their other named flags change nothing in
+            // a bar read.
+            okunacakBarSayisi = barSayisi ?? okunacakBarSayisi;
             if (!IsAllowed(Sistem as cxSistem, okunacakBarSayisi, out var dummy))
                 return dummy;
 
@@ -231,7 +235,7 @@ namespace ideal.Services
                     dynamic sistemDyn = Sistem;
                     dynamic gv = sistemDyn.GrafikVerileri;
 
-                    int barSayisi = gv.Count;
+                    int gvBarSayisi = gv.Count;
 
                     dynamic hList = sistemDyn.GrafikFiyatSec("Yuksek");
                     dynamic oList = sistemDyn.GrafikFiyatSec("Acilis");
@@ -241,7 +245,7 @@ namespace ideal.Services
 
                     return new GrafikVerileri
                     {
-                        BarSayisi = barSayisi,
+                        BarSayisi = gvBarSayisi,
                         H = hList,
                         O = oList,
                         L = lList,
@@ -271,8 +275,8 @@ namespace ideal.Services
         string sembol1,
         string sembol2,
         string periyot,
-        int okunacakBarSayisi,
-        bool tarama = false)
+        int okunacakBarSayisi = 0,
+        bool tarama = false, bool useCache = false)
         {
             if (!IsAllowed(Sistem as cxSistem, okunacakBarSayisi, out var dummy))
                 return dummy;
