@@ -49,6 +49,7 @@ namespace ideal.Servers
             DataFolder = dataFolder;
             Port = port > 0 ? port : FreePort();
             BinanceRoutes.Register(this);
+            PortalRoutes.Register(this);
         }
 
         public static int FreePort()
