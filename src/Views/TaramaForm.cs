@@ -597,8 +597,8 @@ namespace ideal.Views
                                 var kaynak = sembol.Contains("'") ? sembol.Split('\'')[0] : "IMKBH";
                                 List<Models.SistemSonDeger> sonDegerListesi = null;
 
-                                // Eğer VeriYonetimServisi varsa ve IMKBH ise, DB'den al
-                                if (_veriServisi != null && kaynak == "IMKBH")
+                                // Eğer VeriYonetimServisi varsa, IMKBH ise ve para birimi Orjinal ise (cache orijinal fiyatla hesaplı), DB'den al
+                                if (_veriServisi != null && kaynak == "IMKBH" && !_oranli)
                                 {
                                     try
                                     {
@@ -847,8 +847,8 @@ namespace ideal.Views
                                 var kaynak = sembol.Contains("'") ? sembol.Split('\'')[0] : "IMKBH";
                                 List<Models.SistemSonDeger> sonDegerListesi = null;
 
-                                // Eğer VeriYonetimServisi varsa ve IMKBH ise, DB'den al
-                                if (_veriServisi != null && kaynak == "IMKBH")
+                                // Eğer VeriYonetimServisi varsa, IMKBH ise ve para birimi Orjinal ise (cache orijinal fiyatla hesaplı), DB'den al
+                                if (_veriServisi != null && kaynak == "IMKBH" && !_oranli)
                                 {
                                     try
                                     {
@@ -1054,8 +1054,8 @@ namespace ideal.Views
                                 var kaynak = sembol.Contains("'") ? sembol.Split('\'')[0] : "IMKBH";
                                 List<Models.SistemSonDeger> sonDegerListesi = null;
 
-                                // Eğer VeriYonetimServisi varsa ve IMKBH ise, DB'den al
-                                if (_veriServisi != null && kaynak == "IMKBH")
+                                // Eğer VeriYonetimServisi varsa, IMKBH ise ve para birimi Orjinal ise (cache orijinal fiyatla hesaplı), DB'den al
+                                if (_veriServisi != null && kaynak == "IMKBH" && !_oranli)
                                 {
                                     try
                                     {
@@ -1273,8 +1273,8 @@ namespace ideal.Views
                                 var kaynak = sembol.Contains("'") ? sembol.Split('\'')[0] : "IMKBH";
                                 List<Models.SistemSonDeger> sonDegerListesi = null;
 
-                                // Eğer VeriYonetimServisi varsa ve IMKBH ise, DB'den al
-                                if (_veriServisi != null && kaynak == "IMKBH")
+                                // Eğer VeriYonetimServisi varsa, IMKBH ise ve para birimi Orjinal ise (cache orijinal fiyatla hesaplı), DB'den al
+                                if (_veriServisi != null && kaynak == "IMKBH" && !_oranli)
                                 {
                                     try
                                     {
@@ -1467,8 +1467,8 @@ namespace ideal.Views
                                 var kaynak = sembol.Contains("'") ? sembol.Split('\'')[0] : "IMKBH";
                                 List<Models.SistemSonDeger> sonDegerListesi = null;
 
-                                // Eğer VeriYonetimServisi varsa ve IMKBH ise, DB'den al
-                                if (_veriServisi != null && kaynak == "IMKBH")
+                                // Eğer VeriYonetimServisi varsa, IMKBH ise ve para birimi Orjinal ise (cache orijinal fiyatla hesaplı), DB'den al
+                                if (_veriServisi != null && kaynak == "IMKBH" && !_oranli)
                                 {
                                     try
                                     {
