@@ -995,7 +995,7 @@ namespace ideal.Views
                     {
                         Sembol = x.Sembol,
                         Periyot = x.Periyot,
-                        ParaBirimi = x.ParaBirimi
+                        ParaBirimi = x.ParaBirimi ?? "Orjinal"
                     })
                     .ToList();
 

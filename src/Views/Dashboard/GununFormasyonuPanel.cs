@@ -82,7 +82,10 @@ namespace ideal.Views.Dashboard
                     BackColor = Color.FromArgb(40, 44, 52),
                     ForeColor = Color.White,
                     SelectionBackColor = Color.FromArgb(70, 70, 75),
-                    SelectionForeColor = Color.White
+                    SelectionForeColor = Color.White,
+                    // Mono paints a cell style without a font with none; .NET takes the grid's
+                    // (Segoe UI 9 from the main window).
+                    Font = new Font("Segoe UI", 9f)
                 },
                 AlternatingRowsDefaultCellStyle = new DataGridViewCellStyle() { BackColor = Color.FromArgb(45, 48, 55), ForeColor = Color.White },
                 ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle() { BackColor = Color.FromArgb(45, 48, 55), ForeColor = Color.White, Font = new Font("Segoe UI", 8.5f, FontStyle.Bold) }

@@ -89,7 +89,10 @@ namespace ideal.Views.Dashboard
                     BackColor = System.Drawing.Color.FromArgb(40, 44, 52),
                     ForeColor = System.Drawing.Color.White,
                     SelectionBackColor = System.Drawing.Color.FromArgb(70, 70, 75),
-                    SelectionForeColor = System.Drawing.Color.White
+                    SelectionForeColor = System.Drawing.Color.White,
+                    // Mono paints a cell style without a font with none; .NET takes the grid's
+                    // (Segoe UI 9 from the main window).
+                    Font = new System.Drawing.Font("Segoe UI", 9f)
                 },
                 AlternatingRowsDefaultCellStyle = new System.Windows.Forms.DataGridViewCellStyle
                 {
