@@ -275,7 +275,7 @@ namespace ideal.Services
         string sembol1,
         string sembol2,
         string periyot,
-        int okunacakBarSayisi = 0,
+        int okunacakBarSayisi,
         bool tarama = false, bool useCache = false)
         {
             if (!IsAllowed(Sistem as cxSistem, okunacakBarSayisi, out var dummy))
