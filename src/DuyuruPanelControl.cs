@@ -62,8 +62,7 @@ public class DuyuruPanelControl : UserControl
             Width = _list.ClientSize.Width - 25,
             BackColor = bugun ? Color.FromArgb(45, 45, 60) : Color.FromArgb(30, 30, 30),
             Margin = new Padding(0, 0, 0, 8),
-            Padding = new Padding(10),
-            Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right
+            Padding = new Padding(10)
         };
 
         var lblTime = new Label
