@@ -427,6 +427,7 @@ namespace ideal.Tests
                         Assert.DoesNotContain(etiketler, t => t == "2099.0.0.1");
                         Assert.Contains("Kullanılan Versiyon: " + VersiyonBilgisi.KullanilanVersiyon, etiketler);
                         Assert.Contains("Lisans: Lisansız Kullanıcı", etiketler);
+                        Assert.Contains(Hepsi(linkPaneli).OfType<Button>(), b => b.Text == "7 Gün Demo Talep Et" && b.Visible);
                     }
                     finally
                     {
@@ -437,6 +438,33 @@ namespace ideal.Tests
                 {
                     sunucu.Stop();
                     try { Directory.Delete(sunucu.DataFolder, true); } catch { }
+                }
+            });
+        }
+
+        [Fact]
+        public void VeriTamamlamaHerSemboluHostaIndirtir()
+        {
+            Arayuzde(() =>
+            {
+                var form = AnaPencereAc(KapaliAdres());
+                try
+                {
+                    var linkPaneli = Hepsi(form).OfType<EgitimlinksPanel>().Single();
+                    Label Durum() => Hepsi(linkPaneli).OfType<Label>().FirstOrDefault(l => l.Text.StartsWith("Bitti."));
+
+                    // Stand-in verisinde üç IMKBH hissesinin günlük barı var, dakikalığı yok.
+                    Hepsi(linkPaneli).OfType<Button>().Single(b => b.Text == "G").PerformClick();
+                    Bekle(() => Durum() != null);
+                    Assert.Equal("Bitti. Başarılı: 3  Hata: 0  |  Periyot: G", Durum().Text);
+
+                    Hepsi(linkPaneli).OfType<Button>().Single(b => b.Text == "1").PerformClick();
+                    Bekle(() => Durum()?.Text.EndsWith("Periyot: 1") == true);
+                    Assert.Equal("Bitti. Başarılı: 0  Hata: 3  |  Periyot: 1", Durum().Text);
+                }
+                finally
+                {
+                    form.Dispose();
                 }
             });
         }
