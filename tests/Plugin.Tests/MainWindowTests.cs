@@ -266,9 +266,9 @@ namespace ideal.Tests
                     ("formasyon", "FormasyonTrendi", trend), ("formasyon", "Zigzag5No", z5), ("formasyon", "FormasyonOnayBarSayisi", "1"),
                     ("fiyat", "Kapanis", kapanis), ("fiyat", "YuzdeGun", yuzde),
                 };
-                veri.Setir("IMKBH'AAA", "G", Degerler(Formasyon("BOĞA", "TOBO", 10m, 1m)));
-                veri.Setir("IMKBH'BBB", "G", Degerler(Formasyon("BOĞA", "TOBO", 20m, 4m)));
-                veri.Setir("IMKBH'CCC", "G", Degerler(Formasyon("AYI", "OBO", 30m, 2m)));
+                veri.Setir("IMKBH'THYAO", "G", Degerler(Formasyon("BOĞA", "TOBO", 10m, 1m)));
+                veri.Setir("IMKBH'EREGL", "G", Degerler(Formasyon("BOĞA", "TOBO", 20m, 4m)));
+                veri.Setir("IMKBH'ASELS", "G", Degerler(Formasyon("AYI", "OBO", 30m, 2m)));
                 veri.Setir("IMKBH'DDD", "G", Degerler(Formasyon("BOĞA", "FLAMA", 40m, 5m)));
 
                 using (var form = new Form { Width = 600, Height = 400 })
@@ -276,7 +276,7 @@ namespace ideal.Tests
                     var panel = new GununFormasyonuPanel(SistemCache.GetOrCreate());
                     form.Controls.Add(panel);
                     form.Show();
-                    panel.Yukle(veri, new List<string> { "IMKBH'AAA", "IMKBH'BBB", "IMKBH'CCC", "IMKBH'DDD" });
+                    panel.Yukle(veri, new List<string> { "IMKBH'THYAO", "IMKBH'EREGL", "IMKBH'ASELS", "IMKBH'DDD" });
 
                     var grid = Hepsi(panel).OfType<DataGridView>().Single();
                     var alt = Hepsi(panel).OfType<Label>().Single(l => l.Dock == DockStyle.Bottom);
@@ -284,8 +284,22 @@ namespace ideal.Tests
 
                     // İki boğada görülen TOBO günün formasyonu; satırlar gün yüzdesine göre.
                     Assert.Contains(Hepsi(panel).OfType<Label>(), l => l.Text == " (Zigzag5): TOBO ");
-                    Assert.Equal(new[] { "IMKBH'BBB 20.00", "IMKBH'AAA 10.00" },
+                    Assert.Equal(new[] { "IMKBH'EREGL 20.00", "IMKBH'THYAO 10.00" },
                         grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["Sembol"].Value + " " + ((string)r.Cells["SonFiyat"].Value).Replace(',', '.')).ToArray());
+
+                    // Sembole tıklamak detay penceresini o sembolde açar.
+                    typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.Instance | BindingFlags.NonPublic)
+                        .Invoke(grid, new object[] { new DataGridViewCellEventArgs(grid.Columns["Sembol"].Index, 0) });
+                    var detay = Application.OpenForms.OfType<ideal.Forms.DetayForm>().Single();
+                    try
+                    {
+                        Bekle(() => detay.Text.StartsWith("Sembol Detay Penceresi"));
+                        Assert.StartsWith("Sembol Detay Penceresi - IMKBH'EREGL", detay.Text);
+                    }
+                    finally
+                    {
+                        detay.Close();
+                    }
                     panel.NotifyClosing();
                 }
             });
