@@ -93,8 +93,8 @@ namespace ideal.Tests
 
             public void Calistir()
             {
-                while (_kuyruk.TryDequeue(out var is_))
-                    is_.Key(is_.Value);
+                while (_kuyruk.TryDequeue(out var kalem))
+                    kalem.Key(kalem.Value);
             }
         }
 
@@ -108,6 +108,7 @@ namespace ideal.Tests
         private static void Arayuzde(Action govde)
         {
             var onceki = SynchronizationContext.Current;
+            AnaPencereFixture.ArayuzHatalari.Clear();
             WindowsFormsSynchronizationContext.AutoInstall = false;
             SynchronizationContext.SetSynchronizationContext(new ArayuzBaglami());
             try { govde(); }
@@ -167,9 +168,9 @@ namespace ideal.Tests
             };
         }
 
-        private static string[] Tara(List<Filtre> filtreler, bool kesisim, VeriYonetimServisi veri)
+        private static string[] Tara(List<Filtre> filtreler, bool kesisim, VeriYonetimServisi veri, string oranSembol = "")
         {
-            using (var form = new TaramaForm(filtreler, kesisim, false, "", veri))
+            using (var form = new TaramaForm(filtreler, kesisim, oranSembol != "", oranSembol, veri))
             {
                 form.Show();
                 var durum = Hepsi(form).OfType<Label>().Single();
@@ -205,6 +206,24 @@ namespace ideal.Tests
 
                 // Ortak: yalnız iki filtreyi de geçen sembol, her filtreden bir satırla.
                 Assert.Equal(new[] { "Fiyat IMKBH'AAA 15 Orjinal", "Prim IMKBH'AAA 15 Orjinal" }, Tara(filtreler, true, veri));
+            });
+        }
+
+        [Fact]
+        public void DovizliTaramaOrijinalFiyatOnbelleginiOkumaz()
+        {
+            Arayuzde(() =>
+            {
+                // Önbellekte TL değerleri var; USD taraması kendi hesabını yapar (lisanssız:
+                // yer tutucu barlar, kapanış ~1).
+                var veri = new VeriYonetimServisi(SistemCache.GetOrCreate());
+                veri.Setir("IMKBH'EREGL", "G", Degerler(("fiyat", "Kapanis", 45m)));
+                var filtre = new List<Filtre> { FiltreYap("Ucuz", "fiyat_Kapanis", "0", "2", "IMKBH'EREGL") };
+
+                Assert.Empty(Tara(filtre, false, veri));
+                var satir = Assert.Single(Tara(filtre, false, veri, "FX'USDTRY"));
+                Assert.StartsWith("Ucuz IMKBH'EREGL ", satir);
+                Assert.EndsWith(" USD", satir);
             });
         }
 
