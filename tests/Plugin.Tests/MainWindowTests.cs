@@ -105,7 +105,7 @@ namespace ideal.Tests
 
         // Runs the test body under a fresh UI context, restored before the runner goes on (it
         // would otherwise wait for the windows' pending async handlers).
-        private static void Arayuzde(Action govde)
+        internal static void Arayuzde(Action govde)
         {
             var onceki = SynchronizationContext.Current;
             AnaPencereFixture.ArayuzHatalari.Clear();
@@ -120,7 +120,7 @@ namespace ideal.Tests
         }
 
         // Runs the message loop and the posted continuations until the condition holds.
-        private static void Bekle(Func<bool> kosul, int ms = 20000)
+        internal static void Bekle(Func<bool> kosul, int ms = 20000)
         {
             var sw = Stopwatch.StartNew();
             while (!kosul())
@@ -135,7 +135,7 @@ namespace ideal.Tests
             }
         }
 
-        private static IEnumerable<Control> Hepsi(Control c)
+        internal static IEnumerable<Control> Hepsi(Control c)
         {
             foreach (Control alt in c.Controls)
             {

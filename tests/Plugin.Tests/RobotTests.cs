@@ -361,7 +361,9 @@ namespace ideal.Tests
                 satir.Selected = true;
 
                 Assert.True(((Task)Cagir(ctl, "BaslatAsync")).IsCompleted);
-                Assert.Equal("Çalışıyor", satir.Cells["Durum"].Value);
+                // The grid cell may be rewritten from the file while its save is still pending, so
+                // the saved state is what is checked.
+                Assert.Equal("Çalışıyor", Bekle(() => Kayitli(ad), b => b.Aktif && b.Durum == "Çalışıyor").Durum);
                 Assert.True(Alan<Dictionary<string, Task>>(ctl, "_botTasks").ContainsKey(ad));
 
                 var calisan = Alan<Dictionary<string, Task>>(ctl, "_botTasks")[ad];
