@@ -94,7 +94,8 @@ namespace ideal
         {
             if (!File.Exists(dosya))
                 return null;
-            using (var fs = File.OpenRead(dosya))
+            // Shared for writing, as the host reads its files while the user's tools may rewrite them.
+            using (var fs = new FileStream(dosya, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             {
                 var ser = new DataContractJsonSerializer(typeof(T));
                 return (T)ser.ReadObject(fs);
