@@ -58,6 +58,15 @@ namespace ideal.Tests
             return grafik;
         }
 
+        /// <summary>Stops the data service and disposes the chart and the windows of the given type.</summary>
+        private static void Topla(formChart grafik, Type pencere)
+        {
+            VeriYonetimProvider.Stop();
+            foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.GetType() == pencere).ToList())
+                f.Dispose();
+            grafik.Dispose();
+        }
+
         private static List<Label> Etiketler(formChart grafik) =>
             grafik.Controls.OfType<Label>().Where(l => l.Tag?.ToString() == "WELROVIO_Welrovio_App").ToList();
 
@@ -186,10 +195,7 @@ namespace ideal.Tests
                 }
                 finally
                 {
-                    VeriYonetimProvider.Stop();
-                    foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.GetType() == pencere).ToList())
-                        f.Dispose();
-                    grafik.Dispose();
+                    Topla(grafik, pencere);
                 }
             });
         }
@@ -215,10 +221,7 @@ namespace ideal.Tests
                 }
                 finally
                 {
-                    VeriYonetimProvider.Stop();
-                    foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.GetType() == pencere).ToList())
-                        f.Dispose();
-                    grafik.Dispose();
+                    Topla(grafik, pencere);
                 }
             });
         }
