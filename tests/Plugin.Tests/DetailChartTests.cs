@@ -360,5 +360,22 @@ namespace ideal.Tests
                 Assert.Equal("Sembol Detay Penceresi - IMKBH'THYAO (TÜRK HAVA YOLLARI) [G]", form.Text);
             }
         }
+
+        [Fact]
+        public void DetayGrafik_MarketKutusuEmtiaSecinceIlkSembolunuAcar()
+        {
+            using (var form = new DetayForm("IMKBH", "IMKBH'EREGL", "G", "Orjinal"))
+            {
+                form.Show();
+                Bekle(() => form.Text.Contains("IMKBH'EREGL") && !(bool)Alan(form, "_isRefreshing"));
+
+                var market = (ComboBox)form.GetType().GetMethod("GetCmbMarket", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+                market.SelectedItem = "EMTİA";
+
+                var baslik = (Label)Alan(form, "_lblSembolPeriyot");
+                Bekle(() => baslik.Text.StartsWith("XAUUSD   " + 2900.82f.ToString() + "  (G)"));
+                Assert.Equal("Sembol Detay Penceresi - KIYM'XAUUSD (ALTIN ONS / ABD DOLARI) [G]", form.Text);
+            }
+        }
     }
 }
