@@ -119,7 +119,7 @@ namespace ideal.Views
 
             _btnHelpTour.Click += (s, e) => StartPiyasalarTour();
 
-            topPanel.Controls.AddRange(new Control[] { chkOto, numSaniye, cmbMarket, cmbPeriyot, _lblDurum });
+            topPanel.Controls.AddRange(new Control[] { _btnHelpTour, chkOto, numSaniye, btnGuncelle, cmbMarket, cmbPeriyot, _lblDurum });
 
             // === ANA TABLE ÜÇ STAR ALANI ===
             var layout = new TableLayoutPanel
