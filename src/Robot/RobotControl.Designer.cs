@@ -449,6 +449,7 @@ namespace ideal.Robot
             using var frm = new RobotKriterForm();
             if (frm.ShowDialog() == DialogResult.OK && frm.Sonuc != null)
             {
+                BotManager.Flush();
                 LoadBotsToGrid();
             }
         }

@@ -384,5 +384,43 @@ namespace ideal.Tests
                 BotManager.Sil(ad);
             }
         }
+
+        [Fact]
+        public void YeniBotKaydedilinceHemenGriddeGorunur()
+        {
+            var ad = "YeniBot_" + Guid.NewGuid().ToString("N");
+            // A writer loop already running (draining an earlier save) has not reached the new bot
+            // when the grid reloads.
+            var yaziciAktif = typeof(BotManager).GetField("_yaziciAktif", BindingFlags.NonPublic | BindingFlags.Static);
+            yaziciAktif.SetValue(null, true);
+
+            var ctl = new RobotControl();
+            var zamanlayici = new System.Windows.Forms.Timer { Interval = 50 };
+            zamanlayici.Tick += (s, e) =>
+            {
+                var frm = Application.OpenForms.OfType<RobotKriterForm>().FirstOrDefault();
+                if (frm == null || !frm.Visible) return;
+                zamanlayici.Stop();
+                Alan<TextBox>(frm, "txtAd").Text = ad;
+                Alan<Button>(frm, "btnKaydet").PerformClick();
+            };
+            try
+            {
+                var _ = ctl.Handle;
+                zamanlayici.Start();
+                Cagir(ctl, "YeniBotEkle");
+
+                Assert.Contains(ad, Alan<DataGridView>(ctl, "gridBots").Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells["Ad"].Value));
+            }
+            finally
+            {
+                zamanlayici.Dispose();
+                yaziciAktif.SetValue(null, false);
+                ctl.Dispose();
+                RobotControl.UI = null;
+                BotManager.Flush();
+                BotManager.Sil(ad);
+            }
+        }
     }
 }
