@@ -273,10 +273,12 @@ namespace ideal.TradeWorkspace
                 RemoveSearchBoxDismissFilter();
                 CancelMode2PerformanceRefresh();
                 CancelAndDisposeMode3ScanCancellation();
-                if (_quickSymbolPopup != null)
+                // The popup's own FormClosed handler clears the field, so it is taken first.
+                var quickSymbolPopup = _quickSymbolPopup;
+                if (quickSymbolPopup != null)
                 {
-                    _quickSymbolPopup.Close();
-                    _quickSymbolPopup.Dispose();
+                    quickSymbolPopup.Close();
+                    quickSymbolPopup.Dispose();
                     _quickSymbolPopup = null;
                 }
                 TakipServisi.TakipListesiDegisti -= HandleTakipListesiDegisti;

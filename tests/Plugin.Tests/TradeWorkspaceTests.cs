@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using ideal.GrafikAyarlar;
 using ideal.TradeWorkspace;
@@ -158,6 +159,26 @@ namespace ideal.Tests
                 Bul<CheckBox>(dialog, "Kısa Pivotları Göster").Checked = kisaPivotlar;
             }
             Assert.Equal(kisaPivotlar, TradeWorkspacePivot1453SettingsStore.Load().KisaPivotlarGoster);
+        }
+
+        [Fact]
+        public void HizliSembolAramasindanSonraPencereKapanir()
+        {
+            using (var form = YeniForm())
+            {
+                form.Show();
+                // Typing on the workspace opens the quick symbol search; Enter in its box picks the
+                // first match and hides the popup, which stays the form's until the form closes.
+                var tusBasildi = typeof(Control).GetMethod("OnKeyPress", BindingFlags.NonPublic | BindingFlags.Instance);
+                foreach (char harf in "THY")
+                    tusBasildi.Invoke(form, new object[] { new KeyPressEventArgs(harf) });
+                var kutu = Tumu(form.OwnedForms.Single()).OfType<TextBox>().Single();
+                typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(kutu, new object[] { new KeyEventArgs(Keys.Enter) });
+                Bul<Label>(form, "THYAO");
+
+                form.Close();
+                Assert.True(form.IsDisposed);
+            }
         }
 
         [Fact]
