@@ -557,8 +557,9 @@ namespace ideal.TradeWorkspace
             leftRow.Controls.Add(_depthPanelMode1Button);
             leftRow.Controls.Add(_depthPanelMode2Button);
             leftRow.Controls.Add(_depthPanelMode3Button);
-            root.Controls.Add(leftPanel, 0, 0);
+            // Added first, the toggle wins the shared cell (0,0) when the panel is collapsed.
             root.Controls.Add(_depthPanelToggleButton, 1, 0);
+            root.Controls.Add(leftPanel, 0, 0);
             return root;
         }
 

@@ -115,8 +115,9 @@ namespace ideal.TradeWorkspace
             modeHost.Controls.Add(_symbolPanelMode2Button);
             modeHost.Controls.Add(_symbolPanelMode3Button);
 
-            toolbar.Controls.Add(modeHost, 0, 0);
+            // Added first, the toggle wins the shared cell (0,0) when the panel is collapsed.
             toolbar.Controls.Add(_symbolPanelToggleButton, 1, 0);
+            toolbar.Controls.Add(modeHost, 0, 0);
 
             _symbolPanelToolbar = toolbar;
             // The mode buttons exist by now, so mode 1 can be highlighted immediately.
