@@ -552,8 +552,12 @@ namespace ideal.TradeWorkspace
             panel.RowStyles.Add(new RowStyle(SizeType.Absolute, 1));
             _depthPanelRoot = panel;
             panel.Controls.Add(BuildDepthPanelToolbar(), 0, 0);
-            panel.Controls.Add(BuildDepthContentHost(), 0, 1);
-            panel.Controls.Add(BuildMode3SimilarityHost(), 0, 1);
+            // Modes 3 and 2 share the content row: both hosts fill one panel, so the shown one
+            // takes the whole row.
+            var contentHost = new Panel { Dock = DockStyle.Fill, Margin = new Padding(0) };
+            contentHost.Controls.Add(BuildDepthContentHost());
+            contentHost.Controls.Add(BuildMode3SimilarityHost());
+            panel.Controls.Add(contentHost, 0, 1);
 
 
             _indicatorInfoList = BuildTwoColumnList("IndicatorInfoList");
