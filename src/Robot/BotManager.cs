@@ -113,13 +113,17 @@ namespace ideal.Robot
 
             Task.Run(async () =>
             {
-                while (_yazmaKuyrugu.TryDequeue(out var bot))
+                while (!_yazmaKuyrugu.IsEmpty)
                 {
                     try
                     {
                         // Each queued bot does its own full read-modify-write of the file, held
                         // under the lock.
                         await _yazmaKilidi.WaitAsync();
+                        // Taken under the lock, so Flush never finds a bot out of the queue and not
+                        // yet on disk.
+                        if (!_yazmaKuyrugu.TryDequeue(out var bot))
+                            continue;
 
                         var mevcutBotlar = Yukle();
                         // Match is by name ignoring case, so "Bot1" replaces "BOT1" rather than
@@ -157,18 +161,15 @@ namespace ideal.Robot
         }
 
         /// <summary>
-        /// Separate from the semaphore, so Flush can write the file while the background writer is
-        /// also writing.
-        /// </summary>
-        private static readonly object _flushLock = new object();
-
-        /// <summary>
         /// Drains the queue synchronously with a single read and a single write, and skips null or
         /// unnamed bots.
         /// </summary>
         public static void Flush()
         {
-            lock (_flushLock)
+            // Under the background writer's lock, so a bot the writer has already taken is on disk
+            // before the queue is read.
+            _yazmaKilidi.Wait();
+            try
             {
                 if (_yazmaKuyrugu.IsEmpty)
                     return;
@@ -200,6 +201,10 @@ namespace ideal.Robot
 
                 // robot durumu değiştiği anda kaydet
                 Kaydet(mevcutBotlar);
+            }
+            finally
+            {
+                _yazmaKilidi.Release();
             }
         }
 

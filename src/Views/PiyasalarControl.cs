@@ -104,7 +104,8 @@ namespace ideal.Views
                 ForeColor = Color.White,
                 BackColor = Color.FromArgb(0, 188, 212),
                 Width = 26,
-                Height = 22,
+                // 24 high, as the detail chart's "?": under Mono a 22-pixel button drops its text.
+                Height = 24,
                 Margin = new Padding(5)
             };
 

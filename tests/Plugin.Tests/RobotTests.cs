@@ -389,10 +389,9 @@ namespace ideal.Tests
         public void YeniBotKaydedilinceHemenGriddeGorunur()
         {
             var ad = "YeniBot_" + Guid.NewGuid().ToString("N");
-            // A writer loop already running (draining an earlier save) has not reached the new bot
-            // when the grid reloads.
-            var yaziciAktif = typeof(BotManager).GetField("_yaziciAktif", BindingFlags.NonPublic | BindingFlags.Static);
-            yaziciAktif.SetValue(null, true);
+            // Another write holds the file's lock when the bot is saved and for a moment after.
+            var kilit = (SemaphoreSlim)typeof(BotManager).GetField("_yazmaKilidi", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            kilit.Wait();
 
             var ctl = new RobotControl();
             var zamanlayici = new System.Windows.Forms.Timer { Interval = 50 };
@@ -403,6 +402,7 @@ namespace ideal.Tests
                 zamanlayici.Stop();
                 Alan<TextBox>(frm, "txtAd").Text = ad;
                 Alan<Button>(frm, "btnKaydet").PerformClick();
+                Task.Delay(300).ContinueWith(t => kilit.Release());
             };
             try
             {
@@ -415,7 +415,6 @@ namespace ideal.Tests
             finally
             {
                 zamanlayici.Dispose();
-                yaziciAktif.SetValue(null, false);
                 ctl.Dispose();
                 RobotControl.UI = null;
                 BotManager.Flush();
