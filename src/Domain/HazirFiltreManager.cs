@@ -33,9 +33,11 @@ namespace ideal.Domain
         }
         public static void Guncelle(Filtre yeni)
         {
-            var liste = GetHazirFiltreler();
+            var liste = File.Exists(DosyaYolu)
+                ? JsonConvert.DeserializeObject<List<Filtre>>(File.ReadAllText(DosyaYolu)) ?? new List<Filtre>()
+                : new List<Filtre>();
             // Ad matches case-insensitively. A match is replaced in place; otherwise the filter is
-            // appended. If the file could not be read, the save leaves only this filter.
+            // appended. If the file cannot be read or parsed, the error propagates and nothing is saved.
             int idx = liste.FindIndex(x => string.Equals(x.Ad, yeni.Ad, StringComparison.OrdinalIgnoreCase));
             if (idx >= 0)
                 liste[idx] = yeni;
