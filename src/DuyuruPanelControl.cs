@@ -34,7 +34,17 @@ public class DuyuruPanelControl : UserControl
         _list.SuspendLayout();
         try
         {
+            var old = new List<Control>();
+            foreach (Control c in _list.Controls) old.Add(c);
             _list.Controls.Clear();
+            foreach (var c in old)
+            {
+                var fonts = new List<Font>();
+                foreach (Control child in c.Controls)
+                    if (child is RichTextBox r) fonts.Add(r.Font);
+                c.Dispose();
+                foreach (var f in fonts) f.Dispose();
+            }
 
             foreach (var d in items)
                 _list.Controls.Add(CreateRow(d));
