@@ -828,7 +828,10 @@ public sealed class EgitimlinksPanel : UserControl
         _list.SuspendLayout();
         try
         {
+            var oldRows = _list.Controls.Cast<Control>().ToList();
             _list.Controls.Clear();
+            foreach (var oldRow in oldRows)
+                DisposeRow(oldRow);
 
             foreach (var it in filtered)
                 _list.Controls.Add(CreateRow(it));
@@ -953,6 +956,18 @@ public sealed class EgitimlinksPanel : UserControl
 
 		return row;
     }
+
+	private static void DisposeRow(Control row)
+	{
+		// Only the label and button own a font of their own; the link label inherits its font.
+		var fonts = row.Controls.Cast<Control>()
+			.Where(x => !(x is LinkLabel))
+			.Select(x => x.Font)
+			.ToList();
+		row.Dispose();
+		foreach (var f in fonts)
+			f.Dispose();
+	}
 
 	private int GetRowWidth()
 	{
