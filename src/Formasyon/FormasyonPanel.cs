@@ -39,6 +39,7 @@ namespace ideal.Formasyon
         private System.Windows.Forms.Timer _otoGuncelleTimer;
 
         private bool _refreshInProgress;
+        private bool _yenidenYuklemeBekliyor;
 
         private string _seciliParaBirimi = "Orjinal";
         private ComboBox _cmbParaBirimi;
@@ -278,7 +279,7 @@ namespace ideal.Formasyon
                 // The symbol list is rebuilt here because RefreshByCurrentStateAsync prefers a
                 // non-empty _lastSembolList over asking the market again.
                 _lastSembolList = GuvenliSembolListesiAl();
-                await RefreshByCurrentStateAsync();
+                await YenidenYukleAsync();
             };
 
 
@@ -313,7 +314,7 @@ namespace ideal.Formasyon
                     return;
 
                 _seciliParaBirimi = yeniPara;
-                await RefreshByCurrentStateAsync();
+                await YenidenYukleAsync();
             };
            
 
@@ -885,6 +886,17 @@ namespace ideal.Formasyon
 
        
 
+        private async Task YenidenYukleAsync()
+        {
+            if (_refreshInProgress)
+            {
+                _yenidenYuklemeBekliyor = true;
+                _refreshCts?.Cancel();
+                return;
+            }
+            await RefreshByCurrentStateAsync();
+        }
+
         private async Task RefreshByCurrentStateAsync()
         {
             if (_isClosing) return;
@@ -964,6 +976,12 @@ namespace ideal.Formasyon
                 // This runs last so that the refresh button's enabled state and the auto-refresh
                 // timer are rebuilt once _refreshInProgress is false again.
                 UpdateOtoGuncelleTimer();
+
+                if (_yenidenYuklemeBekliyor && !_isClosing)
+                {
+                    _yenidenYuklemeBekliyor = false;
+                    await RefreshByCurrentStateAsync();
+                }
             }
         }
 
