@@ -371,7 +371,7 @@ namespace ideal.Forms
                     // Bayrağı burada bırak
                     _isRefreshing = false;
                 }
-            }, token);
+            });
         }
 
 
