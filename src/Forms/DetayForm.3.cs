@@ -763,20 +763,20 @@ namespace ideal.Forms
         chart.LoadData(ohlcData, dip31, dip21, tepe31, tepe21, formasyonColor, fpivot.DipTrend, fpivot.TepeTrend, dipBarlar, tepeBarlar, rsiIsaretleri, pivotEtiketleri, onayIsaretleri, stopCizgileri, trendCizgiler);
 
         // FTrend çizgileri
-        var griCizgi = SliceFtrend(ftrend.GriCizgi, baslangicBar);
-        var fusyaCizgi = SliceFtrend(ftrend.FusyaCizgi, baslangicBar);
-        var turkuazCizgi = SliceFtrend(ftrend.TurkuazCizgi, baslangicBar);
-        var griNokta = SliceFtrend(ftrend.GriNokta, baslangicBar);
-        var fusyaNokta = SliceFtrend(ftrend.FusyaNokta, baslangicBar);
-        var turkuazNokta = SliceFtrend(ftrend.TurkuazNokta, baslangicBar);
+        var griCizgi = SliceFtrend(ftrend?.GriCizgi, baslangicBar);
+        var fusyaCizgi = SliceFtrend(ftrend?.FusyaCizgi, baslangicBar);
+        var turkuazCizgi = SliceFtrend(ftrend?.TurkuazCizgi, baslangicBar);
+        var griNokta = SliceFtrend(ftrend?.GriNokta, baslangicBar);
+        var fusyaNokta = SliceFtrend(ftrend?.FusyaNokta, baslangicBar);
+        var turkuazNokta = SliceFtrend(ftrend?.TurkuazNokta, baslangicBar);
         chart.LoadFtrendData(ohlcData, griCizgi, fusyaCizgi, turkuazCizgi, griNokta, fusyaNokta, turkuazNokta);
 
         // TrendYön verileri
-        var ccDegerleri = SliceTrendYon(trendYonDetay.cc, baslangicBar);
-        var hhDegerleri = SliceTrendYon(trendYonDetay.hh, baslangicBar);
+        var ccDegerleri = SliceTrendYon(trendYonDetay?.cc, baslangicBar);
+        var hhDegerleri = SliceTrendYon(trendYonDetay?.hh, baslangicBar);
         // Directions are capped at the number of chart bars so that each bar colour lines up with
         // a candle.
-        var yonler = SliceTrendyonnedir(trendYonDetay.trendyonnedir, baslangicBar, ohlcData.Count);
+        var yonler = SliceTrendyonnedir(trendYonDetay?.trendyonnedir, baslangicBar, ohlcData.Count);
         var hhRenkleri = BuildHHRenk(hhDegerleri);
         var ccRenkleri = BuildCCRenk(ccDegerleri, hhRenkleri);
         var barRenkleri = BuildBarRenkleri(yonler);
