@@ -451,6 +451,8 @@ namespace ideal.Forms
                 };
 
                 _semboller = GrafikServisi.GetAllHisseSembolleri(_marketKod).Select(s => $"{_marketKod}'{s}").ToList();
+                auto.Clear();
+                auto.AddRange(_semboller.Select(sym => sym.Contains("'") ? sym.Split(new[] { '\'' })[1] : sym).Distinct().ToArray());
 
                 // Switching market always starts from the first symbol of the new list.
                 _sembolIndex = 0;
