@@ -108,7 +108,13 @@ namespace ideal.GrafikAyarlar
                 TradeWorkspacePivot1453Settings.CreateDefault();
 
             // Written without raising SettingsChanged, because loading is not a user change.
-            Save(def, false);
+            try
+            {
+                Save(def, false);
+            }
+            catch
+            {
+            }
             return def;
         }
 
