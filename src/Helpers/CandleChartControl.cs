@@ -114,10 +114,9 @@ namespace ideal.Helpers
 
             int chartWidth = ClientSize.Width - _scaleWidth;
             // Same width formula as OnPaint. For example, a 650 px client with a 50 px scale and
-            // 100 bars gives 600 / 100 = 6 px per bar. With 300 bars, 600 / 300 = 2 is raised to
-            // 3, so the candles run wider than the chart area and bars past index 200 fall outside
-            // it.
-            int candleWidth = Math.Max(3, chartWidth / _ohlcData.Count);
+            // 100 bars gives 600 / 100 = 6 px per bar. With 300 bars, 600 / 300 gives 2 px per
+            // bar, so the candles still fit the chart area. The width never drops below 1 px.
+            int candleWidth = Math.Max(1, chartWidth / _ohlcData.Count);
 
             // Integer division puts a click anywhere inside a bar's slot on that bar. With 6 px
             // slots, x = 130 gives bar 21.
@@ -597,7 +596,7 @@ namespace ideal.Helpers
 
             int chartWidth = width - _scaleWidth;
             // Must match the hit-test formula in the click handler.
-            int candleWidth = Math.Max(3, chartWidth / _ohlcData.Count);
+            int candleWidth = Math.Max(1, chartWidth / _ohlcData.Count);
 
             if (ActiveMode == ChartViewMode.TrendYon || ActiveMode == ChartViewMode.Formasyon)
             {
