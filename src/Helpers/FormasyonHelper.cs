@@ -369,8 +369,8 @@ namespace ideal.Helpers
             return result;
         }
         /// <summary>
-        /// Per-bar version of the distance; pivots are cut to each bar, but the bull/bear side
-        /// comes from the full pivot lists.
+        /// Per-bar version of the distance; pivots and the bull/bear side are both cut to each
+        /// bar.
         /// </summary>
         public static List<float> HesaplaFormasyonOnayaUzaklik2(FpivotVerileri d, GrafikVerileri gv, int N, int nbar)
         {
@@ -400,9 +400,8 @@ namespace ideal.Helpers
 
                 if (tepeler.Count < 1 || dipler.Count < 1) continue;
 
-                // This uses the full lists, not tepeler/dipler, so every bar shares the side of
-                // the latest pivot.
-                var ayiboga = FormasyonVeTrendler.GetAyiBoga(d.TepeBarlar, d.DipBarlar);
+                // This uses the cut lists, so each bar takes the side of its own latest pivot.
+                var ayiboga = FormasyonVeTrendler.GetAyiBoga(tepeler, dipler);
                 float sonKapanis = gv.C[bar];
 
                 if (ayiboga == "BOĞA")
