@@ -174,8 +174,15 @@ namespace ideal.Helpers
 
         private void YukleVeCiz()
         {
-            // Rows are cleared but not disposed here.
+            // Old rows are disposed together with their label fonts before new ones are drawn.
+            var eskiSatirlar = _panelAna.Controls.Cast<Control>().ToList();
             _panelAna.Controls.Clear();
+            foreach (var satir in eskiSatirlar)
+            {
+                var fontlar = satir.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).OfType<Label>().Select(l => l.Font).ToList();
+                satir.Dispose();
+                foreach (var f in fontlar) f.Dispose();
+            }
 
             foreach (var p in _periyotlar)
             {
