@@ -170,11 +170,11 @@ namespace ideal.Indikatorler
                 // bar. This can be 269 when the synthetic entry was used.
                 if (durum == "BOĞA" && d.PozitifKrosBar.Count > 0)
                 {
-                    kacBarOldu = n - d.PozitifKrosBar[d.PozitifKrosBar.Count - 1];
+                    kacBarOldu = n - d.PozitifKrosBar.LastOrDefault(b => b <= n);
                 }
                 else if (durum == "AYI" && d.NegatifKrosBar.Count > 0)
                 {
-                    kacBarOldu = n - d.NegatifKrosBar[d.NegatifKrosBar.Count - 1];
+                    kacBarOldu = n - d.NegatifKrosBar.LastOrDefault(b => b <= n);
                 }
                 else if (durum == "Geçici BOĞA")
                 {
@@ -209,13 +209,13 @@ namespace ideal.Indikatorler
                 // Seviye1 fiyatı
                 float seviye1Fiyat = 0;
                 if (durum == "BOĞA")
-                    seviye1Fiyat = d.PozitifKrosFiyat.Count > 0 ? d.PozitifKrosFiyat[d.PozitifKrosFiyat.Count - 1] : 0;
+                    seviye1Fiyat = KrosFiyati(d.PozitifKrosBar, d.PozitifKrosFiyat, n);
                 else if (durum == "Geçici BOĞA")
-                    seviye1Fiyat = d.NegatifKrosFiyat.Count > 0 ? d.Mov360[d.Mov360.Count - 1] : 0;
+                    seviye1Fiyat = d.NegatifKrosFiyat.Count > 0 ? d.Mov360[n] : 0;
                 else if (durum == "AYI")
-                    seviye1Fiyat = d.NegatifKrosFiyat.Count > 0 ? d.NegatifKrosFiyat[d.NegatifKrosFiyat.Count - 1] : 0;
+                    seviye1Fiyat = KrosFiyati(d.NegatifKrosBar, d.NegatifKrosFiyat, n);
                 else if (durum == "Geçici AYI")
-                    seviye1Fiyat = d.PozitifKrosFiyat.Count > 0 ? d.Mov360[d.Mov360.Count - 1] : 0;
+                    seviye1Fiyat = d.PozitifKrosFiyat.Count > 0 ? d.Mov360[n] : 0;
                 else
                     seviye1Fiyat = 0;
 
@@ -338,7 +338,11 @@ namespace ideal.Indikatorler
                         float a2 = lowerTarget + (aralik * 0.50f);
                         float a3 = lowerTarget + (aralik * 0.75f);
 
-                        if (araSeviyeler == "1.AraSeviye")
+                        if (araSeviyeler == "0.AraSeviye")
+                        {
+                            if (oncekiFiyat >= a1 && fiyat < a1) pivotBreak = "1.AraSeviye Aşağı Kırdı";
+                        }
+                        else if (araSeviyeler == "1.AraSeviye")
                         {
                             if (oncekiFiyat <= a1 && fiyat > a1) pivotBreak = "1.AraSeviye Yukarı Kırdı";
                             else if (oncekiFiyat >= a2 && fiyat < a2) pivotBreak = "2.AraSeviye Aşağı Kırdı";
@@ -413,7 +417,11 @@ namespace ideal.Indikatorler
                         float a2 = lowerTarget + (aralik * 0.50f);
                         float a3 = lowerTarget + (aralik * 0.75f);
 
-                        if (araSeviyeler == "1.AraSeviye")
+                        if (araSeviyeler == "0.AraSeviye")
+                        {
+                            if (oncekiOncekiFiyat >= a1 && oncekiFiyat < a1) onceki1Pivot = "1.AraSeviye Aşağı Kırdı";
+                        }
+                        else if (araSeviyeler == "1.AraSeviye")
                         {
                             if (oncekiOncekiFiyat <= a1 && oncekiFiyat > a1) onceki1Pivot = "1.AraSeviye Yukarı Kırdı";
                             else if (oncekiOncekiFiyat >= a2 && oncekiFiyat < a2) onceki1Pivot = "2.AraSeviye Aşağı Kırdı";
@@ -460,15 +468,15 @@ namespace ideal.Indikatorler
                 float pivotPrim = 0;
                 if (durum == "BOĞA" && d.PozitifKrosBar.Count > 0)
                 {
-                    int sonPozitifBar = d.PozitifKrosBar.Last();
+                    int sonPozitifBar = d.PozitifKrosBar.LastOrDefault(b => b <= n);
                     float krosFiyat = d.C[sonPozitifBar];
                     
                     // Kros bar'ından yani barından sonraki en yüksek
-                    if (sonPozitifBar < d.BarSayisi - 1)
+                    if (sonPozitifBar < n)
                     {
-                        // The search window always runs to the final bar in the list, not to n, so
-                        // with barOffset > 0 it includes later bars.
-                        float enYuksek = d.H.Skip(sonPozitifBar + 1).Take(d.BarSayisi - sonPozitifBar - 1).Max();
+                        // The search window runs from the bar after the crossover up to bar n, so
+                        // later bars are not included.
+                        float enYuksek = d.H.Skip(sonPozitifBar + 1).Take(n - sonPozitifBar).Max();
                         pivotPrim = (enYuksek - krosFiyat) / krosFiyat * 100f;
                     }
                 }
@@ -476,7 +484,7 @@ namespace ideal.Indikatorler
                 {
                     // LastOrDefault returns 0 when no bar qualifies. The "> 0" test below then
                     // skips the calculation, which also excludes bar 0 itself.
-                    int lastPositifIdx = Enumerable.Range(0, d.BarSayisi)
+                    int lastPositifIdx = Enumerable.Range(0, n + 1)
                         .Where(i => d.C[i] > d.Mov360[i])
                         .LastOrDefault();
                         
@@ -485,32 +493,32 @@ namespace ideal.Indikatorler
                         float crossFiyat = d.C[lastPositifIdx];
                         // DefaultIfEmpty makes the result 0 when the qualifying bar is the last
                         // one.
-                        float enYuksek = d.H.Skip(lastPositifIdx + 1).Take(d.BarSayisi - lastPositifIdx - 1).DefaultIfEmpty(crossFiyat).Max();
+                        float enYuksek = d.H.Skip(lastPositifIdx + 1).Take(n - lastPositifIdx).DefaultIfEmpty(crossFiyat).Max();
                         pivotPrim = (enYuksek - crossFiyat) / crossFiyat * 100f;
                     }
                 }
                 else if (durum == "AYI" && d.NegatifKrosBar.Count > 0)
                 {
-                    int sonNegatifBar = d.NegatifKrosBar.Last();
+                    int sonNegatifBar = d.NegatifKrosBar.LastOrDefault(b => b <= n);
                     float krosFiyat = d.C[sonNegatifBar];
                     
                     // Kros bar'ından yani barından sonraki en düşük
-                    if (sonNegatifBar < d.BarSayisi - 1)
+                    if (sonNegatifBar < n)
                     {
-                        float enDusuk = d.L.Skip(sonNegatifBar + 1).Take(d.BarSayisi - sonNegatifBar - 1).Min();
+                        float enDusuk = d.L.Skip(sonNegatifBar + 1).Take(n - sonNegatifBar).Min();
                         pivotPrim = (krosFiyat - enDusuk) / krosFiyat * 100f;
                     }
                 }
                 else if (durum == "Geçici AYI" && d.PozitifKrosBar.Count > 0)
                 {
-                    int lastNegatifIdx = Enumerable.Range(0, d.BarSayisi)
+                    int lastNegatifIdx = Enumerable.Range(0, n + 1)
                         .Where(i => d.C[i] < d.Mov360[i])
                         .LastOrDefault();
                         
                     if (lastNegatifIdx > 0 && lastNegatifIdx < d.BarSayisi)
                     {
                         float crossFiyat = d.C[lastNegatifIdx];
-                        float enDusuk = d.L.Skip(lastNegatifIdx + 1).Take(d.BarSayisi - lastNegatifIdx - 1).DefaultIfEmpty(crossFiyat).Min();
+                        float enDusuk = d.L.Skip(lastNegatifIdx + 1).Take(n - lastNegatifIdx).DefaultIfEmpty(crossFiyat).Min();
                         pivotPrim = (crossFiyat - enDusuk) / crossFiyat * 100f;
                     }
                 }
@@ -545,16 +553,26 @@ namespace ideal.Indikatorler
         /// price exactly on a multiple is placed in the lower band here, but in the upper band by
         /// GetHangiSeviyeDetay.
         /// </summary>
+        /// <summary>
+        /// Price of the last crossover at or before bar n (the bar and price lists run in
+        /// parallel), or 0 when there is none.
+        /// </summary>
+        private static float KrosFiyati(List<int> barlar, List<float> fiyatlar, int n)
+        {
+            int i = barlar.FindLastIndex(b => b <= n);
+            return i >= 0 ? fiyatlar[i] : 0;
+        }
+
         private static string GetHangiSeviye(Pivot1453Verileri d, int n, float fiyat, string durum)
         {
             float seviye1 = durum == "BOĞA" ?
-                (d.PozitifKrosFiyat.Count > 0 ? d.PozitifKrosFiyat.Last() : 0) :
+                KrosFiyati(d.PozitifKrosBar, d.PozitifKrosFiyat, n) :
                 durum == "Geçici BOĞA" ?
-                (d.NegatifKrosFiyat.Count > 0 ? d.Mov360.Last() : 0) :
+                (d.NegatifKrosFiyat.Count > 0 ? d.Mov360[n] : 0) :
                 durum == "AYI" ?
-                (d.NegatifKrosFiyat.Count > 0 ? d.NegatifKrosFiyat.Last() : 0) :
+                KrosFiyati(d.NegatifKrosBar, d.NegatifKrosFiyat, n) :
                 durum == "Geçici AYI" ?
-                (d.PozitifKrosFiyat.Count > 0 ? d.Mov360.Last() : 0) : 0;
+                (d.PozitifKrosFiyat.Count > 0 ? d.Mov360[n] : 0) : 0;
 
             // BOĞA: seviye1'den yukarıya
             if (durum == "BOĞA" || durum == "Geçici BOĞA")
@@ -614,13 +632,13 @@ namespace ideal.Indikatorler
         private static (string Name, float LowerTarget, float UpperTarget) GetHangiSeviyeDetay(Pivot1453Verileri d, int n, float fiyat, string durum)
         {
             float seviye1 = durum == "BOĞA" ?
-                (d.PozitifKrosFiyat.Count > 0 ? d.PozitifKrosFiyat.Last() : 0) :
+                KrosFiyati(d.PozitifKrosBar, d.PozitifKrosFiyat, n) :
                 durum == "Geçici BOĞA" ?
-                (d.NegatifKrosFiyat.Count > 0 ? d.Mov360.Last() : 0) :
+                (d.NegatifKrosFiyat.Count > 0 ? d.Mov360[n] : 0) :
                 durum == "AYI" ?
-                (d.NegatifKrosFiyat.Count > 0 ? d.NegatifKrosFiyat.Last() : 0) :
+                KrosFiyati(d.NegatifKrosBar, d.NegatifKrosFiyat, n) :
                 durum == "Geçici AYI" ?
-                (d.PozitifKrosFiyat.Count > 0 ? d.Mov360.Last() : 0) : 0;
+                (d.PozitifKrosFiyat.Count > 0 ? d.Mov360[n] : 0) : 0;
 
             // Otomatik olarak çok üst seviyelere kadar destekleyen Multipliers
             float[] list = new[] { 1f, 1.5f, 2f, 3f, 4.5f, 10f, 20f, 30f, 45f, 100f, 200f, 300f, 450f, 1000f, 2000f, 3000f, 4500f, 10000f };
