@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace ideal.Indikatorler
 {
@@ -43,7 +44,7 @@ namespace ideal.Indikatorler
         {
             // Fields are joined with commas and no escaping, in a fixed order that readers of the
             // line depend on.
-            return hh[i].ToString("#.##") + "," + cc[i].ToString("#.##") + "," + trendyonnedirnumber[i].ToString() + "," + sayac[i].ToString() + "," + Buy[i].ToString("#.##") + "," + Sell[i].ToString("#.##");
+            return hh[i].ToString("#.##", CultureInfo.InvariantCulture) + "," + cc[i].ToString("#.##", CultureInfo.InvariantCulture) + "," + trendyonnedirnumber[i].ToString(CultureInfo.InvariantCulture) + "," + sayac[i].ToString(CultureInfo.InvariantCulture) + "," + Buy[i].ToString("#.##", CultureInfo.InvariantCulture) + "," + Sell[i].ToString("#.##", CultureInfo.InvariantCulture);
         }
 
     }
