@@ -57,6 +57,7 @@ namespace ideal.Robot
             tl.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
             tl.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
             Controls.Add(tl);
+            tl.BringToFront();
 
             // 1. satır: kutu başlıkları
             tl.Controls.Add(new Label
