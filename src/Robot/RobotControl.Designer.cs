@@ -385,6 +385,7 @@ namespace ideal.Robot
                 }
             }
 
+            if (_botTasks.ContainsKey(bot.Ad)) { MessageBox.Show("Zaten çalışıyor."); return; }
             if (bot.GercekMod && !cxPortfolio.CheckLogin(bot.HesapAdi)) { MessageBox.Show("Portföy açık değil."); return; }
 
             RobotLogServisi.YeniLogEklendi -= LogEkle;
@@ -864,6 +865,12 @@ namespace ideal.Robot
         {
             if (gridBots.SelectedRows.Count == 0) return;
             var ad = gridBots.SelectedRows[0].Cells["Ad"].Value?.ToString();
+            if (ad != null && _botTasks.ContainsKey(ad))
+            {
+                MessageBox.Show("Bu bot şu anda çalışıyor.\nLütfen önce durdurun, sonra silin.",
+                    "Aktif Bot", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
             if (MessageBox.Show($"“{ad}” botu silinsin mi?", "Onay",
                 MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
             {
