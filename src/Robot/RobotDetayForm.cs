@@ -374,6 +374,7 @@ namespace ideal.Robot
             GuncelleIslemTablosu();
             PopulateAyCombo();
             pnlGrafik.Invalidate(); // grafik paint anında grafikCache kullanacak
+            HandleCreated += (s, e) => UpdateSolOzet();
             Task.Run(HazirlaGrafikCache);
             UpdateSolOzet();
 
