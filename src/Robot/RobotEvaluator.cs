@@ -15,12 +15,12 @@ namespace ideal.Robot
             if (string.IsNullOrWhiteSpace(text))
                 return false;
             var t = text.Trim();
-            if (decimal.TryParse(t, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out value))
+            if (decimal.TryParse(t, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out value))
                 return true;
             // Retries with dots turned into commas under the current culture, then with commas
             // turned into dots under the invariant culture, so "12.5" and "12,5" both parse
             // whatever the machine's locale.
-            if (decimal.TryParse(t.Replace('.', ','), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out value))
+            if (decimal.TryParse(t.Replace('.', ','), System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out value))
                 return true;
             if (decimal.TryParse(t.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out value))
                 return true;
@@ -31,7 +31,8 @@ namespace ideal.Robot
                 return true;
             }
 
-            return false;
+            // Last, the current culture with group separators, e.g. "1.234,56" under tr-TR.
+            return decimal.TryParse(t, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out value);
         }
 
         public static bool UyarMiFiltreBazli(TradeBot bot, string sembol, List<Filtre> filtreler, List<SistemSonDeger> degerler, bool andMode, bool satisModu)
