@@ -37,6 +37,7 @@ namespace ideal.Robot
 
         private List<string> seciliMarketler = new List<string>();
         private List<string> seciliSemboller = new List<string>();
+        private int sembolYukleme;
         // ===============================================================
         // 🎸 Yapıcı metot (constructor) - Yeni bot için
         // ===============================================================
@@ -324,11 +325,12 @@ namespace ideal.Robot
 
         private async Task LoadSemboller()
         {
+            var yukleme = ++sembolYukleme;
             var yeniSemboller = new List<string>();
 
             // Symbols are fetched off the UI thread. clbSemboller is filled only after the await,
-            // back on the calling thread. The list is rebuilt from scratch on each call, so
-            // earlier checks are lost.
+            // back on the calling thread. The list is rebuilt on each call, and symbols that stay
+            // listed keep their checks.
             await Task.Run(() =>
             {
                 foreach (var market in seciliMarketler)
@@ -343,14 +345,20 @@ namespace ideal.Robot
                 }
             });
 
+            // A load replaced by a newer one leaves the list to the newer one.
+            if (yukleme != sembolYukleme) return;
+
             // Benzersiz semboller
             yeniSemboller = yeniSemboller.Distinct().OrderBy(x => x).ToList();
+
+            var isaretli = clbSemboller.CheckedItems.Cast<string>().Concat(seciliSemboller).ToList();
+            seciliSemboller = new List<string>();
 
             // Semboller CheckedListBox'ını güncelle
             clbSemboller.Items.Clear();
             foreach (var sembol in yeniSemboller)
             {
-                clbSemboller.Items.Add(sembol);
+                clbSemboller.Items.Add(sembol, isaretli.Contains(sembol));
             }
         }
 
@@ -464,6 +472,13 @@ namespace ideal.Robot
             // In a DropDownList, setting Text selects the matching item. This fires
             // SelectedIndexChanged, which refills the account numbers and selects the first one.
             cmbHesap.Text = bot.HesapAdi;
+            // The saved account number is then selected among the refilled numbers; one that is
+            // no longer listed leaves the first number selected.
+            if (!string.IsNullOrWhiteSpace(bot.HesapNo))
+            {
+                int noIdx = cmbHesapNo.FindStringExact(bot.HesapNo);
+                if (noIdx >= 0) cmbHesapNo.SelectedIndex = noIdx;
+            }
             // A saved budget of zero or less keeps the default 10000. A value above 100000000
             // throws.
             if (bot.BaslangicSermaye > 0)
@@ -497,7 +512,6 @@ namespace ideal.Robot
             {
                 // 🟡 Sembolleri yükle
                 seciliMarketler = marketler;
-                await LoadSemboller();
 
                 // 🟡 Kayıtlı sembolleri işaretle
                 if (bot.Semboller != null)
@@ -505,20 +519,13 @@ namespace ideal.Robot
                     // This strips the market prefix from saved entries so they match the plain
                     // symbols in the list. Entries without an apostrophe are kept as they are.
                     // Distinct collapses the same symbol saved under several markets.
+                    // The latest symbol load checks them once the list is filled.
                     seciliSemboller = bot.Semboller
                         .Select(x => x.Contains("'") ? x.Split('\'')[1] : x)
                         .Distinct()
                         .ToList();
-
-                    foreach (var sembol in seciliSemboller)
-                    {
-                        var index = clbSemboller.Items.IndexOf(sembol);
-                        if (index >= 0)
-                        {
-                            clbSemboller.SetItemChecked(index, true);
-                        }
-                    }
                 }
+                await LoadSemboller();
 
                 // 🟡 UI'nin tamamen yüklenmesi için bekle
                 await Task.Delay(200);
