@@ -37,6 +37,7 @@ namespace ideal.Robot
             public string SonDurum { get; set; } = "";
             public string HesapAdi { get; set; } // hangi portföy
             public string HesapNo { get; set; }  // portföyün AccountNo’su
+            public HashSet<string> OncekiEmirNolar { get; set; } // gönderim anında listede olan emirler
 
         }
 
@@ -53,6 +54,11 @@ namespace ideal.Robot
         private static readonly List<GonderilenEmir> _bekleyenEmirler = new List<GonderilenEmir>();
 
         private static bool _emirIzleyiciBasladi = false;
+
+        /// <summary>
+        /// While set, IslemYap uses LotMiktar as is, even in money mode.
+        /// </summary>
+        [ThreadStatic] private static bool _lotSabit;
 
         /// <summary>
         /// Commission is 0.04% of the trade value. Example: 10000 traded gives 4.
@@ -214,7 +220,9 @@ namespace ideal.Robot
                                             // position gets sold.
                                             var eski = bot.LotMiktar;
                                             bot.LotMiktar = aciklot;
+                                            _lotSabit = true;
                                             IslemYap(bot, sembol, "SAT", null); // Filtresiz SAT
+                                            _lotSabit = false;
                                             bot.LotMiktar = eski;
                                             continue;
                                         }
@@ -393,7 +401,9 @@ namespace ideal.Robot
                                         // The same temporary swap sells exactly the lots left
                                         // after partial sales, without filters.
                                         var eski = bot.LotMiktar; bot.LotMiktar = kalan;
+                                        _lotSabit = true;
                                         IslemYap(bot, sembol, "SAT", null);
+                                        _lotSabit = false;
                                         bot.LotMiktar = eski;
                                         continue;
                                     }
@@ -513,9 +523,10 @@ namespace ideal.Robot
 
                 // Lot hesabı: Para Modu
                 lot = bot.LotMiktar;
-                if (bot.ParaModu)
+                if (bot.ParaModu && !_lotSabit)
                 {
-                    // In money mode the lot count is the amount divided by the price, cut down to
+                    // In money mode, unless a fixed lot count is set for this call, the lot count
+                    // is the amount divided by the price, cut down to
                     // a whole number. Example: 1000 / 12.34 gives 81. A result under 1 stops the
                     // order.
                     lot = (int)(bot.ParaMiktar / fiyat);
@@ -606,6 +617,10 @@ namespace ideal.Robot
                             HesapAdi = bot.HesapAdi,
                             HesapNo = accNo,
                             Durum = "SENT",
+                            OncekiEmirNolar = new HashSet<string>(cxPortfolio.PortfoyDictionary
+                                .Where(x => x.Value.ImkbOrderList != null)
+                                .SelectMany(x => x.Value.ImkbOrderList)
+                                .Select(o => o.OrderNo)),
                         });
                         RobotLogServisi.Ekle(new BotLogKaydi { BotAdi = bot.Ad, Sembol = sembol, Yon = yon, Durum = $"[ORDER-ADD] {_bekleyenEmirler.Count} adet bekleyen var → Son eklenen {sembol}", Zaman = DateTime.Now });
                     }
@@ -771,7 +786,8 @@ namespace ideal.Robot
        .Where(o =>
            o.Symbol.Equals(sade, StringComparison.OrdinalIgnoreCase)
            && SymbolUtil.SameSide(o.BuySell, emir.Direction)    // ✅ hem “Alış/Satış” hem “AL/SAT” taraflarına uyar
-           && o.AccountName == botAccNamePrefix)
+           && o.AccountName == botAccNamePrefix
+           && !emir.OncekiEmirNolar.Contains(o.OrderNo))
        .OrderByDescending(o => o.OrderDate)
        .FirstOrDefault();
 
@@ -781,9 +797,11 @@ namespace ideal.Robot
                                     if (string.IsNullOrEmpty(emir.OrderNo))
                                     {
                                         // Before an OrderNo is known, the newest broker order with
-                                        // the same symbol, side and account is taken as this
-                                        // order's match. GonderimZamani is then reset so the waits
-                                        // below count from the match.
+                                        // the same symbol, side and account that was not listed
+                                        // when this order was sent is taken as its match. An order
+                                        // still unmatched after 10 seconds is dropped once every
+                                        // portfolio has been looked at. GonderimZamani is then reset
+                                        // so the waits below count from the match.
                                         if (gercek == null) continue;
                                         emir.OrderNo = gercek.OrderNo;
                                         emir.GonderimZamani = DateTime.Now;
@@ -817,10 +835,12 @@ namespace ideal.Robot
                                     {
                                         var gecen = (DateTime.Now - emir.GonderimZamani).TotalSeconds;
 
-                                        // A matched order that stays missing from the broker list
-                                        // for more than 10 seconds is dropped and treated as
+                                        // A matched order that stays missing from every portfolio's
+                                        // broker list for more than 10 seconds is dropped and treated as
                                         // cancelled. Under 10 seconds it is left alone.
-                                        if (gecen > 10)
+                                        if (gecen > 10 && !cxPortfolio.PortfoyDictionary.Any(x =>
+                                                x.Value.ImkbOrderList != null
+                                                && x.Value.ImkbOrderList.Any(o => o.OrderNo == emir.OrderNo)))
                                         {
                                             lock (_bekleyenEmirler)
                                                 _bekleyenEmirler.Remove(emir);
@@ -1245,6 +1265,9 @@ namespace ideal.Robot
                                 catch { }
                             }
                         }
+
+                        lock (_bekleyenEmirler)
+                            _bekleyenEmirler.RemoveAll(e => string.IsNullOrEmpty(e.OrderNo) && (DateTime.Now - e.GonderimZamani).TotalSeconds > 10);
                     }
                     catch { }
 
