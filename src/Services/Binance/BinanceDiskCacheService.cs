@@ -135,7 +135,7 @@ namespace ideal.Services.Binance
 
             var path = BuildPath(sembol, periyot);
             // An existing file is never overwritten, so stored bars survive.
-            if (File.Exists(path))
+            if (File.Exists(ResolveExistingPath(sembol, periyot)))
                 return;
 
             try
@@ -457,11 +457,12 @@ namespace ideal.Services.Binance
 
         private static void TrimToLastBars(GrafikVerileri gv, int maxBars)
         {
-            // Nothing is trimmed when the series is within the limit. Only BarSayisi is refreshed.
+            // Nothing is trimmed when the series is within the limit. The bars are still put in
+            // time order and BarSayisi is refreshed.
             if (gv == null || gv.C.Count <= maxBars)
             {
                 if (gv != null)
-                    gv.BarSayisi = gv.C.Count;
+                    Reorder(gv, Enumerable.Range(0, gv.T.Count).OrderBy(i => gv.T[i]).ToList());
                 return;
             }
 
