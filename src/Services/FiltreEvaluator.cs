@@ -17,12 +17,13 @@ namespace ideal.Services
 
             string t = text.Trim();
 
-            // Parse order: current culture first, then with dots turned into commas, then
-            // invariant with commas turned into dots, and finally as a double. So "1.5" and "1,5"
-            // both give 1.5 whatever the culture is.
-            if (decimal.TryParse(t, NumberStyles.Any, CultureInfo.CurrentCulture, out value))
+            // Parse order: current culture first, then with dots turned into commas, both without
+            // group separators, then invariant with commas turned into dots, then as a double,
+            // and finally the current culture with group separators ("1.234,56" under tr-TR). So
+            // "1.5" and "1,5" both give 1.5 whatever the culture is.
+            if (decimal.TryParse(t, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value))
                 return true;
-            if (decimal.TryParse(t.Replace('.', ','), NumberStyles.Any, CultureInfo.CurrentCulture, out value))
+            if (decimal.TryParse(t.Replace('.', ','), NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value))
                 return true;
             if (decimal.TryParse(t.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out value))
                 return true;
@@ -32,7 +33,7 @@ namespace ideal.Services
                 return true;
             }
 
-            return false;
+            return decimal.TryParse(t, NumberStyles.Any, CultureInfo.CurrentCulture, out value);
         }
 
         /// <summary>
@@ -49,7 +50,7 @@ namespace ideal.Services
             if (kosullar.ContainsKey("formasyon_Zigzag5No"))
             {
                 var fs = kosullar["formasyon_Zigzag5No"].degerAlt.Split(',').Select(x => x.Trim().ToUpperInvariant()).Where(x => !string.IsNullOrEmpty(x)).ToList();
-                var mevcut = degerler.FirstOrDefault(x => x.SistemAdi.Equals("formasyon", StringComparison.OrdinalIgnoreCase) && x.DegerAdi.Equals("Zigzag5No", StringComparison.OrdinalIgnoreCase))?.Deger?.ToString()?.ToUpperInvariant() ?? "";
+                var mevcut = degerler.FirstOrDefault(x => string.Equals(x.SistemAdi, "formasyon", StringComparison.OrdinalIgnoreCase) && string.Equals(x.DegerAdi, "Zigzag5No", StringComparison.OrdinalIgnoreCase))?.Deger?.ToString()?.ToUpperInvariant() ?? "";
 
                 // Substring match, not equality: a selected code passes when it appears anywhere
                 // inside the current value. An empty selection list never matches, so this check
@@ -125,7 +126,7 @@ namespace ideal.Services
                 if (string.Equals(mapKey, "FORMASYON_ZIGZAG5NO", StringComparison.OrdinalIgnoreCase))
                 {
                     var vals = degerAlt.Split(',').Select(x => x.Trim().ToUpperInvariant()).Where(x => !string.IsNullOrEmpty(x)).ToList();
-                    string mevcutZ = degerler.FirstOrDefault(x => x.SistemAdi.Equals("formasyon", StringComparison.OrdinalIgnoreCase) && x.DegerAdi.Equals("Zigzag5No", StringComparison.OrdinalIgnoreCase))?.Deger?.ToString()?.ToUpperInvariant() ?? "";
+                    string mevcutZ = degerler.FirstOrDefault(x => string.Equals(x.SistemAdi, "formasyon", StringComparison.OrdinalIgnoreCase) && string.Equals(x.DegerAdi, "Zigzag5No", StringComparison.OrdinalIgnoreCase))?.Deger?.ToString()?.ToUpperInvariant() ?? "";
                     // Exact match, unlike the substring rule in step 1. When the key is present,
                     // step 1 and this check both have to pass.
                     if (vals.Any(x => mevcutZ.Equals(x, StringComparison.OrdinalIgnoreCase)))
@@ -137,7 +138,7 @@ namespace ideal.Services
                 if (string.Equals(mapKey, "FORMASYON_ZIGZAG4", StringComparison.OrdinalIgnoreCase))
                 {
                     var vals = degerAlt.Split(',').Select(x => x.Trim().ToUpperInvariant()).Where(x => !string.IsNullOrEmpty(x)).ToList();
-                    string mevcutZ = degerler.FirstOrDefault(x => x.SistemAdi.Equals("formasyon", StringComparison.OrdinalIgnoreCase) && x.DegerAdi.Equals("Zigzag4", StringComparison.OrdinalIgnoreCase))?.Deger?.ToString()?.ToUpperInvariant() ?? "";
+                    string mevcutZ = degerler.FirstOrDefault(x => string.Equals(x.SistemAdi, "formasyon", StringComparison.OrdinalIgnoreCase) && string.Equals(x.DegerAdi, "Zigzag4", StringComparison.OrdinalIgnoreCase))?.Deger?.ToString()?.ToUpperInvariant() ?? "";
                     if (vals.Any(x => mevcutZ.Equals(x, StringComparison.OrdinalIgnoreCase)))
                         continue;
                     return false;
