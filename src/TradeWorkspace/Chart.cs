@@ -29,6 +29,10 @@ namespace ideal.TradeWorkspace
                     _dragging = true;
                     _dragStartX = e.X;
                     _dragVisibleStart = _visibleStart;
+                    _dragStartPoint = e.Location;
+                    _dragStartPriceOffset = _pricePanOffset;
+                    _dragStartPriceRange = GetCurrentVisiblePriceRange();
+                    _dragMode = PanMode.None;
                     // Clearing the candidate means the next click starts the two-click
                     // confirmation over.
                     _replaySelectionPendingIndex = null;
@@ -69,7 +73,7 @@ namespace ideal.TradeWorkspace
                     // per bar moves the view by 4 bars (3.5 rounded to even).
                     int deltaBars = (int)Math.Round((e.X - _dragStartX) / barWidth);
                     int newStart = _dragVisibleStart - deltaBars;
-                    int maxStart = GetMaxVisibleStart(_grafik.BarSayisi);
+                    int maxStart = GetMaxVisibleStart(GetEffectiveTotalCount(_grafik.BarSayisi));
 
                     // Dragging past the right edge doesn't stop the view. It grows the empty
                     // future area instead, up to 150 bars, so the user can pull the last bar away
@@ -85,7 +89,7 @@ namespace ideal.TradeWorkspace
                             // The maximum start depends on _futureBars, so it has to be recomputed
                             // after the future area grows. Otherwise the clamp below would undo
                             // the extra drag.
-                            maxStart = GetMaxVisibleStart(_grafik.BarSayisi);
+                            maxStart = GetMaxVisibleStart(GetEffectiveTotalCount(_grafik.BarSayisi));
                         }
                     }
 
