@@ -143,7 +143,7 @@ namespace ideal.TradeWorkspace
 
                 var durumText = (string)EvaluateMode2Commentary(
                     yorumSnapshotCanli,
-                    indexo,
+                    sonIndexo,
                     out Color durumRenk);
 
                 var trendText = string.Format(
