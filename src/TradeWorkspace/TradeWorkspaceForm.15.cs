@@ -230,7 +230,7 @@ namespace ideal.TradeWorkspace
                 twoPaneSplit.Panel1MinSize = 320;
                 twoPaneSplit.Panel2MinSize = 320;
                 int minOne = Math.Max(320, twoPaneSplit.Panel1MinSize);
-                int maxOne = Math.Max(minOne, twoPaneSplit.Width - twoPaneSplit.Panel2MinSize - twoPaneSplit.SplitterWidth);
+                int maxOne = twoPaneSplit.Width - twoPaneSplit.Panel2MinSize - twoPaneSplit.SplitterWidth;
                 if (maxOne < minOne)
                 {
                     return;
@@ -245,14 +245,14 @@ namespace ideal.TradeWorkspace
                 threePaneRightSplit.Panel1MinSize = 240;
                 threePaneRightSplit.Panel2MinSize = 240;
                 int minTopRight = Math.Max(240, threePaneRightSplit.Panel1MinSize);
-                int maxTopRight = Math.Max(minTopRight, threePaneRightSplit.Height - threePaneRightSplit.Panel2MinSize - threePaneRightSplit.SplitterWidth);
-                if (maxTopRight < minTopRight)
+                int maxTopRight = threePaneRightSplit.Height - threePaneRightSplit.Panel2MinSize - threePaneRightSplit.SplitterWidth;
+                // A right split too short for both minimums keeps its distance; the outer split is
+                // still set below.
+                if (maxTopRight >= minTopRight)
                 {
-                    return;
+                    int distance = Math.Max(minTopRight, Math.Min(threePaneRightSplit.Height / 2, maxTopRight));
+                    threePaneRightSplit.SplitterDistance = distance;
                 }
-
-                int distance = Math.Max(minTopRight, Math.Min(threePaneRightSplit.Height / 2, maxTopRight));
-                threePaneRightSplit.SplitterDistance = distance;
             }
 
             if (threePaneOuterSplit != null && !threePaneOuterSplit.IsDisposed && threePaneOuterSplit.Width > 0)
@@ -263,7 +263,7 @@ namespace ideal.TradeWorkspace
                 threePaneOuterSplit.Panel1MinSize = 420;
                 threePaneOuterSplit.Panel2MinSize = 420;
                 int minOuter = Math.Max(420, threePaneOuterSplit.Panel1MinSize);
-                int maxOuter = Math.Max(minOuter, threePaneOuterSplit.Width - threePaneOuterSplit.Panel2MinSize - threePaneOuterSplit.SplitterWidth);
+                int maxOuter = threePaneOuterSplit.Width - threePaneOuterSplit.Panel2MinSize - threePaneOuterSplit.SplitterWidth;
                 if (maxOuter < minOuter)
                 {
                     return;
@@ -297,9 +297,11 @@ namespace ideal.TradeWorkspace
             _chartHost.ShowParaBirimiCombo = true;
             // raiseChanged is false so that building the pane does not raise a currency change.
             _chartHost.SetSelectedParaBirimi(_chartParaBirimi, raiseChanged: false);
+            _chartHost.ReplayCutoffChanged -= HandleReplayCutoffChanged;
             _chartHost.ReplayCutoffChanged += HandleReplayCutoffChanged;
             // Only the primary host reports hover changes. Hovering a secondary pane does not
             // update the side panels.
+            _chartHost.HoverIndexChanged -= HandlePrimaryChartHoverChanged;
             _chartHost.HoverIndexChanged += HandlePrimaryChartHoverChanged;
             return pane;
         }
