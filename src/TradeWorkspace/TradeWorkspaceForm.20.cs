@@ -421,8 +421,9 @@ namespace ideal.TradeWorkspace
                     var list = GetAllHisseSembolleriForMarket(candidateMarket) ?? Array.Empty<string>();
                     // Only the part after the last apostrophe is compared, ignoring case. This
                     // matches both bare entries and prefixed ones such as those in the DFN list.
-                    if (list.Any(x => string.Equals((x ?? string.Empty).Split('\'').Last(), raw, StringComparison.OrdinalIgnoreCase)))
-                        return BuildFullSymbolForMarket(candidateMarket, raw);
+                    var match = list.FirstOrDefault(x => string.Equals((x ?? string.Empty).Split('\'').Last(), raw, StringComparison.OrdinalIgnoreCase));
+                    if (match != null)
+                        return BuildFullSymbolForMarket(ExtractMarketFromFullSymbol(match, candidateMarket), raw);
                 }
 
                 return raw;
