@@ -132,7 +132,7 @@ namespace ideal.TradeWorkspace
                 return;
             }
 
-            if (!lightweight && needBrowser)
+            if (needBrowser)
             {
                 RefreshSymbolBrowserAsync();
                 return;
