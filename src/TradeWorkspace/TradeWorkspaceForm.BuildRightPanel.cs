@@ -742,6 +742,7 @@ namespace ideal.TradeWorkspace
                         _workspaceCenterRight.Panel1MinSize,
                         Math.Min(_savedSymbolPanelSplitterDistance, maxDistanceForRestore));
                     _workspaceCenterRight.SplitterDistance = restoredSplitterDistance;
+                    _savedSymbolPanelSplitterDistance = -1;
                 }
             }
             ApplySymbolPanelState();
