@@ -445,14 +445,20 @@ namespace ideal.TradeWorkspace
             }
 
             string normalized = text.Trim();
-            // NumberStyles.Any accepts group separators, signs and currency symbols. When both
-            // cultures could parse the text, the current culture wins.
-            if (double.TryParse(normalized, NumberStyles.Any, CultureInfo.CurrentCulture, out value))
+            // The current culture is tried first without group separators, so a decimal dot is
+            // not read as a group separator. NumberStyles.Any accepts group separators, signs and
+            // currency symbols and is used in the later attempts.
+            if (double.TryParse(normalized, NumberStyles.Float, CultureInfo.CurrentCulture, out value))
             {
                 return true;
             }
 
             if (double.TryParse(normalized, NumberStyles.Any, CultureInfo.InvariantCulture, out value))
+            {
+                return true;
+            }
+
+            if (double.TryParse(normalized, NumberStyles.Any, CultureInfo.CurrentCulture, out value))
             {
                 return true;
             }
