@@ -156,7 +156,13 @@ namespace ideal.TradeWorkspace
             TradeWorkspaceFormasyonSettings defaults = TradeWorkspaceFormasyonSettings.CreateDefault();
             // Writes the defaults without raising SettingsChanged, so loading does not trigger a
             // chart refresh. This also replaces an unreadable file, discarding its contents.
-            Save(defaults, false);
+            try
+            {
+                Save(defaults, false);
+            }
+            catch
+            {
+            }
             return defaults;
         }
 
