@@ -86,7 +86,11 @@ namespace ideal.TradeWorkspace
             // Writes the defaults back without raising SettingsChanged, since this runs inside the
             // Current getter and listeners reading Current would re-enter while the cache is still
             // unset.
-            Save(def, false);
+            try
+            {
+                Save(def, false);
+            }
+            catch { }
             return def;
         }
 
@@ -233,7 +237,13 @@ namespace ideal.TradeWorkspace
         {
             // Every single toggle writes the file and raises SettingsChanged at once, so the chart
             // redraws while the dialog is still open; closing needs no separate save step.
-            TradeWorkspaceFtrendSettingsStore.Save(BuildSettings());
+            try
+            {
+                TradeWorkspaceFtrendSettingsStore.Save(BuildSettings());
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+            }
         }
 
         private CheckBox CreateCheckBox(string text, bool value)
