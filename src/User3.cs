@@ -835,8 +835,8 @@ namespace ideal
         }
 
         /// <summary>
-        /// The shared data service is stopped only when no main, scan, watch-list or heat-map
-        /// window is left. Any new window type that uses VeriYonetimProvider must be added here, or
+        /// The shared data service is stopped only when no main, scan, scan-result, watch-list,
+        /// heat-map or period-detail window is left. Any new window type that uses VeriYonetimProvider must be added here, or
         /// its data will stop under it.
         /// </summary>
         private void TryStopVeriYonetimiIfNoConsumer()
@@ -847,8 +847,10 @@ namespace ideal
             bool hasSuper = Application.OpenForms.OfType<SuperTaramaForm>().Any(f => !f.IsDisposed);
             bool hasTakip = Application.OpenForms.OfType<TakipForm>().Any(f => !f.IsDisposed);
             bool hasHeatMap = Application.OpenForms.OfType<FormasyonHeatMapForm>().Any(f => !f.IsDisposed);
+            bool hasPeriyotlar = Application.OpenForms.OfType<TrendYonPeriyotlar>().Any(f => !f.IsDisposed);
+            bool hasTarama = Application.OpenForms.OfType<TaramaForm>().Any(f => !f.IsDisposed);
 
-            if (!hasMainForm && !hasSuper && !hasTakip && !hasHeatMap)
+            if (!hasMainForm && !hasSuper && !hasTakip && !hasHeatMap && !hasPeriyotlar && !hasTarama)
                 VeriYonetimProvider.Stop(null);
         }
 
