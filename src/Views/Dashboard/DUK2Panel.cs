@@ -347,8 +347,8 @@ namespace ideal.Views.Dashboard
                         }
                         else
                         {
-                            // New rows are appended at the end, so the grid follows the descending
-                            // order only for symbols added in this pass.
+                            // New rows are appended at the end; after this pass the grid is sorted
+                            // again by the user's sort column, or by day change.
                             int rIdx = _grid.Rows.Add(sembol, periyot, formattedFiyat, formattedYuzde);
                             var cYuzde = _grid.Rows[rIdx].Cells["YuzdeGun"];
                             if (item.Degisim > 0) cYuzde.Style.ForeColor = Color.Lime;
@@ -356,6 +356,8 @@ namespace ideal.Views.Dashboard
                             else cYuzde.Style.ForeColor = Color.White;
                         }
                     }
+
+                    _grid.Sort(_grid.SortedColumn ?? _grid.Columns["YuzdeGun"], _grid.SortOrder == SortOrder.Ascending ? System.ComponentModel.ListSortDirection.Ascending : System.ComponentModel.ListSortDirection.Descending);
 
                     _lblSlogan.Text = $"Önceki Gün Düşeni Kıranlar ({sirali.Count})";
                     _lblAlt.Text = $"Toplam {sirali.Count} sembol listelendi | Güncellendi: {DateTime.Now:HH:mm:ss}";
