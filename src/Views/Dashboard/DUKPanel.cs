@@ -172,7 +172,7 @@ namespace ideal.Views.Dashboard
                             .Distinct()
                             .ToList();
 
-                        string hesaplamaAyarlari = "Düşeni Kıranlar T2-T1";
+                        string hesaplamaAyarlari = "Düşeni Kıranlar T3-T1";
 
                         var detayForm = new DetayForm(
                             "IMKBH",
