@@ -384,7 +384,7 @@ namespace ideal.Views.Dashboard
                         {
                             var sembol = _grid.Rows[i].Cells["Sembol"].Value?.ToString();
                             var periyot = _grid.Rows[i].Cells["Periyot"].Value?.ToString();
-                            if (!takipler.Any(t => t.Sembol == sembol && t.Periyot == periyot))
+                            if (!takipler.Any(t => t.Sembol == sembol && (t.Periyot ?? "G") == periyot))
                                 _grid.Rows.RemoveAt(i);
                         }
                         _lblAlt.Text = $"Toplam {takipler.Count} takip listesi güncellendi. ({DateTime.Now:HH:mm:ss})";
