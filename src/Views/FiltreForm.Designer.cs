@@ -1059,9 +1059,10 @@ namespace ideal.Views
 
                 if (marketVar)
                 {
+                    var marketler = seciliMarketler.ToList();
                     await Task.Run(() =>
                     {
-                        foreach (var m in seciliMarketler)
+                        foreach (var m in marketler)
                         {
                             try
                             {
@@ -1568,7 +1569,7 @@ namespace ideal.Views
             }
 
             // 2) Semboller
-            seciliSemboller = clbSemboller.CheckedItems.Cast<string>().ToList();
+            seciliSemboller = _seciliSembolSet.OrderBy(x => x).ToList();
 
             string yeniAd = txtAd.Text.Trim();
 
