@@ -34,6 +34,8 @@ namespace ideal.Views
         private List<Filtre> _filtreler = new List<Filtre>();
         private string _oranSecim = "Orjinal";
         private List<Filtre> _hazirFiltreler = new List<Filtre>();
+        private readonly HashSet<string> _kayitliGizliSecilen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        private readonly HashSet<string> _hazirGizliSecilen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private readonly ToolTip _ttHazir = new ToolTip { AutoPopDelay = 20000, InitialDelay = 250, ReshowDelay = 80, ShowAlways = true };
 
         private int _lastHazirTipIndex = -1;
@@ -441,6 +443,7 @@ rightPanel.Controls.Add(_btnTur);
         private void LoadFiltersToUi()
         {
             _filtreler = FiltreManager.Yukle();
+            _kayitliGizliSecilen.Clear();
             lbFiltreler.Items.Clear();
             foreach (var f in _filtreler)
                 lbFiltreler.Items.Add(f);
@@ -455,6 +458,7 @@ rightPanel.Controls.Add(_btnTur);
         private void LoadHazirFiltersToUi()
         {
             lbHazirFiltreYukselis.Items.Clear();
+            _hazirGizliSecilen.Clear();
             _hazirFiltreler = HazirFiltreManager.GetHazirFiltreler()?
                 .OrderBy(f => f.Ad, StringComparer.CurrentCultureIgnoreCase)
                 .ToList() ?? new List<Filtre>();
@@ -667,6 +671,9 @@ rightPanel.Controls.Add(_btnTur);
             }
             finally { lbHazirFiltreYukselis.EndUpdate(); }
 
+            _kayitliGizliSecilen.Clear();
+            _hazirGizliSecilen.Clear();
+
             // Aktif liste belirsiz duruma geçsin ki eski seçim ile düzenle açılmasın
             _aktifListe = AktifListe.None;
         }
@@ -686,6 +693,14 @@ rightPanel.Controls.Add(_btnTur);
             var hazirSecilen = new HashSet<string>(
                 lbHazirFiltreYukselis.CheckedItems.OfType<Filtre>().Select(x => x.Ad),
                 StringComparer.OrdinalIgnoreCase);
+            var kayitliGorunen = new HashSet<string>(
+                lbFiltreler.Items.OfType<Filtre>().Select(x => x.Ad),
+                StringComparer.OrdinalIgnoreCase);
+            kayitliSecilen.UnionWith(_kayitliGizliSecilen.Where(ad => !kayitliGorunen.Contains(ad)));
+            var hazirGorunen = new HashSet<string>(
+                lbHazirFiltreYukselis.Items.OfType<Filtre>().Select(x => x.Ad),
+                StringComparer.OrdinalIgnoreCase);
+            hazirSecilen.UnionWith(_hazirGizliSecilen.Where(ad => !hazirGorunen.Contains(ad)));
 
             // ---- Kayıtlı Liste ----
             lbFiltreler.BeginUpdate();
@@ -707,6 +722,9 @@ rightPanel.Controls.Add(_btnTur);
                     if (kayitliSecilen.Contains(f.Ad))
                         lbFiltreler.SetItemChecked(idx, true);
                 }
+                _kayitliGizliSecilen.Clear();
+                _kayitliGizliSecilen.UnionWith(kayitliSecilen.Where(ad =>
+                    !goruntu.Any(f => string.Equals(f.Ad, ad, StringComparison.OrdinalIgnoreCase))));
             }
             finally { lbFiltreler.EndUpdate(); }
 
@@ -726,6 +744,9 @@ rightPanel.Controls.Add(_btnTur);
                     if (hazirSecilen.Contains(f.Ad))
                         lbHazirFiltreYukselis.SetItemChecked(idx, true);
                 }
+                _hazirGizliSecilen.Clear();
+                _hazirGizliSecilen.UnionWith(hazirSecilen.Where(ad =>
+                    !goruntu.Any(f => string.Equals(f.Ad, ad, StringComparison.OrdinalIgnoreCase))));
             }
             finally { lbHazirFiltreYukselis.EndUpdate(); }
         }
