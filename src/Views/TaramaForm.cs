@@ -474,6 +474,8 @@ namespace ideal.Views
             // still appending rows.
             if (_isRefreshing) return;
             _isRefreshing = true;
+            try
+            {
 
             lblStatus.Text = "Tarama başlatıldı...";
             progressBar.Value = 0;
@@ -823,14 +825,18 @@ namespace ideal.Views
                     // User columns are filled in the background after the rows exist. The values
                     // come in later through BeginInvoke, and a column removed in the meantime is
                     // skipped.
+                    var satirlar = grid.Rows.Cast<DataGridViewRow>()
+                        .Where(r => !r.IsNewRow)
+                        .Select(r => (Row: r, Sembol: r.Cells["Sembol"].Value?.ToString(), Periyot: r.Cells["Periyot"].Value?.ToString()))
+                        .ToList();
                     Task.Run(() =>
                     {
-                        foreach (DataGridViewRow row in grid.Rows)
+                        foreach (var satir in satirlar)
                         {
-                            if (row.IsNewRow) continue;
+                            var row = satir.Row;
 
-                            string sembol = row.Cells["Sembol"].Value?.ToString();
-                            string periyot = row.Cells["Periyot"].Value?.ToString();
+                            string sembol = satir.Sembol;
+                            string periyot = satir.Periyot;
 
                             if (string.IsNullOrEmpty(sembol) || string.IsNullOrEmpty(periyot)) continue;
 
@@ -914,7 +920,11 @@ namespace ideal.Views
 
             // The flag is cleared once the final grid fill has been posted, not when it has run,
             // so the next refresh can begin before that fill has run.
+            }
+            finally
+            {
             _isRefreshing = false;
+            }
         }
 
         // --------------------------
@@ -931,6 +941,8 @@ namespace ideal.Views
 
             if (_isRefreshing) return;
             _isRefreshing = true;
+            try
+            {
 
             lblStatus.Text = "Ortak tarama başlatıldı...";
             progressBar.Value = 0;
@@ -1250,14 +1262,18 @@ namespace ideal.Views
                 // Dinamik kolonları doldur
                 if (_userAddedColumns.Count > 0)
                 {
+                    var satirlar = grid.Rows.Cast<DataGridViewRow>()
+                        .Where(r => !r.IsNewRow)
+                        .Select(r => (Row: r, Sembol: r.Cells["Sembol"].Value?.ToString(), Periyot: r.Cells["Periyot"].Value?.ToString()))
+                        .ToList();
                     Task.Run(() =>
                     {
-                        foreach (DataGridViewRow row in grid.Rows)
+                        foreach (var satir in satirlar)
                         {
-                            if (row.IsNewRow) continue;
+                            var row = satir.Row;
 
-                            string sembol = row.Cells["Sembol"].Value?.ToString();
-                            string periyot = row.Cells["Periyot"].Value?.ToString();
+                            string sembol = satir.Sembol;
+                            string periyot = satir.Periyot;
 
                             if (string.IsNullOrEmpty(sembol) || string.IsNullOrEmpty(periyot)) continue;
 
@@ -1335,7 +1351,11 @@ namespace ideal.Views
                 lblStatus.Text = $"✅ Ortak tarama tamamlandı. {ortakSemboller.Count} ortak sembol bulundu.";
             });
             // Cleared after posting the fill, as in the plain refresh.
+            }
+            finally
+            {
             _isRefreshing = false;
+            }
         }
 
 
@@ -1447,14 +1467,18 @@ namespace ideal.Views
                     // user column.
                     _userAddedColumns.Add(kolonAdi);
 
+                    var satirlar = grid.Rows.Cast<DataGridViewRow>()
+                        .Where(r => !r.IsNewRow)
+                        .Select(r => (Row: r, Sembol: r.Cells["Sembol"].Value?.ToString(), Periyot: r.Cells["Periyot"].Value?.ToString()))
+                        .ToList();
                     await Task.Run(() =>
                     {
-                        foreach (DataGridViewRow row in grid.Rows)
+                        foreach (var satir in satirlar)
                         {
-                            if (row.IsNewRow) continue;
+                            var row = satir.Row;
 
-                            string sembol = row.Cells["Sembol"].Value?.ToString();
-                            string periyot = row.Cells["Periyot"].Value?.ToString();
+                            string sembol = satir.Sembol;
+                            string periyot = satir.Periyot;
 
                             if (string.IsNullOrEmpty(sembol) || string.IsNullOrEmpty(periyot)) continue;
 
