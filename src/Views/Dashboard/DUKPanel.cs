@@ -341,6 +341,8 @@ namespace ideal.Views.Dashboard
                         }
                     }
 
+                    _grid.Sort(_grid.SortedColumn ?? _grid.Columns["YuzdeGun"], _grid.SortOrder == SortOrder.Ascending ? System.ComponentModel.ListSortDirection.Ascending : System.ComponentModel.ListSortDirection.Descending);
+
                     _lblSlogan.Text = $"Önceki Gün Düşeni Kıranlar ({sortedList.Count})";
                     _lblAlt.Text = $"Toplam {sortedList.Count} sembol listelendi | Güncellendi: {DateTime.Now:HH:mm:ss}";
                     _grid.ResumeLayout();
