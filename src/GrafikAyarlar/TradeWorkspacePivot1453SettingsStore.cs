@@ -332,7 +332,13 @@ namespace ideal.GrafikAyarlar
 
         private void SaveSettings()
         {
-            TradeWorkspacePivot1453SettingsStore.Save(BuildSettings());
+            try
+            {
+                TradeWorkspacePivot1453SettingsStore.Save(BuildSettings());
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+            }
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 
 namespace ideal.TradeWorkspace
@@ -233,7 +234,13 @@ namespace ideal.TradeWorkspace
             // Each call rewrites the JSON file and raises SettingsChanged for the live chart
             // preview. Unchecking the harmonic parent triggers several saves in a row, one per
             // child that changes.
-            TradeWorkspaceFormasyonSettingsStore.Save(BuildSettings(), true);
+            try
+            {
+                TradeWorkspaceFormasyonSettingsStore.Save(BuildSettings(), true);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+            }
         }
 
         private CheckBox CreateCheckBox(string text, bool value)
