@@ -746,6 +746,7 @@ namespace ideal.TradeWorkspace
                 {
                     int maxAllowed = Math.Max(_workspaceSplitMain.Panel1MinSize, _workspaceSplitMain.Width - _workspaceSplitMain.Panel2MinSize - 10);
                     _workspaceSplitMain.SplitterDistance = Math.Max(_workspaceSplitMain.Panel1MinSize, Math.Min(_savedDepthPanelSplitterDistance, maxAllowed));
+                    _savedDepthPanelSplitterDistance = -1;
                 }
             }
 
