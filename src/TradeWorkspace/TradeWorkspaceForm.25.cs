@@ -573,11 +573,13 @@ namespace ideal.TradeWorkspace
 
         private bool TryParseIndicatorDecimal(string text, out decimal value)
         {
-            // The current culture is tried first, and the invariant culture only if that fails.
-            // Under tr-TR, "1,5" parses as 1.5. NumberStyles.Any also accepts group separators,
-            // currency symbols and parentheses, so "(5)" parses as -5.
-            return decimal.TryParse(text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out value)
-                   || decimal.TryParse(text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out value);
+            // The current culture is tried first without group separators, so under tr-TR "1,5"
+            // parses as 1.5 and "94.5" is not read as 945; then the invariant culture, then the
+            // current culture with group separators. NumberStyles.Any also accepts currency
+            // symbols and parentheses, so "(5)" parses as -5.
+            return decimal.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out value)
+                   || decimal.TryParse(text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out value)
+                   || decimal.TryParse(text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out value);
         }
 
         private Color ResolveTrendDirectionColor(string text)
