@@ -516,23 +516,32 @@ namespace ideal.Views
             if (_isUpdating) return;
             _isUpdating = true;
 
+            // The rows and their cells are read here on the UI thread; the background work
+            // below only uses this copy.
+            var satirlar = grid.Rows.Cast<DataGridViewRow>()
+                .Where(r => !r.IsNewRow)
+                .Select(r => (Row: r, Sembol: r.Cells["Sembol"].Value?.ToString(), Periyot: r.Cells["Periyot"].Value?.ToString(),
+                    ParaBirimi: r.Cells["ParaBirimi"].Value?.ToString() ?? "Orjinal", Yon: r.Cells["Yonu"].Value?.ToString()?.ToUpper(),
+                    TakipFiyat: r.Cells["TakipFiyat"].Value?.ToString()))
+                .ToList();
+
             await Task.Run(() =>
             {
                 try
                 {
-                    foreach (DataGridViewRow row in grid.Rows)
+                    foreach (var satir in satirlar)
                     {
-                        if (row.IsNewRow) continue;
+                        var row = satir.Row;
 
-                        string? sembol = row.Cells["Sembol"].Value?.ToString();
-                        string? periyot = row.Cells["Periyot"].Value?.ToString();
+                        string? sembol = satir.Sembol;
+                        string? periyot = satir.Periyot;
 
                         decimal? sonFiyat = null;
                         decimal? marketFiyat = null;
 
-                        string paraBirimi = row.Cells["ParaBirimi"].Value?.ToString() ?? "Orjinal";
-                        string secilenYon = row.Cells["Yonu"].Value?.ToString()?.ToUpper();
-                        decimal.TryParse(row.Cells["TakipFiyat"].Value?.ToString(), out decimal takipFiyat);
+                        string paraBirimi = satir.ParaBirimi;
+                        string secilenYon = satir.Yon;
+                        decimal.TryParse(satir.TakipFiyat, out decimal takipFiyat);
 
                         var ekDegerler = new Dictionary<string, string>();
 
