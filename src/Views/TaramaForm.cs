@@ -893,8 +893,8 @@ namespace ideal.Views
                                     if (parca.Length < 2) continue;
 
                                     var bulunan = sonDegerListesi
-                                        .FirstOrDefault(x => x.SistemAdi.Equals(parca[0], StringComparison.OrdinalIgnoreCase) &&
-                                                             x.DegerAdi.Equals(parca[1], StringComparison.OrdinalIgnoreCase));
+                                        .FirstOrDefault(x => string.Equals(x.SistemAdi, parca[0], StringComparison.OrdinalIgnoreCase) &&
+                                                             string.Equals(x.DegerAdi, parca[1], StringComparison.OrdinalIgnoreCase));
 
                                     string val = bulunan?.Deger?.ToString() ?? "-";
 
@@ -1326,8 +1326,8 @@ namespace ideal.Views
                                     if (parca.Length < 2) continue;
 
                                     var bulunan = sonDegerListesi
-                                        .FirstOrDefault(x => x.SistemAdi.Equals(parca[0], StringComparison.OrdinalIgnoreCase) &&
-                                                             x.DegerAdi.Equals(parca[1], StringComparison.OrdinalIgnoreCase));
+                                        .FirstOrDefault(x => string.Equals(x.SistemAdi, parca[0], StringComparison.OrdinalIgnoreCase) &&
+                                                             string.Equals(x.DegerAdi, parca[1], StringComparison.OrdinalIgnoreCase));
 
                                     string val = bulunan?.Deger?.ToString() ?? "-";
 
@@ -1525,8 +1525,8 @@ namespace ideal.Views
                                 if (parca.Length < 2) continue;
 
                                 var bulunan = sonDegerListesi
-                                    .FirstOrDefault(x => x.SistemAdi.Equals(parca[0], StringComparison.OrdinalIgnoreCase) &&
-                                                        x.DegerAdi.Equals(parca[1], StringComparison.OrdinalIgnoreCase));
+                                    .FirstOrDefault(x => string.Equals(x.SistemAdi, parca[0], StringComparison.OrdinalIgnoreCase) &&
+                                                        string.Equals(x.DegerAdi, parca[1], StringComparison.OrdinalIgnoreCase));
 
                                 string val = bulunan?.Deger?.ToString() ?? "-";
 
