@@ -32,6 +32,8 @@ namespace ideal.Views
         private ListView lstHacim;
         private readonly GrafikServisi _grafikServisi = new GrafikServisi();
         private bool _isRefreshing;
+        // A market or period change made during a refresh, loaded once that refresh ends.
+        private bool _yenidenDoldur;
         private cxSistem _sistem;
         private bool _isClosing;
         private readonly VeriYonetimServisi _veriServisi;
@@ -349,8 +351,8 @@ namespace ideal.Views
             otoTimer.Interval = (int)numSaniye.Value * 1000;
             otoTimer.Tick += (s, e) => { if (!_isRefreshing) GridDoldur(); };
             btnGuncelle.Click += (s, e) => { if (!_isRefreshing) GridDoldur(); };
-            cmbMarket.SelectedIndexChanged += (s, e) => { if (!_isRefreshing) GridDoldur(); };
-            cmbPeriyot.SelectedIndexChanged += (s, e) => { if (!_isRefreshing) GridDoldur(); };
+            cmbMarket.SelectedIndexChanged += (s, e) => { if (!_isRefreshing) GridDoldur(); else _yenidenDoldur = true; };
+            cmbPeriyot.SelectedIndexChanged += (s, e) => { if (!_isRefreshing) GridDoldur(); else _yenidenDoldur = true; };
 
             // Any change, including the automatic one in GridDoldur, marks the interval as
             // manually chosen. The timer is restarted so that the new interval takes effect, and
@@ -568,7 +570,8 @@ namespace ideal.Views
         {
 
             // Re-entrancy guard. The timer, the button and both combo boxes all call this method,
-            // and a second run is ignored while one is in flight. _isRefreshing is cleared only at
+            // and a second run is ignored while one is in flight (a combo box change is loaded
+            // once it ends, through _yenidenDoldur). _isRefreshing is cleared only at
             // the end of the final UI block or on the empty-list path, so a refresh cut short by
             // closing leaves the flag set.
             if (_isRefreshing) return;
@@ -602,6 +605,7 @@ namespace ideal.Views
                             gridTumSemboller.Rows.Add("Veri Yok", "", "", "");
                     });
                     _isRefreshing = false;
+                    if (_yenidenDoldur) { _yenidenDoldur = false; SafeInvoke(GridDoldur); }
                     return;
                 }
 
@@ -860,6 +864,7 @@ namespace ideal.Views
                     // The guard is released only after every UI update above, so a timer tick
                     // cannot start an overlapping refresh.
                     _isRefreshing = false;
+                    if (_yenidenDoldur) { _yenidenDoldur = false; GridDoldur(); }
                 });
             });
         }
