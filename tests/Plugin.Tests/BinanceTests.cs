@@ -231,6 +231,28 @@ namespace ideal.Tests
         }
 
         [Fact]
+        public void DiskeEskiBarEklenincePeriyotSirasiKorunur()
+        {
+            const string sembol = "CRP'SIRAUSDT_BNC";
+            string kok = Path.Combine(Path.GetTempPath(), "ideal_disk_" + Guid.NewGuid().ToString("N"));
+            var disk = new BinanceDiskCacheService(kok);
+            GrafikVerileri Bar(DateTime t, float c) =>
+                new GrafikVerileri { T = { t }, O = { c }, H = { c }, L = { c }, C = { c }, V = { 1f }, BarSayisi = 1 };
+            try
+            {
+                disk.SaveClosedBars(sembol, "G", Bar(SonGun, 2f), 10);
+                disk.SaveClosedBars(sembol, "G", Bar(SonGun.AddDays(-1), 1f), 10);
+
+                Assert.Equal(new[] { SonGun.AddDays(-1), SonGun }, disk.Load(sembol, "G").T);
+            }
+            finally
+            {
+                Directory.Delete(kok, true);
+                File.Delete(IdealDataDosyasi("G", "SIRAUSDT_BNC"));
+            }
+        }
+
+        [Fact]
         public void YonetimPenceresiSembolleriVeSerileriGosterir()
         {
             Assert.True(BinanceMarketDataProvider.RefreshNow("CRP'ETHUSDT_BNC", "G").Success);

@@ -62,6 +62,9 @@ namespace ideal.Tests
             HazirFiltreManager.Kaydet(new List<Filtre>());
             File.WriteAllText(yol, "{bozuk");
             Assert.Empty(HazirFiltreManager.GetHazirFiltreler());
+            // Updating a preset over an unreadable file fails and leaves the file as it was.
+            Assert.ThrowsAny<System.Exception>(() => HazirFiltreManager.Guncelle(new Filtre { Ad = "Yeni" }));
+            Assert.Equal("{bozuk", File.ReadAllText(yol));
         }
     }
 }

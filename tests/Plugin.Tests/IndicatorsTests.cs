@@ -109,6 +109,18 @@ namespace ideal.Tests
             // The first bull zone's base line stands at the crossing price from 25 bars back.
             string taban = sistem.Cizimler.Single(c => c.Contains("CizgiCiz") && c.Contains(" bar1=355 ") && c.Contains(" bar2=380 ") && c.Contains("renk=Blue kalinlik=2"));
             Assert.Equal(d.PozitifKrosFiyat[0], Alan(taban, "fiyat1"), 3);
+
+            // The same bars followed by a fall and a new rise, with their own crossovers: bar 379,
+            // evaluated 220 bars back, still reads as above, without the later crossovers.
+            var uzun = Barlar(gv.C.Concat(Enumerable.Repeat(1f, 200)).Concat(Enumerable.Repeat(100000f, 20)), 0f);
+            Pivot1453Verileri du = Pivot1453.Hesapla(uzun);
+            Assert.True(du.PozitifKrosBar.Last() > 379 && du.NegatifKrosBar.Last() > 379);
+            Pivot1453.HesaplaSonBarBilgileri(du, "TEST'PIVOT", 220);
+            PivotSonBarBilgi gecmis = du.SonBarBilgileri.Single();
+            Assert.Equal(10000f, gecmis.Fiyat);
+            Assert.Equal(19, gecmis.KacBarOldu);
+            Assert.Equal("Boğa 9.ANA Turkuaz Seviye", gecmis.HangiSeviye);
+            Assert.Equal(son.Seviye1Uzaklik, gecmis.Seviye1Uzaklik, 3);
         }
 
         [Fact]

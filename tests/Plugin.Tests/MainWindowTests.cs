@@ -206,6 +206,15 @@ namespace ideal.Tests
 
                 // Ortak: yalnız iki filtreyi de geçen sembol, her filtreden bir satırla.
                 Assert.Equal(new[] { "Fiyat IMKBH'AAA 15 Orjinal", "Prim IMKBH'AAA 15 Orjinal" }, Tara(filtreler, true, veri));
+
+                // A filter whose condition can't be read stops the scan, and the next refresh may start.
+                var bozuk = new List<Filtre> { new Filtre { Ad = "Bozuk", Kosul = "null", SembollerJson = "[]", PeriyotlarJson = "[\"G\"]" } };
+                using (var form = new TaramaForm(bozuk, false, false, "", veri))
+                {
+                    form.Show();
+                    Assert.IsType<NullReferenceException>(Record.Exception(() => Bekle(() => false, 5000)));
+                    Assert.False(Alan<bool>(form, "_isRefreshing"));
+                }
             });
         }
 

@@ -123,6 +123,23 @@ namespace ideal.Tests
         }
 
         [Fact]
+        public void SinirlarKulturunBinlikAyiraciylaBuyumez()
+        {
+            var d = Degerler(("fiyat", "Kapanis", 2m));
+            var onceki = System.Threading.Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                // Under en-US the comma is the group separator, yet "1,5" is 1.5, not 15.
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
+                Assert.True(FiltreEvaluator.UyarMiHazir(Kosul(("fiyat_Kapanis", "1,5", "2,5")), d));
+                // A grouped tr-TR bound still reads as 1234.56.
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("tr-TR");
+                Assert.False(FiltreEvaluator.UyarMiHazir(Kosul(("fiyat_Kapanis", "1.234,56", "")), d));
+            }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = onceki; }
+        }
+
+        [Fact]
         public void DegerYoksaVeMetinSecenekEslesmezseGecmez()
         {
             var d = Degerler(("trendyon", "TrendYonNedir", "AYI KARARSIZ"));
@@ -134,7 +151,8 @@ namespace ideal.Tests
         [Fact]
         public void Zigzag5NoHemIcerirHemEsitOlmali()
         {
-            var d = Degerler(("formasyon", "Zigzag5No", "1212112"));
+            // A value without a system name ahead of the match is passed over.
+            var d = Degerler((null, "Zigzag5No", "0"), ("formasyon", "Zigzag5No", "1212112"));
             Assert.True(FiltreEvaluator.UyarMiHazir(Kosul(("formasyon_Zigzag5No", "2222222, 1212112", "")), d));
             // "121" değerin içinde geçer ama değere eşit değildir.
             Assert.False(FiltreEvaluator.UyarMiHazir(Kosul(("formasyon_Zigzag5No", "121", "")), d));
