@@ -375,6 +375,11 @@ namespace ideal.Tests
                 var baslik = (Label)Alan(form, "_lblSembolPeriyot");
                 Bekle(() => baslik.Text.StartsWith("XAUUSD   " + 2900.82f.ToString() + "  (G)"));
                 Assert.Equal("Sembol Detay Penceresi - KIYM'XAUUSD (ALTIN ONS / ABD DOLARI) [G]", form.Text);
+
+                // The search box now suggests the new market's symbols.
+                var oneriler = market.Parent.Controls.OfType<TextBox>().Single().AutoCompleteCustomSource.Cast<string>().ToList();
+                Assert.Contains("XAUUSD", oneriler);
+                Assert.DoesNotContain("EREGL", oneriler);
             }
         }
     }
