@@ -108,7 +108,13 @@ namespace ideal.GrafikAyarlar
                 TradeWorkspacePivot1453Settings.CreateDefault();
 
             // Written without raising SettingsChanged, because loading is not a user change.
-            Save(def, false);
+            try
+            {
+                Save(def, false);
+            }
+            catch
+            {
+            }
             return def;
         }
 
@@ -326,7 +332,13 @@ namespace ideal.GrafikAyarlar
 
         private void SaveSettings()
         {
-            TradeWorkspacePivot1453SettingsStore.Save(BuildSettings());
+            try
+            {
+                TradeWorkspacePivot1453SettingsStore.Save(BuildSettings());
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+            }
         }
 
         /// <summary>

@@ -172,7 +172,7 @@ namespace ideal.Views.Dashboard
                             .Distinct()
                             .ToList();
 
-                        string hesaplamaAyarlari = "Düşeni Kıranlar T2-T1";
+                        string hesaplamaAyarlari = "Düşeni Kıranlar T3-T1";
 
                         var detayForm = new DetayForm(
                             "IMKBH",
@@ -340,6 +340,8 @@ namespace ideal.Views.Dashboard
                                 yuzdeCell.Style.ForeColor = Color.White;
                         }
                     }
+
+                    _grid.Sort(_grid.SortedColumn ?? _grid.Columns["YuzdeGun"], _grid.SortOrder == SortOrder.Ascending ? System.ComponentModel.ListSortDirection.Ascending : System.ComponentModel.ListSortDirection.Descending);
 
                     _lblSlogan.Text = $"Önceki Gün Düşeni Kıranlar ({sortedList.Count})";
                     _lblAlt.Text = $"Toplam {sortedList.Count} sembol listelendi | Güncellendi: {DateTime.Now:HH:mm:ss}";
