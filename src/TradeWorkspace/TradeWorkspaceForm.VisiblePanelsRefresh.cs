@@ -39,16 +39,16 @@ namespace ideal.TradeWorkspace
                     pane.LastSnapshot.ReplayCutoffIndex == (_chartPlaybackMode == ChartPlaybackMode.Replay ? _replayCutoffIndex : (Int32?)null);
                 Boolean paneLightweight = lightweight && sameLayerAndCutoff;
                 // Visuals update on every full refresh, on first load, and on each light refresh
-                // whose counter is a multiple of 5. Since line 66 resets the counter to 1, the
+                // whose counter is a multiple of 5. Since the counter is reset to 1 below, the
                 // fourth consecutive light refresh (counter 5) redraws.
                 Boolean updateVisuals = !paneLightweight || pane.LastSnapshot == null || (pane.LightRefreshCounter % 5 == 0);
-                Boolean paneResetViewport = !shouldResetViewport && sameLayerAndCutoff;
+                Boolean panePreserveViewport = !shouldResetViewport && sameLayerAndCutoff;
                 Int32? paneReplayCutoffIndex = _chartPlaybackMode == ChartPlaybackMode.Replay
                     ? _replayCutoffIndex
                     : null;
-                // Outside a pane viewport reset, a fixed 20 future bars is requested instead of
-                // the preferred count.
-                Int32 requestedFutureCount = paneResetViewport
+                // Unless the pane viewport is preserved, a fixed 20 future bars is requested
+                // instead of the preferred count.
+                Int32 requestedFutureCount = panePreserveViewport
                     ? GetRequestedFutureBarCount(_preferredFutureBars)
                     : GetRequestedFutureBarCount(20);
                 pane.LastSnapshot = pane.Host.LoadSnapshot(
@@ -61,7 +61,7 @@ namespace ideal.TradeWorkspace
                     requestedBarCount,
                     requestedVisibleCount,
                     requestedFutureCount,
-                    paneResetViewport,
+                    panePreserveViewport,
                     updateVisuals,
                     paneReplayCutoffIndex,
                     pane.LastSnapshot);
