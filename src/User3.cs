@@ -466,11 +466,10 @@ namespace ideal
                     }
                     string fullSym = aktif.ActiveSymbol; // Örn: IMKBH'EREGL
                     string kod = null;
-                    string[] sifreFullEx = fullSym.Split('\'');
-                    if (sifreFullEx.Length == 2)
+                    string[] parcalar = fullSym.Split('\'');
+                    if (parcalar.Length == 2)
                     {
-                        kod = sifreFullEx[0];
-                        string _hisse = sifreFullEx[1];
+                        kod = parcalar[0];
                     }
 
                     string periyot = aktif.ActivePeriod;

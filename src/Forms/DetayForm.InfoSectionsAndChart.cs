@@ -180,29 +180,29 @@ namespace ideal.Forms
         }
 
         // Hareketlilik Ortalaması Hesaplama ("-" Kuralı)
-        string toption23 = "";
+        string isaretEki = "";
         // The same state groups as the colour choice decide the sign suffix. Only the red group
         // appends "(-)".
         if (formasyonTrendi == "BOĞA" || 
             formasyonTrendi == "AYI(stop)" || 
             (formasyonTrendi == "AYI(BozulmuşFormasyon)" && formasyonTrendi != "AYI"))
         {
-            toption23 = "";
+            isaretEki = "";
         }
         else if (formasyonTrendi == "AYI" || 
                  formasyonTrendi == "BOĞA(stop)" || 
                  (formasyonTrendi == "BOĞA(BozulmuşFormasyon)" && formasyonTrendi != "BOĞA"))
         {
-            toption23 = "(-)";
+            isaretEki = "(-)";
         }
 
         if (fpivot.HareketlilikOrtalamasi != null && fpivot.HareketlilikOrtalamasi.Count > 0)
         {
-         AddInfoLabel(formasyonPanel, "Hareketlilik Ort1", $"Hareketlilik Ortalaması_1: % {toption23}", Color.Black, fpivot.HareketlilikOrtalamasi[fpivot.HareketlilikOrtalamasi.Count - 1].ToString("F2"), formasyonColor);
+         AddInfoLabel(formasyonPanel, "Hareketlilik Ort1", $"Hareketlilik Ortalaması_1: % {isaretEki}", Color.Black, fpivot.HareketlilikOrtalamasi[fpivot.HareketlilikOrtalamasi.Count - 1].ToString("F2"), formasyonColor);
         }
         if (fpivot.HareketlilikOrtalamasi2 != null && fpivot.HareketlilikOrtalamasi2.Count > 0)
         {
-         AddInfoLabel(formasyonPanel, "Hareketlilik Ort2", $"Hareketlilik Ortalaması_2: % {toption23}", Color.Black, fpivot.HareketlilikOrtalamasi2[fpivot.HareketlilikOrtalamasi2.Count - 1].ToString("F2"), formasyonColor);
+         AddInfoLabel(formasyonPanel, "Hareketlilik Ort2", $"Hareketlilik Ortalaması_2: % {isaretEki}", Color.Black, fpivot.HareketlilikOrtalamasi2[fpivot.HareketlilikOrtalamasi2.Count - 1].ToString("F2"), formasyonColor);
         }
 
         if (fpivot.KalanHareketliAlan != null && fpivot.KalanHareketliAlan.Count > 0)

@@ -374,9 +374,9 @@ namespace ideal.Helpers
         /// </summary>
         public static List<float> HesaplaFormasyonOnayaUzaklik2(FpivotVerileri d, GrafikVerileri gv, int N, int nbar)
         {
-            var reults = new List<float>(new float[N]);
+            var sonuclar = new List<float>(new float[N]);
             if (d.TepeBarlar.Count < 1 || d.DipBarlar.Count < 1)
-                return reults;
+                return sonuclar;
 
             // Only bars that exist in all of C, H and L are processed; the rest stay 0.
             var size = Math.Min(N, Math.Min(gv.C.Count, Math.Min(gv.H.Count, gv.L.Count)));
@@ -414,7 +414,7 @@ namespace ideal.Helpers
                         float firstD1BreakPrice = gv.L[firstD1BreakBar];
                         float distance = firstD1BreakPrice - sonKapanis;
 
-                        reults[bar] = ((distance / sonKapanis) * 100);
+                        sonuclar[bar] = ((distance / sonKapanis) * 100);
                     }
                 }
                 else
@@ -427,12 +427,12 @@ namespace ideal.Helpers
                         float firstT1BreakPrice = gv.H[firstT1BreakBar];
                         float distance = firstT1BreakPrice - sonKapanis;
 
-                        reults[bar] = ((distance / sonKapanis) * 100);
+                        sonuclar[bar] = ((distance / sonKapanis) * 100);
                     }
                 }
             }
 
-            return reults;
+            return sonuclar;
         }
 
 

@@ -42,9 +42,9 @@ namespace ideal.Helpers
                             o.LongName = indicatorKey;
                             // The whole indicator list is gathered again after the removal so that
                             // InsertIndicators gets every remaining indicator plus the new one.
-                            var indicatorles = chart.Frames.SelectMany(f2 => f2.Indicators).ToList();
-                            indicatorles.Add(o);
-                            chart.InsertIndicators(indicatorles);
+                            var indikatorler = chart.Frames.SelectMany(f2 => f2.Indicators).ToList();
+                            indikatorler.Add(o);
+                            chart.InsertIndicators(indikatorler);
                         }
                     }
                 }

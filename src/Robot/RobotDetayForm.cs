@@ -843,7 +843,7 @@ namespace ideal.Robot
                 string periodCode = periods.Select(p => p.Trim()).FirstOrDefault() ?? "G";
 
                 // ✅ Tablo sırası = DetayForm içindeki slider sırası yapmak için tüm satırların Sembol'ünü topla
-                var symbolesInTableOrder = grid.Rows
+                var symbolsInTableOrder = grid.Rows
                     .Cast<DataGridViewRow>()
                     .Select(r => r.Cells["Sembol"].Value?.ToString())
                     .Where(x => !string.IsNullOrWhiteSpace(x))
@@ -856,7 +856,7 @@ namespace ideal.Robot
                     Owner = FindForm()
                 };
 
-                frm.SetSembolListesi(symbolesInTableOrder, target2);
+                frm.SetSembolListesi(symbolsInTableOrder, target2);
                 frm.Show();
             }
             catch

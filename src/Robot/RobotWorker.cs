@@ -809,7 +809,7 @@ namespace ideal.Robot
 
                                         // OrderNo eşleştikten sonra:
                                         string botAdiTemp = emir.BotAdi;
-                                        if (CanliBotlar.TryGetValue(botAdiTemp, out var botHotfix))
+                                        if (CanliBotlar.TryGetValue(botAdiTemp, out var _))
                                         {
                                             EmirTakipServisi.Kaydet(emir.OrderNo, botAdiTemp, emir.Symbol);
                                             RobotLogServisi.Ekle(new BotLogKaydi
@@ -1397,16 +1397,16 @@ namespace ideal.Robot
         {
             lock (_bekleyenEmirler)
             {
-                var botSalak = _bekleyenEmirler
+                var botunBekleyenEmirleri = _bekleyenEmirler
                     .Where(e => e.BotAdi.Equals(bot.Ad, StringComparison.OrdinalIgnoreCase)).ToList();
 
-                if (botSalak.Count == 0) return false;
+                if (botunBekleyenEmirleri.Count == 0) return false;
 
                 // Symbols are compared by the text after the first apostrophe, so prefixed and
                 // plain forms of one symbol match.
                 var cleanSym = symbol.Contains("'") ? symbol.Split('\'')[1] : symbol;
 
-                foreach (var e in botSalak)
+                foreach (var e in botunBekleyenEmirleri)
                 {
                     var eSym = e.Symbol.Contains("'") ? e.Symbol.Split('\'')[1] : e.Symbol;
 

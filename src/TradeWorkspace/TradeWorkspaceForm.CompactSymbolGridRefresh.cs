@@ -50,9 +50,9 @@ namespace ideal.TradeWorkspace
                         {
                             // Profit against the tracked price: entry 100 and last 90 give -10%,
                             // which a short position turns into +10%.
-                            decimal gideridirilmiKar = (((decimal)last - takip.SonFiyat) / takip.SonFiyat) * 100m;
-                            if (string.Equals(takip.Yonu, "SHORT", StringComparison.OrdinalIgnoreCase)) gideridirilmiKar = -gideridirilmiKar;
-                            takipKar = (float)gideridirilmiKar;
+                            decimal takipKarYuzdesi = (((decimal)last - takip.SonFiyat) / takip.SonFiyat) * 100m;
+                            if (string.Equals(takip.Yonu, "SHORT", StringComparison.OrdinalIgnoreCase)) takipKarYuzdesi = -takipKarYuzdesi;
+                            takipKar = (float)takipKarYuzdesi;
                             takipKarText = takipKar.ToString("+0.##;-0.##;0.##") + "%";
                         }
                         dict[row.FullSymbol] = (last, percent, FormatRawNumber(last), percent.ToString("+0.##;-0.##;0.##") + "%", takipKar, takipKarText);

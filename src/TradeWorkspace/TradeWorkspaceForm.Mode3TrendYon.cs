@@ -14,7 +14,7 @@ namespace ideal.TradeWorkspace
         /// Builds the gray-dot slope commentary. It returns false when the sample, the gray-dot
         /// data or a usable slope is missing.
         /// </summary>
-        private bool TryResolveMode3GriNoktaEgmCommentary(Mode3TrendYonSample sample, out string dataLine, out string comment, out Color color)
+        private bool TryResolveMode3GriNoktaEgimCommentary(Mode3TrendYonSample sample, out string dataLine, out string comment, out Color color)
         {
             dataLine = string.Empty;
             comment = string.Empty;

@@ -35,12 +35,12 @@ public sealed partial class TradeWorkspaceForm : Form
    // Last valid bar index. A reqBar of 500 gives 499, and a reqBar of 0 or less gives 0.
    int maxIdx=Math.Max(0,reqBar-1);
    // The replay cutoff applies only in Replay mode and is clamped to 0..maxIdx.
-   int? replayFlb=(_chartPlaybackMode==ChartPlaybackMode.Replay&&_replayCutoffIndex.HasValue)?
+   int? replayIdx=(_chartPlaybackMode==ChartPlaybackMode.Replay&&_replayCutoffIndex.HasValue)?
     (int?)Math.Max(0,Math.Min(_replayCutoffIndex.Value,maxIdx)):null;
    int? hovIdx=_chartHost.HoverIndex.HasValue?
     (int?)Math.Max(0,Math.Min(_chartHost.HoverIndex.Value,maxIdx)):null;
    // Hover takes priority over the replay cutoff, which takes priority over the latest bar.
-   int curIdx=hovIdx.HasValue?hovIdx.Value:replayFlb.HasValue?replayFlb.Value:maxIdx;
+   int curIdx=hovIdx.HasValue?hovIdx.Value:replayIdx.HasValue?replayIdx.Value:maxIdx;
    WorkspaceIndicatorLayer analysisLayers=WorkspaceIndicatorLayer.Formasyon|
     WorkspaceIndicatorLayer.TrendYon|WorkspaceIndicatorLayer.Ftrend;
    // Request at least curIdx+1 bars so the selected index exists in the preview. For example,
@@ -54,7 +54,7 @@ public sealed partial class TradeWorkspaceForm : Form
    // Clamp to the bars actually returned, which may be fewer than requested. With no hover or
    // replay, follow the newest returned bar. A zero BarSayisi gives index 0.
    if(hovIdx.HasValue) curIdx=Math.Min(curIdx,analysisCnt);
-   else if(replayFlb.HasValue) curIdx=Math.Min(curIdx,analysisCnt);
+   else if(replayIdx.HasValue) curIdx=Math.Min(curIdx,analysisCnt);
    else curIdx=analysisCnt;
    // Snapshots are compared by reference, so a fresh preview object always triggers a rebuild even
    // if its contents match. An empty cached line list also forces a rebuild.
@@ -123,7 +123,7 @@ public sealed partial class TradeWorkspaceForm : Form
        Key="trendyon-comment",Text=trendYonComment,Color=trendYonColor,Bold=true,SpacedBefore=false
       });
      }
-     if(TryResolveMode3GriNoktaEgmCommentary(mode3TrendYonSampleResult,
+     if(TryResolveMode3GriNoktaEgimCommentary(mode3TrendYonSampleResult,
        out string griEgimData,out string griEgimComment,out Color griEgimColor))
      {
       newLines.Add(new TradeWorkspaceForm.AnalysisTextLine

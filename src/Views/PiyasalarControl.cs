@@ -1155,12 +1155,12 @@ namespace ideal.Views
                 catch { }
                 // The list is sorted by volume from highest to lowest and keeps at most 15
                 // entries.
-                var top7 = liste.OrderByDescending(x => x.hacim).Take(15).ToList();
+                var enYuksekHacimliler = liste.OrderByDescending(x => x.hacim).Take(15).ToList();
                 SafeInvoke(() =>
                 {
                     lstHacim.BeginUpdate();
                     lstHacim.Items.Clear();
-                    foreach (var item in top7)
+                    foreach (var item in enYuksekHacimliler)
                     {
                         var listItem = new ListViewItem(item.sembol);
                         listItem.SubItems.Add(item.hacim.ToString("N0"));
