@@ -830,8 +830,8 @@ namespace ideal.Helpers
             }
 
             // Mumları çiz
-            int _candleGap = 2;
-            int actualCandleWidth = Math.Max(1, candleWidth - _candleGap);
+            int candleGap = 2;
+            int actualCandleWidth = Math.Max(1, candleWidth - candleGap);
 
             for (int i = 0; i < _ohlcData.Count; i++)
             {

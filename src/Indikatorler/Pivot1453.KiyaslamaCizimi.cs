@@ -21,10 +21,10 @@ namespace ideal.Indikatorler
                 {
                     string sektor = sembol.Sector;
                     // Sectors without an entry in the map are skipped without drawing.
-                    if (SektorKiyasMap.TryGetValue(sektor, out string srg))
+                    if (SektorKiyasMap.TryGetValue(sektor, out string kiyasSembolu))
                     {
                         GrafikServisi grafikServisisektor = new GrafikServisi();
-                        dynamic grafik1 = grafikServisisektor.GrafikVerileriniAl(Sistem, srg, "G", 500);
+                        dynamic grafik1 = grafikServisisektor.GrafikVerileriniAl(Sistem, kiyasSembolu, "G", 500);
                         // At least 360 bars are required before Hesapla runs, out of the 500 daily
                         // bars asked for.
                         if (grafik1.BarSayisi >= 360)
@@ -87,7 +87,7 @@ namespace ideal.Indikatorler
                             // The line runs from the last bar to ten bars past it, at the implied
                             // price. The label starts where the line ends.
                             Sistem.CizgiCiz(1, d.BarSayisi - 1, bitis, d.BarSayisi + 9, bitis, color, 1, 3);
-                            Sistem.YaziEkle($"{srg} göre fiyat--> {Math.Round(bitis, 2)} <-- % {percentDiff:F2} fark", 1, d.BarSayisi - 1 + 10, bitis, color, "Tahoma", 9);
+                            Sistem.YaziEkle($"{kiyasSembolu} göre fiyat--> {Math.Round(bitis, 2)} <-- % {percentDiff:F2} fark", 1, d.BarSayisi - 1 + 10, bitis, color, "Tahoma", 9);
                         }
                     }
                 }
@@ -95,13 +95,13 @@ namespace ideal.Indikatorler
                 {
                     // Without the map, or without an entry for this index, nothing is drawn.
                     if (EndeksToSectorMap == null) return;
-                    if (!(EndeksToSectorMap.TryGetValue(Sistem.Sembol, out string hedefs))) return;
+                    if (!(EndeksToSectorMap.TryGetValue(Sistem.Sembol, out string hedefSektor))) return;
                     Dictionary<string, cxBasic> sdc = cxBasic.Dictionary;
                     List<string> kardesSemboller = new List<string>();
                     foreach (var kvp in sdc)
                     {
                         var bilgi = kvp.Value;
-                        if (bilgi.Sector == hedefs && bilgi.Prefix == "IMKBH")
+                        if (bilgi.Sector == hedefSektor && bilgi.Prefix == "IMKBH")
                         {
                             // The member symbol is built from the prefix, an apostrophe and the
                             // root, the form passed to the chart fetch.

@@ -87,8 +87,8 @@ namespace ideal.Indikatorler
             //------------------------------
             void DrawKrosAndLevels(int basBar, float refFiyat, bool pozitif)
             {
-                int kar = pozitif ? FindNextGreater(d.NegatifKrosBar, basBar) : FindNextGreater(d.PozitifKrosBar, basBar);
-                int bitBar = kar == -1 ? n : kar;
+                int sonrakiKrosBar = pozitif ? FindNextGreater(d.NegatifKrosBar, basBar) : FindNextGreater(d.PozitifKrosBar, basBar);
+                int bitBar = sonrakiKrosBar == -1 ? n : sonrakiKrosBar;
 
                 Color renk = pozitif ? Color.Blue : Color.Red;
 
@@ -100,9 +100,9 @@ namespace ideal.Indikatorler
                 {
                     // The crossover marker is a short vertical tick from 0.6% below to 0.6% above
                     // the price.
-                    float by = refFiyat * 0.9940f;
-                    float izy=refFiyat*1.006f;
-                    Sistem.CizgiCiz(1, basBar, by, basBar, izy, renk, 2, 1);
+                    float altUc = refFiyat * 0.9940f;
+                    float ustUc=refFiyat*1.006f;
+                    Sistem.CizgiCiz(1, basBar, altUc, basBar, ustUc, renk, 2, 1);
                      
                 }
                 // katsayı çizgileri
@@ -136,9 +136,9 @@ namespace ideal.Indikatorler
                 int basBar = bogaAktif ? sonPozitifBar : sonNegatifBar;
                 // Last() pairs with the last bar only if the price lists run parallel to the bar
                 // lists.
-                float kxf = bogaAktif ? d.PozitifKrosFiyat.Last() : d.NegatifKrosFiyat.Last();
-                int kar = bogaAktif ? FindNextGreater(d.NegatifKrosBar, basBar) : FindNextGreater(d.PozitifKrosBar, basBar);
-                int bitBar = kar == -1 ? n : kar;
+                float krosFiyat = bogaAktif ? d.PozitifKrosFiyat.Last() : d.NegatifKrosFiyat.Last();
+                int sonrakiKrosBar = bogaAktif ? FindNextGreater(d.NegatifKrosBar, basBar) : FindNextGreater(d.PozitifKrosBar, basBar);
+                int bitBar = sonrakiKrosBar == -1 ? n : sonrakiKrosBar;
 
                 int hedefIdx = -1;
                 float lower = 0, upper = 0;
@@ -146,8 +146,8 @@ namespace ideal.Indikatorler
                 {
                     if (bogaAktif)
                     {
-                        lower = kxf * katsayi[c - 1];
-                        upper = kxf * katsayi[c];
+                        lower = krosFiyat * katsayi[c - 1];
+                        upper = krosFiyat * katsayi[c];
                         // Bands are half-open: a close exactly on a level belongs to the band
                         // above it (bullish) or below it (bearish); a close beyond the last level
                         // finds no band.
@@ -155,8 +155,8 @@ namespace ideal.Indikatorler
                     }
                     else
                     {
-                        upper = kxf / katsayi[c - 1];
-                        lower = kxf / katsayi[c];
+                        upper = krosFiyat / katsayi[c - 1];
+                        lower = krosFiyat / katsayi[c];
                         if (son <= upper && son > lower) { hedefIdx = c; break; }
                     }
                 }

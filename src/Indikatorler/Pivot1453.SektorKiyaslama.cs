@@ -140,7 +140,7 @@ namespace ideal.Indikatorler
 
                 float basis;
 
-                float aaa = p1.Mov360.Last();
+                float hisseMov360 = p1.Mov360.Last();
                 if (s2 && s1)
                 {
                     // If both the share and the index are above their crossing level, the share's
@@ -153,7 +153,7 @@ namespace ideal.Indikatorler
                 {
                     // When the index is positive but the share is not, the share's current 360-bar
                     // average is used as its reference instead of its cross price.
-                    basis = (aaa) * (fiyat2 / fiyatS2);
+                    basis = hisseMov360 * (fiyat2 / fiyatS2);
                 }
                 else if (!s2 && !s1)
                 {
@@ -161,7 +161,7 @@ namespace ideal.Indikatorler
                 }
                 else
                 {
-                    basis = (aaa) * (fiyat2 / fiyatS2);
+                    basis = hisseMov360 * (fiyat2 / fiyatS2);
                 }
 
                 // A positive fark means the close is below the index-implied basis, so the share

@@ -102,8 +102,8 @@ namespace ideal.Indikatorler
             }
 
             // ADIM 2 — etiketler
-            bool IsBoga(string kdq) => kdq == "BOĞA" || kdq == "Yeni BOĞA" || kdq == "AYI KARARSIZ" || kdq == "BOĞA AŞIRI ALIŞ";
-            bool IsAyi(string kdr) => kdr == "AYI" || kdr == "Yeni AYI" || kdr == "BOĞA KARARSIZ" || kdr == "AYI AŞIRI SATIŞ";
+            bool IsBoga(string durum) => durum == "BOĞA" || durum == "Yeni BOĞA" || durum == "AYI KARARSIZ" || durum == "BOĞA AŞIRI ALIŞ";
+            bool IsAyi(string durum) => durum == "AYI" || durum == "Yeni AYI" || durum == "BOĞA KARARSIZ" || durum == "AYI AŞIRI SATIŞ";
             var Ctrendyonnedir = new List<string>(Enumerable.Repeat("", a));
             for (int i = 0; i < a; i++)
             {
@@ -146,12 +146,12 @@ namespace ideal.Indikatorler
                     Ctrendyonnedir[i] == "AYI KARARSIZ" ? 7 :
                     Ctrendyonnedir[i] == "AYI AŞIRI SATIŞ" ? 8 : 0;
             }
-            var sayacdiziv2 = new List<int>(Enumerable.Repeat(0, a));
+            var sayacDizisi = new List<int>(Enumerable.Repeat(0, a));
             for (int i = 0; i < a; i++)
             {
                 string krt = Ctrendyonnedir[i];
                 string krtOnce = i > 0 ? Ctrendyonnedir[i - 1] : krt;
-                int onceki = i > 0 ? sayacdiziv2[i - 1] : 0;
+                int onceki = i > 0 ? sayacDizisi[i - 1] : 0;
                 // The counter restarts whenever the label changes. "AYI" and "BOĞA" start a run at
                 // 2, so three "BOĞA" bars give 2, 3, 4. Other known labels start at 1, and unknown
                 // labels stay 0.
@@ -165,7 +165,7 @@ namespace ideal.Indikatorler
                 else if (krt == "BOĞA KARARSIZ") { onceki += 1; }
                 else if (krt == "AYI KARARSIZ") { onceki += 1; }
                 else onceki = 0;
-                sayacdiziv2[i] = onceki;
+                sayacDizisi[i] = onceki;
             }
 
             // ADIM 3 — K1/K2/K3/K4
@@ -218,7 +218,7 @@ namespace ideal.Indikatorler
             td.trendyonnedirx = Ctrendyonnedirx;
             td.trendyonnedir = Ctrendyonnedir;
             td.trendyonnedirnumber = Ctrendyonnedirnumber;
-            td.sayac = sayacdiziv2;
+            td.sayac = sayacDizisi;
             td.Buy = BuyLine;
             td.Sell = SellLine;
             td.kosul = K1K2K3K4;

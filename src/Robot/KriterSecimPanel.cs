@@ -251,7 +251,7 @@ namespace ideal.Robot
             // The mode is read once at the start, so every key is merged the same way.
             bool andMode = rbAnd.Checked;
 
-            var paral = new Dictionary<string, (string, string)>(StringComparer.OrdinalIgnoreCase);
+            var birlesikKosullar = new Dictionary<string, (string, string)>(StringComparer.OrdinalIgnoreCase);
 
             foreach (var f in secili)
             {
@@ -267,14 +267,14 @@ namespace ideal.Robot
                         // The first filter that names a key sets its range as is; later filters
                         // narrow or widen it through MergeRanges in the mode chosen now. Keys
                         // match without regard to case.
-                        if (!paral.ContainsKey(kv.Key))
-                            paral[kv.Key] = kv.Value;
+                        if (!birlesikKosullar.ContainsKey(kv.Key))
+                            birlesikKosullar[kv.Key] = kv.Value;
                         else
-                            paral[kv.Key] = MergeRanges(paral[kv.Key], kv.Value, andMode);
+                            birlesikKosullar[kv.Key] = MergeRanges(birlesikKosullar[kv.Key], kv.Value, andMode);
                     }
                 }
             }
-            return paral;
+            return birlesikKosullar;
         }
         private static bool TryDec(string s, out decimal d)
         {

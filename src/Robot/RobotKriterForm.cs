@@ -590,9 +590,9 @@ namespace ideal.Robot
 
             chkSaatKisit.CheckedChanged += (s, e) =>
             {
-                alf(); // hem başlangıç saatini hem de bitiş saatini enable/disable et
+                SaatSecicileriniGuncelle(); // hem başlangıç saatini hem de bitiş saatini enable/disable et
             };
-            alf();
+            SaatSecicileriniGuncelle();
 
 
             // ── 3. satır: Lot/Para • Emir Tipi • Simülasyon/Gerçek • Bütçe ──
@@ -1112,7 +1112,7 @@ namespace ideal.Robot
         /// Toggles only the two pickers. Unlike RefreshTimeUi, it leaves the close-at-end option
         /// alone.
         /// </summary>
-        private void alf()
+        private void SaatSecicileriniGuncelle()
         {
             dtBas.Enabled = chkSaatKisit.Checked;
             dtBit.Enabled = chkSaatKisit.Checked;

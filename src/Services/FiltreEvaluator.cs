@@ -87,13 +87,13 @@ namespace ideal.Services
                     foreach (var item in list)
                     {
                         string sistemAdi = Convert.ToString(item.Sistem);
-                        int hm = 0;
-                        try { dynamic xx = item.CizgiNo; hm = Convert.ToInt32(xx); } catch { hm = 0; }
+                        int cizgiNo = 0;
+                        try { dynamic xx = item.CizgiNo; cizgiNo = Convert.ToInt32(xx); } catch { cizgiNo = 0; }
 
                         // Builds a lookup key like "SISTEMGETIR_ABC_C2" so it matches the
                         // normalized keys in sozluk. A missing or unreadable CizgiNo becomes line
                         // 0.
-                        string key = $"SISTEMGETIR_{sistemAdi}_C{hm}".Replace(" ", "").ToUpperInvariant();
+                        string key = $"SISTEMGETIR_{sistemAdi}_C{cizgiNo}".Replace(" ", "").ToUpperInvariant();
                         if (!sozluk.TryGetValue(key, out string sistemDeger))
                             return false;
 
@@ -151,10 +151,10 @@ namespace ideal.Services
                 // FORMASYON_ZIGZAG3 & ZIGZAG5 çok filtreli
                 if (mapKey.Equals("FORMASYON_ZIGZAG3", StringComparison.OrdinalIgnoreCase) || mapKey.Equals("FORMASYON_ZIGZAG5", StringComparison.OrdinalIgnoreCase))
                 {
-                    var ksSels = (degerAlt ?? "").Split(',').Select(x => (x ?? "").Trim().ToUpperInvariant()).Where(x => x.Length > 0).ToList();
+                    var secimler = (degerAlt ?? "").Split(',').Select(x => (x ?? "").Trim().ToUpperInvariant()).Where(x => x.Length > 0).ToList();
                     string deger = (mevcutSonuc ?? "").Trim().ToUpperInvariant();
                     // An empty selection means no restriction here, unlike step 1.
-                    if (ksSels.Count > 0 && !ksSels.Any(sel => deger.Contains(sel)))
+                    if (secimler.Count > 0 && !secimler.Any(sel => deger.Contains(sel)))
                         return false;
                     continue;
                 }
