@@ -20,11 +20,11 @@ namespace ideal.Indikatorler
             if (count == 0) return sonuc;
 
             List<float> ohlc4 = Enumerable.Repeat(0f, count).ToList();
-            List<float> barsoo = Enumerable.Repeat(0f, count).ToList();
-            List<float> barsoohh = Enumerable.Repeat(0f, count).ToList();
-            List<float> barsoollmax = Enumerable.Repeat(0f, count).ToList();
-            List<float> barsoohhoo = Enumerable.Repeat(0f, count).ToList();
-            List<float> barsoohholl = Enumerable.Repeat(0f, count).ToList();
+            List<float> oncekiHaOpen = Enumerable.Repeat(0f, count).ToList();
+            List<float> oncekiEma1 = Enumerable.Repeat(0f, count).ToList();
+            List<float> ortaDeger = Enumerable.Repeat(0f, count).ToList();
+            List<float> ustGirdi = Enumerable.Repeat(0f, count).ToList();
+            List<float> altGirdi = Enumerable.Repeat(0f, count).ToList();
 
             for (int i = 0; i < count; i++)
             {
@@ -37,28 +37,28 @@ namespace ideal.Indikatorler
                 // Each value comes from the previous bar's smoothed value through Safe, with the
                 // current bar's value passed as the second argument; bar 0 has no previous bar and
                 // takes its own value.
-                barsoo[i] = i > 0 ? Safe(haOpen[i - 1], haOpen[i]) : haOpen[i];
-                barsoohh[i] = i > 0 ? Safe(ema1[i - 1], ema1[i]) : ema1[i];
+                oncekiHaOpen[i] = i > 0 ? Safe(haOpen[i - 1], haOpen[i]) : haOpen[i];
+                oncekiEma1[i] = i > 0 ? Safe(ema1[i - 1], ema1[i]) : ema1[i];
             }
             for (int i = 0; i < count; i++)
-                barsoollmax[i] = (barsoo[i] + barsoohh[i]) / 2f;
-            List<float> esmavg = EmaPine(barsoollmax, a);
+                ortaDeger[i] = (oncekiHaOpen[i] + oncekiEma1[i]) / 2f;
+            List<float> esmavg = EmaPine(ortaDeger, a);
             for (int i = 0; i < count; i++)
             {
                 // The upper input is the largest of the high, esmavg and ema1, so upin is never
                 // fed a value below either average on that bar.
                 float hMax = gv.H[i] > esmavg[i] ? gv.H[i] : esmavg[i];
-                barsoohhoo[i] = hMax > ema1[i] ? hMax : ema1[i];
+                ustGirdi[i] = hMax > ema1[i] ? hMax : ema1[i];
             }
-            List<float> upin = EmaPine(barsoohhoo, a);
+            List<float> upin = EmaPine(ustGirdi, a);
             for (int i = 0; i < count; i++)
             {
                 // Mirrors the upper input, taking the smallest of the low, esmavg and ema1 before
                 // smoothing into dnin.
                 float lMin = gv.L[i] < esmavg[i] ? gv.L[i] : esmavg[i];
-                barsoohholl[i] = lMin < ema1[i] ? lMin : ema1[i];
+                altGirdi[i] = lMin < ema1[i] ? lMin : ema1[i];
             }
-            List<float> dnin = EmaPine(barsoohholl, a);
+            List<float> dnin = EmaPine(altGirdi, a);
             List<float> atrHesap = AtrPine(gv.H, gv.L, gv.C, atrLen);
 
             // The three bands share all inputs and differ only by the ATR multiplier, so with the
