@@ -1379,18 +1379,18 @@ namespace ideal.Helpers
                 // result.
                 if (trend.StartsWith("AYI"))
                 {
-                    float wabDendenFark = baseT2 - baseD1;
-                    if (wabDendenFark == 0f) return 0f;
+                    float t2D1Farki = baseT2 - baseD1;
+                    if (t2D1Farki == 0f) return 0f;
                     // Bear case: the move from T1 to the lowest low as a percent of the T2-D1 leg.
-                    return (float)Math.Round(Math.Abs(baseT1 - baseEnDip) / Math.Abs(wabDendenFark) * 100, 1);
+                    return (float)Math.Round(Math.Abs(baseT1 - baseEnDip) / Math.Abs(t2D1Farki) * 100, 1);
                 }
                 else if (trend.StartsWith("BOĞA"))
                 {
-                    float wabTepedenFark = baseT1 - baseD2;
-                    if (wabTepedenFark == 0f) return 0f;
+                    float t1D2Farki = baseT1 - baseD2;
+                    if (t1D2Farki == 0f) return 0f;
                     // Bull case: the move from D1 to the highest high as a percent of the T1-D2
                     // leg.
-                    return (float)Math.Round(Math.Abs(baseEnTepe - baseD1) / Math.Abs(wabTepedenFark) * 100, 1);
+                    return (float)Math.Round(Math.Abs(baseEnTepe - baseD1) / Math.Abs(t1D2Farki) * 100, 1);
                 }
                 return 0f;
             }

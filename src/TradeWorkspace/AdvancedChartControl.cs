@@ -388,7 +388,7 @@ namespace ideal.TradeWorkspace
             var chartRect = new Rectangle(10, HeaderHeight,
                 Width - PriceScaleWidth - DefaultFutureBars,
                 Height - HeaderHeight - BottomTimeHeight - lowerHeight - 14);
-            BuildLowerPanels(chartRect, out var lowerPanels, out var effectiveTotalCount);
+            BuildLowerPanels(chartRect, out var lowerPanels, out _);
 
            var lowerRect  = new Rectangle(chartRect.Left, chartRect.Bottom + 1, chartRect.Width, lowerHeight);
             var scaleRect  = new Rectangle(chartRect.Right + 8, HeaderHeight, 72, chartRect.Height + lowerRect.Height + 1);
@@ -396,14 +396,14 @@ namespace ideal.TradeWorkspace
             var trendYonRect = GetLowerPanelRect(lowerPanels, WorkspaceIndicatorLayer.TrendYon);
 
             int totalCount = _grafik.BarSayisi;
-            var HbtotalCount = GetEffectiveTotalCount(totalCount);
+            var effectiveTotalCount = GetEffectiveTotalCount(totalCount);
             // Viewport values are clamped again on every paint, because data or size may have
             // changed since they were set.
-            _visibleCount = Math.Max(30, Math.Min(_visibleCount, HbtotalCount));
+            _visibleCount = Math.Max(30, Math.Min(_visibleCount, effectiveTotalCount));
           
-            _visibleStart = Math.Max(0, Math.Min(_visibleStart, GetMaxVisibleStart(HbtotalCount)));
+            _visibleStart = Math.Max(0, Math.Min(_visibleStart, GetMaxVisibleStart(effectiveTotalCount)));
             int visibleEndVirtual = _visibleStart + _visibleCount - 1;
-            int visibleEnd = Math.Min(HbtotalCount - 1, visibleEndVirtual);
+            int visibleEnd = Math.Min(effectiveTotalCount - 1, visibleEndVirtual);
             // In replay, bars after the cutoff are neither drawn nor counted in the price range.
             if (_replayCutoffIndex.HasValue)
                 visibleEnd = Math.Min(visibleEnd, _replayCutoffIndex.Value);
