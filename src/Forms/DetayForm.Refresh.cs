@@ -91,8 +91,7 @@ public partial class DetayForm : Form
                     float yuzde = _sistem.YuzdeGun(_aktifSembol);
                     float sonFiyat = _sistem.SonFiyat(_aktifSembol);
 
-                    string dt = _aktifSembol;
-                    string sembolGoster = dt?.Split('\'')?.LastOrDefault() ?? _aktifSembol;
+                    string sembolGoster = _aktifSembol?.Split('\'')?.LastOrDefault() ?? _aktifSembol;
 
                     // BeginInvoke needs a live handle; this check avoids queuing work onto a form
                     // that is going away.

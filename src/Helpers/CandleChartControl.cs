@@ -549,7 +549,7 @@ namespace ideal.Helpers
                 // empty.
                 if (_trendYonCC[i] == 0 && _trendYonHH[i] == 0) barHHValue = 100;
 
-                float barY = bottomY - ((float)barHHValue / 100) * panelHeight;
+                float barY = bottomY - (barHHValue / 100) * panelHeight;
 
                 // HH bars are a quarter of the candle width (minimum 1 px) and centred in the
                 // candle's slot.
@@ -567,8 +567,8 @@ namespace ideal.Helpers
             // Y3) CC Çizgisi (kesiksiz, normal stilde)
             for (int i = 1; i < barCount; i++)
             {
-                float yPrev = bottomY - ((float)_trendYonCC[i - 1] / 100) * panelHeight;
-                float yCurr = bottomY - ((float)_trendYonCC[i] / 100) * panelHeight;
+                float yPrev = bottomY - (_trendYonCC[i - 1] / 100) * panelHeight;
+                float yCurr = bottomY - (_trendYonCC[i] / 100) * panelHeight;
 
                 using (Pen pen = new Pen(
                     (_trendYonCCRenk != null && i < _trendYonCCRenk.Count)

@@ -105,8 +105,7 @@ namespace ideal.Indikatorler
                         {
                             // The member symbol is built from the prefix, an apostrophe and the
                             // root, the form passed to the chart fetch.
-                            string gecici = "IMKBH'" + bilgi.Root.ToString();
-                            kardesSemboller.Add(gecici);
+                            kardesSemboller.Add("IMKBH'" + bilgi.Root);
                         }
                     }
                     foreach (var sırkardesisembol in kardesSemboller)

@@ -756,8 +756,7 @@ namespace ideal.Robot
             g.DrawString($"{min:N0} ₺", new Font("Segoe UI", 9), Brushes.Red, 5, h - pad);
 
             var last = grafik.Last();
-            float rawLastX = (float)((last.Tarih - baslangicZamani).TotalSeconds / toplamSaniye * (w - solMargin)) + 5f;
-            float lastX = rawLastX;
+            float lastX = (float)((last.Tarih - baslangicZamani).TotalSeconds / toplamSaniye * (w - solMargin)) + 5f;
             float lastY = cizimH - (float)((last.Deger - min) / (max - min)) * cizimH + pad;
             var font = new Font("Segoe UI", 9);
             string text = $"{last.Deger:N3} ₺";

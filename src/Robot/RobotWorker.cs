@@ -472,7 +472,7 @@ namespace ideal.Robot
 
 
 
-                // [BLOCK-BRUT] Brüt/cezalı → sadece AL'ı blokla
+                // Brüt/cezalı → sadece AL'ı blokla
                 if (yon == "AL" && brutOrPunis)
                 {
                     RobotLogServisi.Ekle(new BotLogKaydi

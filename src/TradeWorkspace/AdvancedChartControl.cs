@@ -35,9 +35,9 @@ namespace ideal.TradeWorkspace
         private string _period = "G";
         private bool _initialViewportCaptured;
         private int _visibleCount = 180;
-        private int _futureBars = 20;
+        private int _futureBars = DefaultFutureBars;
         private int _initialVisibleCount = 180;
-        private int _initialFutureBars = 20;
+        private int _initialFutureBars = DefaultFutureBars;
         private int _lastDataBarCount = -1;
         private bool _dragging;
         private int _dragStartX;
