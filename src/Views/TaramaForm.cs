@@ -918,11 +918,11 @@ namespace ideal.Views
                 lblStatus.Text = $"✅ Tarama tamamlandı. {grid.Rows.Count} sembol bulundu.";
             });
 
-            // The flag is cleared once the final grid fill has been posted, not when it has run,
-            // so the next refresh can begin before that fill has run.
             }
             finally
             {
+            // The flag is cleared once the final grid fill has been posted (or the scan has
+            // thrown), not when the fill has run, so the next refresh can begin before it runs.
             _isRefreshing = false;
             }
         }
@@ -1350,10 +1350,10 @@ namespace ideal.Views
                 progressBar.Value = progressBar.Maximum;
                 lblStatus.Text = $"✅ Ortak tarama tamamlandı. {ortakSemboller.Count} ortak sembol bulundu.";
             });
-            // Cleared after posting the fill, as in the plain refresh.
             }
             finally
             {
+            // Cleared after posting the fill, as in the plain refresh.
             _isRefreshing = false;
             }
         }
