@@ -526,9 +526,8 @@ namespace ideal.Robot
                 if (bot.ParaModu && !_lotSabit)
                 {
                     // In money mode, unless a fixed lot count is set for this call, the lot count
-                    // is the amount divided by the price, cut down to
-                    // a whole number. Example: 1000 / 12.34 gives 81. A result under 1 stops the
-                    // order.
+                    // is the amount divided by the price, cut down to a whole number. Example:
+                    // 1000 / 12.34 gives 81. A result under 1 stops the order.
                     lot = (int)(bot.ParaMiktar / fiyat);
                     if (lot <= 0) return;
                 }
