@@ -825,10 +825,7 @@ namespace ideal.Views
                     // User columns are filled in the background after the rows exist. The values
                     // come in later through BeginInvoke, and a column removed in the meantime is
                     // skipped.
-                    var satirlar = grid.Rows.Cast<DataGridViewRow>()
-                        .Where(r => !r.IsNewRow)
-                        .Select(r => (Row: r, Sembol: r.Cells["Sembol"].Value?.ToString(), Periyot: r.Cells["Periyot"].Value?.ToString()))
-                        .ToList();
+                    var satirlar = GridSatirlari();
                     Task.Run(() =>
                     {
                         foreach (var satir in satirlar)
@@ -1262,10 +1259,7 @@ namespace ideal.Views
                 // Dinamik kolonları doldur
                 if (_userAddedColumns.Count > 0)
                 {
-                    var satirlar = grid.Rows.Cast<DataGridViewRow>()
-                        .Where(r => !r.IsNewRow)
-                        .Select(r => (Row: r, Sembol: r.Cells["Sembol"].Value?.ToString(), Periyot: r.Cells["Periyot"].Value?.ToString()))
-                        .ToList();
+                    var satirlar = GridSatirlari();
                     Task.Run(() =>
                     {
                         foreach (var satir in satirlar)
@@ -1364,6 +1358,18 @@ namespace ideal.Views
         /// wait, so posted actions run later and in order on the UI thread. An
         /// InvalidOperationException from a handle lost between the check and the call is ignored.
         /// </summary>
+        /// <summary>
+        /// The grid's rows with their symbol and period, read on the UI thread so the background
+        /// fills work on this copy rather than on the rows the UI thread may change.
+        /// </summary>
+        private List<(DataGridViewRow Row, string Sembol, string Periyot)> GridSatirlari()
+        {
+            return grid.Rows.Cast<DataGridViewRow>()
+                .Where(r => !r.IsNewRow)
+                .Select(r => (Row: r, Sembol: r.Cells["Sembol"].Value?.ToString(), Periyot: r.Cells["Periyot"].Value?.ToString()))
+                .ToList();
+        }
+
         private void SafeInvoke(Action action)
         {
             try
@@ -1467,10 +1473,7 @@ namespace ideal.Views
                     // user column.
                     _userAddedColumns.Add(kolonAdi);
 
-                    var satirlar = grid.Rows.Cast<DataGridViewRow>()
-                        .Where(r => !r.IsNewRow)
-                        .Select(r => (Row: r, Sembol: r.Cells["Sembol"].Value?.ToString(), Periyot: r.Cells["Periyot"].Value?.ToString()))
-                        .ToList();
+                    var satirlar = GridSatirlari();
                     await Task.Run(() =>
                     {
                         foreach (var satir in satirlar)
