@@ -549,11 +549,6 @@ namespace ideal.Indikatorler
         }
 
         /// <summary>
-        /// This is a separate ladder that uses "&lt;=" thresholds and a different label scheme. A
-        /// price exactly on a multiple is placed in the lower band here, but in the upper band by
-        /// GetHangiSeviyeDetay.
-        /// </summary>
-        /// <summary>
         /// Price of the last crossover at or before bar n (the bar and price lists run in
         /// parallel), or 0 when there is none.
         /// </summary>
@@ -563,6 +558,11 @@ namespace ideal.Indikatorler
             return i >= 0 ? fiyatlar[i] : 0;
         }
 
+        /// <summary>
+        /// This is a separate ladder that uses "&lt;=" thresholds and a different label scheme. A
+        /// price exactly on a multiple is placed in the lower band here, but in the upper band by
+        /// GetHangiSeviyeDetay.
+        /// </summary>
         private static string GetHangiSeviye(Pivot1453Verileri d, int n, float fiyat, string durum)
         {
             float seviye1 = durum == "BOĞA" ?

@@ -736,8 +736,10 @@ namespace ideal.Robot
                 guncel.MevcutSermaye = inMemory.MevcutSermaye;
                 guncel.Durum = inMemory.Durum;
 
-                // Kaydı güncelle
+                // Kaydı güncelle; the form's own save left a fresh copy in the file, so the queue is
+                // written before the grid reads it back.
                 BotManager.Guncelle(ad, guncel);
+                BotManager.Flush();
 
                 // Grid’i yenile ve seçiliyi koru
                 LoadBotsToGrid();

@@ -1158,6 +1158,11 @@ namespace ideal.Views
                 var enYuksekHacimliler = liste.OrderByDescending(x => x.hacim).Take(15).ToList();
                 SafeInvoke(() =>
                 {
+                    // A refresh started for a market or period that is no longer selected ends
+                    // after the newer one, so its result is dropped.
+                    if ((cmbMarket.SelectedItem?.ToString() ?? "IMKBH") != market
+                        || (cmbPeriyot.SelectedItem?.ToString() ?? "G") != periyot)
+                        return;
                     lstHacim.BeginUpdate();
                     lstHacim.Items.Clear();
                     foreach (var item in enYuksekHacimliler)

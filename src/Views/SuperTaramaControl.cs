@@ -586,8 +586,18 @@ rightPanel.Controls.Add(_btnTur);
                     if (frm.ShowDialog(this) == DialogResult.OK)
                     {
                         // Presets are saved through HazirFiltreManager and then reloaded, so the
-                        // list shows the stored version in sorted order.
-                        HazirFiltreManager.Guncelle(frm.Sonuc);
+                        // list shows the stored version in sorted order. A file that can't be read
+                        // or written is left as it is.
+                        try
+                        {
+                            HazirFiltreManager.Guncelle(frm.Sonuc);
+                        }
+                        catch (Exception ex)
+                        {
+                            MessageBox.Show("Hazır filtre kaydedilemedi: " + ex.Message, "Hata",
+                                            MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            return;
+                        }
                         LoadHazirFiltersToUi();
                         ResetAramaVeListeyiYenile();
                     }

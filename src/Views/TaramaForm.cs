@@ -1354,11 +1354,6 @@ namespace ideal.Views
 
 
         /// <summary>
-        /// Calls from a closing, disposed or handle-less form are dropped. BeginInvoke does not
-        /// wait, so posted actions run later and in order on the UI thread. An
-        /// InvalidOperationException from a handle lost between the check and the call is ignored.
-        /// </summary>
-        /// <summary>
         /// The grid's rows with their symbol and period, read on the UI thread so the background
         /// fills work on this copy rather than on the rows the UI thread may change.
         /// </summary>
@@ -1370,6 +1365,11 @@ namespace ideal.Views
                 .ToList();
         }
 
+        /// <summary>
+        /// Calls from a closing, disposed or handle-less form are dropped. BeginInvoke does not
+        /// wait, so posted actions run later and in order on the UI thread. An
+        /// InvalidOperationException from a handle lost between the check and the call is ignored.
+        /// </summary>
         private void SafeInvoke(Action action)
         {
             try

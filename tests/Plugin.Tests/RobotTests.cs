@@ -147,6 +147,58 @@ namespace ideal.Tests
         }
 
         [Fact]
+        public void DuzenlenenBotunSatiriGercekDurumunuGosterir()
+        {
+            var ad = "DuzenleBot_" + Guid.NewGuid().ToString("N");
+            var bot = new TradeBot { Ad = ad, Periyot = "G", Semboller = new List<string> { "IMKBH'EREGL" }, BaslangicSermaye = 10000m, MevcutSermaye = 1533m, Durum = "Beklemede" };
+            bot.AktifPozisyonlar.Add("IMKBH'EREGL");
+            bot.AktifPozisyonlar.Add("IMKBH'THYAO");
+            bot.Islemler.Add(new BotIslemKaydi { Sembol = "IMKBH'EREGL", Yon = "SAT", NetKarZarar = 1351m });
+            BotManager.KaydetYeni(bot);
+            BotManager.Flush();
+
+            // With the background writer held off, the form's own save is written by hand while the
+            // dialog is open, as the writer does when it runs before the dialog returns.
+            var yaziciAktif = typeof(BotManager).GetField("_yaziciAktif", BindingFlags.NonPublic | BindingFlags.Static);
+            SpinWait.SpinUntil(() => !(bool)yaziciAktif.GetValue(null), 5000);
+            yaziciAktif.SetValue(null, true);
+            var ctl = new RobotControl();
+            var zamanlayici = new System.Windows.Forms.Timer { Interval = 50 };
+            try
+            {
+                var grid = Alan<DataGridView>(ctl, "gridBots");
+                grid.ClearSelection();
+                grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["Ad"].Value == ad).Selected = true;
+                zamanlayici.Tick += (s, e) =>
+                {
+                    var frm = Application.OpenForms.OfType<RobotKriterForm>().FirstOrDefault(f => f.Visible);
+                    if (frm == null) return;
+                    zamanlayici.Stop();
+                    Cagir(frm, "Kaydet");
+                    BotManager.Flush();
+                };
+                zamanlayici.Start();
+
+                Cagir(ctl, "BotDuzenle");
+
+                var satir = grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["Ad"].Value == ad);
+                Assert.Equal($"{10000m:N0} / {1533m:N0}", satir.Cells["ButceDurumu"].Value);
+                Assert.Equal("2", satir.Cells["PozisyonSayisi"].Value);
+                Assert.Equal("Beklemede", satir.Cells["Durum"].Value);
+                Assert.Equal($"{13.51m:N2}", satir.Cells["KarZarar"].Value);
+            }
+            finally
+            {
+                zamanlayici.Dispose();
+                yaziciAktif.SetValue(null, false);
+                BotManager.Flush();
+                BotManager.Sil(ad);
+                ctl.Dispose();
+                RobotControl.UI = null;
+            }
+        }
+
+        [Fact]
         public void CalisanBotSimulasyondaAlipSatar()
         {
             // The bot's values come from a host system that the test registers: line 0 gives
