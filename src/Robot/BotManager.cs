@@ -38,9 +38,10 @@ namespace ideal.Robot
 
         /// <summary>
         /// Returns an empty list when the file is absent or unreadable, so callers never receive
-        /// null.
+        /// null. With hataFirlat, an unreadable file throws instead, so that a writer does not
+        /// overwrite it.
         /// </summary>
-        public static List<TradeBot> Yukle()
+        public static List<TradeBot> Yukle(bool hataFirlat = false)
         {
             try
             {
@@ -60,10 +61,10 @@ namespace ideal.Robot
 
                 return list;
             }
-            catch
+            catch when (!hataFirlat)
             {
-                // Any read or parse failure is swallowed; a writer that then saves would overwrite
-                // the file with only the queued bots.
+                // Readers get an empty list on a read or parse failure; writers read with
+                // hataFirlat and leave the file as it is.
                 return new List<TradeBot>();
             }
         }
@@ -120,12 +121,13 @@ namespace ideal.Robot
                         // Each queued bot does its own full read-modify-write of the file, held
                         // under the lock.
                         await _yazmaKilidi.WaitAsync();
+                        // Read before the dequeue, so a file that can't be read keeps the bot
+                        // queued for the next pass.
+                        var mevcutBotlar = Yukle(true);
                         // Taken under the lock, so Flush never finds a bot out of the queue and not
                         // yet on disk.
                         if (!_yazmaKuyrugu.TryDequeue(out var bot))
                             continue;
-
-                        var mevcutBotlar = Yukle();
                         // Match is by name ignoring case, so "Bot1" replaces "BOT1" rather than
                         // adding a second entry.
                         int i = mevcutBotlar.FindIndex(x => x.Ad.Equals(bot.Ad, StringComparison.OrdinalIgnoreCase));
@@ -175,7 +177,7 @@ namespace ideal.Robot
                     return;
 
                 // dosyayı BİR kere oku
-                var mevcutBotlar = Yukle();
+                var mevcutBotlar = Yukle(true);
 
                 // Later entries for the same name overwrite earlier ones, so the last queued state
                 // is kept.
@@ -201,6 +203,11 @@ namespace ideal.Robot
 
                 // robot durumu değiştiği anda kaydet
                 Kaydet(mevcutBotlar);
+            }
+            catch (Exception ex)
+            {
+                // The file could not be read; it is left as it is and the queue stays.
+                Console.WriteLine("Okuma hatası: " + ex.Message);
             }
             finally
             {
@@ -240,10 +247,14 @@ namespace ideal.Robot
             {
                 _yazmaKilidi.Wait();
 
-                var botlar = Yukle();
+                var botlar = Yukle(true);
                 botlar.RemoveAll(x => x.Ad.Equals(ad, StringComparison.OrdinalIgnoreCase));
 
                 Kaydet(botlar);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Okuma hatası: " + ex.Message);
             }
             finally
             {
@@ -266,7 +277,7 @@ namespace ideal.Robot
                 await _yazmaKilidi.WaitAsync();
                 try
                 {
-                    var botlar = Yukle();
+                    var botlar = Yukle(true);
                     botlar.RemoveAll(x => x.Ad.Equals(ad, StringComparison.OrdinalIgnoreCase));
                     Kaydet(botlar);
                 }

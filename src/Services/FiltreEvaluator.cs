@@ -97,9 +97,9 @@ namespace ideal.Services
                         if (!sozluk.TryGetValue(key, out string sistemDeger))
                             return false;
 
-                        // This uses the current culture directly, not TryParseFilterNumber, so an
-                        // empty or non-numeric stored value throws here.
-                        decimal curVal = Convert.ToDecimal(sistemDeger);
+                        // An empty or non-numeric stored value fails the condition.
+                        if (!TryParseFilterNumber(sistemDeger, out decimal curVal))
+                            return false;
 
                         string minText = Convert.ToString(item.Min);
                         // A Min or Max that is empty or cannot be parsed is skipped, so that side

@@ -591,7 +591,7 @@ namespace ideal.TradeWorkspace
                 case "ALTIN":
                     return "KIYM'GLD";
                 case "GÜMÜŞ":
-                    return "KIYM'GLD";
+                    return "KIYM'SLV";
                 case "ENDEKS":
                     return "IMKBX'XU100";
                 case "ORJINAL":

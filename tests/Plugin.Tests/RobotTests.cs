@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -144,6 +145,28 @@ namespace ideal.Tests
 
             BotManager.Sil(ad);
             Assert.Null(Kayitli(ad));
+
+            // A file that can't be read is left as it is, not overwritten with the queued bot.
+            var dosya = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WELROVIO", "robotlar.json");
+            var yedek = File.ReadAllText(dosya);
+            var yaziciAktif = typeof(BotManager).GetField("_yaziciAktif", BindingFlags.NonPublic | BindingFlags.Static);
+            SpinWait.SpinUntil(() => !(bool)yaziciAktif.GetValue(null), 5000);
+            yaziciAktif.SetValue(null, true);
+            try
+            {
+                File.WriteAllText(dosya, "[{\"Ad\":");
+                BotManager.KaydetYeni(bot);
+                BotManager.Flush();
+                BotManager.Sil("yok");
+                Assert.Equal("[{\"Ad\":", File.ReadAllText(dosya));
+            }
+            finally
+            {
+                File.WriteAllText(dosya, yedek);
+                yaziciAktif.SetValue(null, false);
+                BotManager.Flush();
+                BotManager.Sil(ad);
+            }
         }
 
         [Fact]

@@ -168,6 +168,8 @@ namespace ideal.Tests
             // Olmayan çizgi ve bozuk JSON geçmez.
             Assert.False(FiltreEvaluator.UyarMiHazir(Kosul(("basic_SistemGetir", json.Replace("\"CizgiNo\":1", "\"CizgiNo\":2"), "")), d));
             Assert.False(FiltreEvaluator.UyarMiHazir(Kosul(("basic_SistemGetir", "[{bozuk", "")), d));
+            // Boş saklanan değer hata vermeden geçmez.
+            Assert.False(FiltreEvaluator.UyarMiHazir(Kosul(("basic_SistemGetir", json, "")), Degerler(("SISTEMGETIR", "ABC_C1", null))));
         }
     }
 

@@ -145,6 +145,14 @@ namespace ideal.Tests
         }
 
         [Fact]
+        public void ParaBirimiKendiOranSemboluyleBolunur()
+        {
+            var oran = typeof(TradeWorkspaceChartHost).GetMethod("ResolveOranSembol", BindingFlags.NonPublic | BindingFlags.Static);
+            Assert.Equal("KIYM'GLD", oran.Invoke(null, new object[] { "ALTIN" }));
+            Assert.Equal("KIYM'SLV", oran.Invoke(null, new object[] { "GÜMÜŞ" }));
+        }
+
+        [Fact]
         public void KatmanAyarPencereleriDegisikligiDosyayaYazar()
         {
             using (var dialog = new TradeWorkspaceFtrendSettingsForm(WorkspaceTheme.Dark, TradeWorkspaceFtrendSettings.CreateDefault()))
