@@ -176,8 +176,11 @@ namespace ideal.Robot
                 if (_yazmaKuyrugu.IsEmpty)
                     return;
 
-                // dosyayı BİR kere oku
-                var mevcutBotlar = Yukle(true);
+                // dosyayı BİR kere oku. A file that can't be read is left as it is, and the queue
+                // stays.
+                List<TradeBot> mevcutBotlar;
+                try { mevcutBotlar = Yukle(true); }
+                catch (Exception ex) { Console.WriteLine("Okuma hatası: " + ex.Message); return; }
 
                 // Later entries for the same name overwrite earlier ones, so the last queued state
                 // is kept.
@@ -203,11 +206,6 @@ namespace ideal.Robot
 
                 // robot durumu değiştiği anda kaydet
                 Kaydet(mevcutBotlar);
-            }
-            catch (Exception ex)
-            {
-                // The file could not be read; it is left as it is and the queue stays.
-                Console.WriteLine("Okuma hatası: " + ex.Message);
             }
             finally
             {
@@ -247,14 +245,12 @@ namespace ideal.Robot
             {
                 _yazmaKilidi.Wait();
 
-                var botlar = Yukle(true);
+                List<TradeBot> botlar;
+                try { botlar = Yukle(true); }
+                catch (Exception ex) { Console.WriteLine("Okuma hatası: " + ex.Message); return; }
                 botlar.RemoveAll(x => x.Ad.Equals(ad, StringComparison.OrdinalIgnoreCase));
 
                 Kaydet(botlar);
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine("Okuma hatası: " + ex.Message);
             }
             finally
             {

@@ -810,7 +810,7 @@ namespace ideal.Robot
                                         string botAdiTemp = emir.BotAdi;
                                         if (CanliBotlar.TryGetValue(botAdiTemp, out var _))
                                         {
-                                            EmirTakipServisi.Kaydet(emir.OrderNo, botAdiTemp, sade);
+                                            EmirTakipServisi.Kaydet(emir.OrderNo, botAdiTemp, emir.Symbol);
                                             RobotLogServisi.Ekle(new BotLogKaydi
                                             {
                                                 BotAdi = botAdiTemp,
@@ -1322,9 +1322,9 @@ namespace ideal.Robot
                                 if (ilgiliBot == null) continue;
 
                                 // A statement line counts as already booked when the bot has a
-                                // trade with the same symbol after its prefix, price and side.
-                                // Quantity and date are not compared.
-                                bool varMi = ilgiliBot.Islemler.Any(x => (x.Sembol.Contains("'") ? x.Sembol.Split('\'')[1] : x.Sembol).Equals(sembol, StringComparison.OrdinalIgnoreCase) && x.Fiyat == fiyat && x.Yon == (buySell.StartsWith("A") ? "AL" : "SAT"));
+                                // trade with the same symbol, price and side. Quantity and date
+                                // are not compared.
+                                bool varMi = ilgiliBot.Islemler.Any(x => x.Sembol.Equals(sembol, StringComparison.OrdinalIgnoreCase) && x.Fiyat == fiyat && x.Yon == (buySell.StartsWith("A") ? "AL" : "SAT"));
                                 if (!varMi)
                                 {
                                     string yon = buySell.StartsWith("A") ? "AL" : "SAT";
@@ -1342,7 +1342,7 @@ namespace ideal.Robot
 
                                     if (yon == "SAT")
                                     {
-                                        var alis = ilgiliBot.Islemler.LastOrDefault(x => (x.Sembol.Contains("'") ? x.Sembol.Split('\'')[1] : x.Sembol).Equals(sembol, StringComparison.OrdinalIgnoreCase) && x.Yon == "AL");
+                                        var alis = ilgiliBot.Islemler.LastOrDefault(x => x.Sembol.Equals(sembol, StringComparison.OrdinalIgnoreCase) && x.Yon == "AL");
                                         if (alis != null)
                                         {
                                             // Profit here is the price difference times the sold

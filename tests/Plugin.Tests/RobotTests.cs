@@ -150,7 +150,7 @@ namespace ideal.Tests
             var dosya = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WELROVIO", "robotlar.json");
             var yedek = File.ReadAllText(dosya);
             var yaziciAktif = typeof(BotManager).GetField("_yaziciAktif", BindingFlags.NonPublic | BindingFlags.Static);
-            SpinWait.SpinUntil(() => !(bool)yaziciAktif.GetValue(null), 5000);
+            Assert.True(SpinWait.SpinUntil(() => !(bool)yaziciAktif.GetValue(null), 5000));
             yaziciAktif.SetValue(null, true);
             try
             {
